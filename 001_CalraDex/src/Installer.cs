@@ -10,68 +10,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Win32;
 namespace CalraDex
 {
-    internal sealed class WorkspaceFile
-    {
-
-        public string Path = "";
-
-        public string Relative = "";
-
-        public string Customer = "";
-
-        public string Kind = "";
-
-        public DateTime Modified;
-
-        public long Bytes;
-    }
-}
-
-namespace CalraDex
-{
-    internal sealed class WorkspaceSnapshot
-    {
-
-        public List<WorkspaceFile> Files = new List<WorkspaceFile>();
-
-        public int Skipped;
-
-        public bool Limited;
-    }
-}
-
-namespace CalraDex
-{
-    internal sealed class WorkspaceReminder
-    {
-
-        public string Id = "";
-
-        public string Title = "";
-
-        public string Customer = "";
-
-        public string Due = "";
-
-        public bool Done;
-    }
-}
-
-namespace CalraDex
-{
-    internal sealed class WorkspaceChange
-    {
-
-        public DateTime At;
-
-        public string Kind = "";
-
-        public string Relative = "";
-    }
-}
-
-namespace CalraDex
-{
     internal static class WindowsIntegration
     {
 

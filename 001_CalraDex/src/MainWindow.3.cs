@@ -50,7 +50,7 @@ namespace CalraDex {
             try { await Task.Run(() => DesktopAccount.Request<DesktopGrant>("/api/desktop/logout", new { }, old.token)); }
             catch { MessageBox.Show(this, "本机已退出。联网撤销未完成时，可在官网“我的”中的已连接设备撤销登录。", "Galsalia"); }
         }
-        private async Task OpenWebsiteAccount() {
+        private async Task OpenWebsiteWithTicket() {
             if (desktopSession == null) { Open("https://portal.example/account?lang=zh"); return; }
             try {
                 var ticket = await Task.Run(() => DesktopAccount.Request<DesktopBrowserTicket>("/api/desktop/browser-ticket", new { }, desktopSession.token));
@@ -62,7 +62,7 @@ namespace CalraDex {
                 Open(ticket.url);
             } catch (Exception ex) { if (!IsDisposed) MessageBox.Show(this, "官网登录衔接尚未完成。" + ex.Message, "Galsalia"); }
         }
-        private async void ShowWebsiteAccount() { await OpenWebsiteAccount(); }
+        private async void ShowWebsiteAccount() { await OpenWebsiteWithTicket(); }
         private async void ShowDesktopSignIn() {
             using (var modal = new Form { Text = "登录 Galsalia 账户", Width = 430, Height = 382, FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MaximizeBox = false, MinimizeBox = false, BackColor = Color.FromArgb(238, 242, 244) }) {
                 var email = new TextBox { Left = 34, Top = 76, Width = 354, Height = 34 }; var code = new TextBox { Left = 34, Top = 136, Width = 232, Height = 34 };

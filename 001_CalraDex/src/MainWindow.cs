@@ -334,48 +334,6 @@ namespace CalraDex {
             footerHint.Text = !agree.Checked ? "请先阅读并同意使用许可" : (needsApproval && (approveReplacement == null || !approveReplacement.Checked) ? "请确认原技能的备份方式" : (deploy ? "准备安装应用与工作台" : "准备安装桌面应用"));
         }
 
-        private async System.Threading.Tasks.Task InstallNow() {
-            // This repeats the button's rules, so a re-entrant or stale click cannot start a
-            // second install.
-            if (primary == null || busy || !agreementRow.Visible || !agree.Checked || (approveReplacement != null && primary.Enabled && !approveReplacement.Checked)) return;
-            busy = true; primary.Enabled = false;
-            bool deploy = deployProduct != null && deployProduct.Checked && detection != null && detection.CanInstall && assessment != null;
-            primary.Text = deploy ? "安装中…" : "安装应用中…"; footerHint.Text = deploy ? "正在准备应用和工作台…" : "正在准备桌面与开始菜单…";
-            try {
-                // A short yield lets the "安装中…" text paint before the synchronous Windows
-                // integration calls.
-                await System.Threading.Tasks.Task.Delay(80);
-                state = Engine.LoadState() ?? new LocalState();
-                WindowsIntegration.InstallPackage(); WindowsIntegration.RepairLauncher(); WindowsIntegration.WriteSettingsLink();
-                // Reinstalling the same version that is already installed without a consent prompt
-                // is treated as a refresh: the existing skill is backed up and replaced.
-                bool replaceForUpdate = deploy && assessment.InstalledResult == "already-installed" && !assessment.RequiresConsent;
-                // When deploying, the workspace already recorded in state is used instead of the
-                // proposed one.
-                if (deploy) workspace = state.Workspace;
-                InstallResult result = deploy ? await System.Threading.Tasks.Task.Run(() => Engine.Install(detection,
-                    assessment.RequiresConsent || replaceForUpdate, workspace,
-                    assessment.RequiresConsent ? "已确认用户选择，备份现有同名技能并刷新本包技能；客户档案和日志不会被删除。"
-                        : (replaceForUpdate ? "已确认同版本更新；备份现有技能并刷新本包技能，客户档案和日志不会被删除。" : null))) : new InstallResult {
-                    Ok = true, Result = "installed", Detail = "桌面应用已安装。"
-                };
-                // State is re-read after install. The earlier copy is kept if the reload returns
-                // null.
-                state = Engine.LoadState() ?? state;
-                // A failure other than "desktop-updated" leaves the current page as is. busy is
-                // still reset in finally.
-                if (!result.Ok && result.Result != "desktop-updated") return;
-                if (deploy && result.Result != "already-installed" && (agree.Checked || state.EffectiveApprovalVersion != Brand.UsageVersion)) Engine.RecordApproval("abc" + Brand.UsageVersion + "01", "abc" + Brand.PrivacyVersion + "12");
-                if (deploy) Engine.RecordInstall(result);
-                // The product counts as ready when the deploy succeeded or the skill was already
-                // installed.
-                Complete(deploy && (result.Result == "already-installed" || result.Ok), deploy ? result.Error : "", result.Warnings);
-            } catch (Exception error) {
-                Page("INSTALLATION / 02", "安装没有完成。", error.Message + "\r\n本机环境不会被改动。", true);
-                Actions("重试安装  →", async delegate { await InstallNow(); }, "上一步", delegate { Setup(); }, "", true);
-            } finally { busy = false; }
-        }
-
         private void Complete(bool productReady, string error, List<string> warnings) {
             state = Engine.LoadState();
             Page("READY / 03", "Galsalia 已安装。", productReady ? "桌面入口、技能文件和完整工作区已准备好。下一步，在助手中开始使用。" : "桌面应用已准备好，今后从 Galsalia 继续部署和使用产品。", true, 2);

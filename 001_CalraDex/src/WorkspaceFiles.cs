@@ -12,10 +12,10 @@ namespace CalraDex
 {
     public sealed class WorkspaceFile
     {
-        public string Path;
-        public string Relative;
-        public string Customer;
-        public string Kind;
+        public string Path="";
+        public string Relative="";
+        public string Customer="";
+        public string Kind="";
         public DateTime Modified;
         public long Bytes;
     }
@@ -29,19 +29,19 @@ namespace CalraDex
 
     public sealed class WorkspaceReminder
     {
-        public string Id;
-        public string Customer;
-        public string Due;
-        public string Title;
+        public string Id="";
+        public string Customer="";
+        public string Due="";
+        public string Title="";
         public bool Done;
-        public string Updated;
+        public string Updated="";
     }
 
     public sealed class WorkspaceChange
     {
         public DateTime At;
-        public string Kind;
-        public string Relative;
+        public string Kind="";
+        public string Relative="";
     }
 
     internal static class WorkspaceFiles

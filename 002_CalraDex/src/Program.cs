@@ -301,6 +301,8 @@ namespace CalraDex {
       internal void Done(List<string> kept) { title.Text = "Galsalia 已卸载。"; body.Text = "客户工作区、助手技能及历史备份已保留。" + (kept.Count > 0 ? "\r\n有 " + kept.Count + " 个经过修改的文件已保留在原处。" : ""); close.Enabled = true; AcceptButton = close; }
       internal void Failed(string message) { title.Text = "卸载尚未完成"; body.Text = message; close.Text = "关闭"; close.Enabled = true; AcceptButton = close; }
     }
+    [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+    class ShellLink { }
     [ComImport, Guid("000214F9-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     interface IShellLinkW { void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder path, int count, nint data, uint flags); }
     /// <summary>

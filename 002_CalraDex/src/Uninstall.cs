@@ -14,9 +14,16 @@ using System.Web.Script.Serialization;
 using Microsoft.Win32;
 namespace CalraDex {
  internal sealed class AssistantReceipt {
+  /// <summary>
+  /// Schema version of the stored receipt, starting at 1.
+  /// </summary>
   public int Schema=1; public string ConfigPath=""; public string Workspace=""; public string Executable=""; public string EntryHash=""; public string PreviousEntryHash=""; public string ConnectionId=""; public string Backup=""; public string State=""; public string At="";
  }
  internal sealed class AssistantSetup { public AssistantReceipt Receipt; public string State="unprepared"; public string Message="尚未准备连接"; public string ConfigPath=""; public string ConflictHash=""; public string PreviousWorkspace=""; }
+ /// <summary>
+ /// Carries the existing connection's hash and workspace so the caller can show what it would
+ /// replace.
+ /// </summary>
  internal sealed class AssistantConflict : Exception { internal readonly string Hash; internal readonly string PreviousWorkspace; internal AssistantConflict(string hash,string root):base("已有连接指向另一位置，请核对后再更新。"){Hash=hash;PreviousWorkspace=root;} }
  internal static class AssistantRegistration {
   internal const string Key="galsalia-customer-inbox";

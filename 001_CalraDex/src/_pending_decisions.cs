@@ -1,0 +1,1 @@
+namespace CalraDex { class DecisionRow { } } // placeholder: delete when the real class is written

@@ -1,0 +1,1 @@
+namespace CalraDex { class AppRelease { } } // placeholder: delete when the real class is written
