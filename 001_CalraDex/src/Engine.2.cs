@@ -136,10 +136,10 @@ namespace CalraDex {
         /// <summary>
         /// The limits are at most 2000 entries and 100 MiB (104857600 bytes) of declared
         /// uncompressed size. Drive letters, rooted names and ".." escapes are rejected. The root
-        /// ends in "\" so a sibling like C:\ab does not pass as inside C:\a. CreateNew makes a
+        /// ends in the separator so a sibling like C:\ab does not pass as inside C:\a. CreateNew makes a
         /// duplicate entry name fail instead of overwriting.
         /// </summary>
-        static void Extract(string zipPath,string destination) { PlainPath(destination);Directory.CreateDirectory(destination);var root=Path.GetFullPath(destination).TrimEnd('\\')+"\\";using(var archive=ZipFile.OpenRead(zipPath)){if(archive.Entries.Count>2000)throw new Exception("安装资料的文件数超出范围。");long total=0;foreach(var entry in archive.Entries){total+=entry.Length;if(total>104857600)throw new Exception("安装资料大小超出范围。");var relative=entry.FullName.Replace('/','\\');if(relative.IndexOf(':')>=0||Path.IsPathRooted(relative))throw new Exception("安装资料包含不安全路径。");var target=Path.GetFullPath(Path.Combine(destination,relative));if(!target.StartsWith(root,StringComparison.OrdinalIgnoreCase))throw new Exception("安装资料路径超出目录。");if(relative.EndsWith("\\"))Directory.CreateDirectory(target);else{Directory.CreateDirectory(Path.GetDirectoryName(target));using(var input=entry.Open())using(var output=new FileStream(target,FileMode.CreateNew,FileAccess.Write))input.CopyTo(output);}}}}
+        static void Extract(string zipPath,string destination) { PlainPath(destination);Directory.CreateDirectory(destination);var root=Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;using(var archive=ZipFile.OpenRead(zipPath)){if(archive.Entries.Count>2000)throw new Exception("安装资料的文件数超出范围。");long total=0;foreach(var entry in archive.Entries){total+=entry.Length;if(total>104857600)throw new Exception("安装资料大小超出范围。");var relative=entry.FullName.Replace('/','\\');if(relative.IndexOf(':')>=0||Path.IsPathRooted(relative))throw new Exception("安装资料包含不安全路径。");var target=Path.GetFullPath(Path.Combine(destination,relative));if(!target.StartsWith(root,StringComparison.OrdinalIgnoreCase))throw new Exception("安装资料路径超出目录。");if(relative.EndsWith("\\"))Directory.CreateDirectory(target);else{Directory.CreateDirectory(Path.GetDirectoryName(target));using(var input=entry.Open())using(var output=new FileStream(target,FileMode.CreateNew,FileAccess.Write))input.CopyTo(output);}}}}
         /// <summary>
         /// File.Copy with overwrite off makes the copy fail on any existing file rather than
         /// replace it.
@@ -164,7 +164,7 @@ namespace CalraDex {
             check.Exists=Directory.Exists(check.Target);if(!check.Exists)return check;
             // The embedded manifest lists the whole product. Only entries under
             // skill\galsalia-trade-workbench\ are kept, re-keyed relative to the skill folder.
-            check.Files=TreeHashes(check.Target);var prefix=@"skill\galsalia-trade-workbench\";var products=ProductHashes().Where(x=>x.Key.StartsWith(prefix,StringComparison.OrdinalIgnoreCase)).ToDictionary(x=>x.Key.Substring(prefix.Length),x=>x.Value,StringComparer.OrdinalIgnoreCase);
+            check.Files=TreeHashes(check.Target);var prefix="skill"+Path.DirectorySeparatorChar+"galsalia-trade-workbench"+Path.DirectorySeparatorChar;var products=ProductHashes().Where(x=>x.Key.StartsWith(prefix,StringComparison.OrdinalIgnoreCase)).ToDictionary(x=>x.Key.Substring(prefix.Length),x=>x.Value,StringComparer.OrdinalIgnoreCase);
             if(products.Count==0)throw new Exception("技能校验资料缺失。");
             check.SameContent=EqualTrees(check.Files,products);check.ChangedFiles=products.Count(x=>check.Files.ContainsKey(x.Key)&&check.Files[x.Key]!=x.Value);check.AddedFiles=products.Count(x=>!check.Files.ContainsKey(x.Key));check.ExtraFiles=check.Files.Count(x=>!products.ContainsKey(x.Key));
             var path=Path.Combine(check.Target,"SKILL.md");
@@ -188,15 +188,15 @@ namespace CalraDex {
             // must also match. Otherwise the folder is left untouched.
             if(Directory.Exists(AppDir)){if(!File.Exists(localExe)||HashFile(localExe)!=HashFile(Assembly.GetExecutingAssembly().Location))throw new Exception("同一应用版本的目录已存在且内容不同。已保留原文件，请联系支持。");
             var localProduct=Path.Combine(AppDir,"product.zip");
-            if(!File.Exists(localProduct)||HashFile(localProduct)!="e648f2b8faee3166be00a19f389fd393baa5f1944f915297c9b4ffce0d4ca9a5")throw new Exception("本地安装资料校验不一致。请使用原安装程序修复。");
-            VerifyProduct(Path.Combine(AppDir,"product"));var localUninstaller=Path.Combine(AppDir,"Uninstall.exe");if(!File.Exists(localUninstaller))WindowsIntegration.ExtractUninstaller(AppDir);else if(HashFile(localUninstaller)!="adb2f9a25e6fdc9257349e0b9764299999c5e65496548e9d4623ff5fcaf0df11")throw new Exception("卸载组件与本版不同，已保留原文件。请联系支持。");return Path.Combine(AppDir,"product");}
+            if(!File.Exists(localProduct)||HashFile(localProduct)!="e8d5a590f5e4b82da83aa842c5155ddf9018e07335958c42ca43fe8f6e36bf86")throw new Exception("本地安装资料校验不一致。请使用原安装程序修复。");
+            VerifyProduct(Path.Combine(AppDir,"product"));var localUninstaller=Path.Combine(AppDir,"Uninstall.exe");if(!File.Exists(localUninstaller))WindowsIntegration.ExtractUninstaller(AppDir);else if(HashFile(localUninstaller)!="94851ad12dab5288bfcb90d42c7693bdecab28acb00d96ea3d90f7dfc1d9acad")throw new Exception("卸载组件与本版不同，已保留原文件。请联系支持。");return Path.Combine(AppDir,"product");}
             // Everything is built in a uniquely named stage folder. The version folder then
             // appears through a single Directory.Move only after all checks pass.
             progress("正在准备 Galsalia…");Directory.CreateDirectory(ProgramRoot);var stage=Path.Combine(ProgramRoot,".install-"+Guid.NewGuid().ToString("N"));PlainPath(stage);Directory.CreateDirectory(stage);
             File.Copy(Assembly.GetExecutingAssembly().Location,Path.Combine(stage,"Galsalia.exe"));WindowsIntegration.ExtractUninstaller(stage);var zip=Path.Combine(stage,"product.zip");using(var resource=Assembly.GetExecutingAssembly().GetManifestResourceStream("product.zip"))using(var output=new FileStream(zip,FileMode.CreateNew)){if(resource==null)throw new Exception("安装资料缺失。");resource.CopyTo(output);}
             // The zip hash is checked before extracting, and the extracted tree is checked against
             // the manifest before the move.
-            if(HashFile(zip)!="e648f2b8faee3166be00a19f389fd393baa5f1944f915297c9b4ffce0d4ca9a5")throw new Exception("安装包校验不一致，请重新下载。");Extract(zip,Path.Combine(stage,"product"));VerifyProduct(Path.Combine(stage,"product"));if(ProgramFilesAccess.IsRoot(ProgramRoot))ProgramFilesAccess.ProtectNewStage(stage);
+            if(HashFile(zip)!="e8d5a590f5e4b82da83aa842c5155ddf9018e07335958c42ca43fe8f6e36bf86")throw new Exception("安装包校验不一致，请重新下载。");Extract(zip,Path.Combine(stage,"product"));VerifyProduct(Path.Combine(stage,"product"));if(ProgramFilesAccess.IsRoot(ProgramRoot))ProgramFilesAccess.ProtectNewStage(stage);
             Directory.Move(stage,AppDir);return Path.Combine(AppDir,"product");
         }
         static void VerifyProduct(string folder) { if(!EqualTrees(TreeHashes(folder),ProductHashes()))throw new Exception("本地产品资料与原安装包不一致。已保留原资料，请重新下载或联系支持。"); }
@@ -213,14 +213,14 @@ namespace CalraDex {
         /// The workspace may not be a drive root. It may not be inside, equal to, or a parent of
         /// the program root, the data root or the product folder.
         /// </summary>
-        internal static void ValidateWorkspaceLocation(string product,string destination) { PlainPath(destination);var clean=Path.GetFullPath(destination).TrimEnd('\\');if(SamePath(clean,Path.GetPathRoot(clean)))throw new Exception("请选择一个新文件夹，不要选择磁盘根目录。");foreach(var reserved in new[]{ProgramRoot,DataRoot,product}){if(SamePath(clean,reserved)||clean.StartsWith(Path.GetFullPath(reserved).TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase)||Path.GetFullPath(reserved).StartsWith(clean+"\\",StringComparison.OrdinalIgnoreCase))throw new Exception("客户资料请选择应用安装目录之外的新文件夹。");} }
+        internal static void ValidateWorkspaceLocation(string product,string destination) { PlainPath(destination);var clean=Path.GetFullPath(destination).TrimEnd('\\');if(SamePath(clean,Path.GetPathRoot(clean)))throw new Exception("请选择一个新文件夹，不要选择磁盘根目录。");foreach(var reserved in new[]{ProgramRoot,DataRoot,product}){if(SamePath(clean,reserved)||clean.StartsWith(Path.GetFullPath(reserved).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)||Path.GetFullPath(reserved).StartsWith(clean+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new Exception("客户资料请选择应用安装目录之外的新文件夹。");} }
         internal static void DeployWorkspace(string product,string destination,Action<string> progress) {
             PlainPath(destination);if(Directory.Exists(destination)||File.Exists(destination))throw new Exception("资料文件夹已存在。请选择新位置，已有资料会保留。");ValidateWorkspaceLocation(product,destination);var final=Path.GetFullPath(destination).TrimEnd('\\');progress("正在创建完整演练资料与真实业务工作区…");
             // Content is built in a hidden sibling folder on the same volume and moved to the
             // final name last. A failure never leaves a partial workspace under the chosen name.
             var workspace=final+".galsalia-"+Guid.NewGuid().ToString("N")+".tmp";PlainPath(workspace);Directory.CreateDirectory(Path.GetDirectoryName(final));Directory.CreateDirectory(workspace);
             var source=Path.Combine(product,"skill","galsalia-trade-workbench");
-            CopyTree(Path.Combine(product,"inputs"),Path.Combine(workspace,"02-演练输入"));CopyTree(Path.Combine(source,@"assets\演练工作区模板"),Path.Combine(workspace,"03-成果"));CopyTree(Path.Combine(source,@"assets\工作区模板"),Path.Combine(workspace,"06-我的业务"));WriteJson(Path.Combine(workspace,"04-部署记录","01-环境检查.json"),new{Product="Galsalia",Version="0.1.0-preview.32",SkillVersion="0.4.7",SourceHash="e648f2b8faee3166be00a19f389fd393baa5f1944f915297c9b4ffce0d4ca9a5",CreatedAt=DateTimeOffset.Now.ToString("o"),FileInventoryVerified=true,AssistantSessionCheck="not_run",ModelAcceptance="not_run"});
+            CopyTree(Path.Combine(product,"inputs"),Path.Combine(workspace,"02-演练输入"));CopyTree(Path.Combine(source,@"assets\演练工作区模板"),Path.Combine(workspace,"03-成果"));CopyTree(Path.Combine(source,@"assets\工作区模板"),Path.Combine(workspace,"06-我的业务"));WriteJson(Path.Combine(workspace,"04-部署记录","01-环境检查.json"),new{Product="Galsalia",Version="0.1.0-preview.32",SkillVersion="0.4.7",SourceHash="e8d5a590f5e4b82da83aa842c5155ddf9018e07335958c42ca43fe8f6e36bf86",CreatedAt=DateTimeOffset.Now.ToString("o"),FileInventoryVerified=true,AssistantSessionCheck="not_run",ModelAcceptance="not_run"});
             File.WriteAllText(Path.Combine(workspace,"01-开始使用.txt"),"从桌面打开 Galsalia，点击“开始使用”。\r\n工作区："+final+"\r\n演练：03-成果；真实业务：06-我的业务。\r\n",Utf8);Directory.Move(workspace,final);
         }
         internal static void InstallSkill(LocalState state,Detection detected,string product,SkillAssessment approved,Action<string> progress) {

@@ -180,6 +180,8 @@ namespace CalraDex
         void InboxConnection()
         {
             using (var dialog = CreateInboxConnectionDialog()) dialog.ShowDialog(this);
+            // The dialog may have connected or disconnected, so the link shows the state it left.
+            UpdateAssistantHint();
         }
 
         /// <summary>
@@ -232,9 +234,9 @@ namespace CalraDex
             });
             var disconnect = InboxButton("断开连接", () => {
                 string exe = Assembly.GetExecutingAssembly().Location;
-                string profile = Path.Combine(AssistantRegistration.Profile(), "skills");
-                // The skills folder is created before Disable runs, so the call always receives an
-                // existing directory.
+                string profile = AssistantRegistration.Profile();
+                // The profile folder (where mcp.json lives) is created before Disable runs, so the
+                // call always receives an existing directory.
                 Directory.CreateDirectory(profile);
                 AssistantRegistration.Disable(workspaceRoot, exe, profile, Engine.DataRoot);
                 status.Text = "已断开当前工作区；客户资料仍会保留。";

@@ -163,7 +163,7 @@ namespace CalraDex
 
             // The extracted bytes must match the fixed hash. The same hash is expected again when
             // the file is recorded in Register.
-            if (Engine.HashFile(target) != "adb2f9a25e6fdc9257349e0b9764299999c5e65496548e9d4623ff5fcaf0df11")
+            if (Engine.HashFile(target) != "94851ad12dab5288bfcb90d42c7693bdecab28acb00d96ea3d90f7dfc1d9acad")
             {
                 throw new Exception("卸载组件校验未通过。");
             }
@@ -177,7 +177,7 @@ namespace CalraDex
         {
             Engine.PlainPath(path);
 
-            string root = Path.GetFullPath(Engine.ProgramRoot).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(Engine.ProgramRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase))
             {
                 throw new Exception("应用登记路径超出安装目录。");
@@ -223,8 +223,8 @@ namespace CalraDex
             // The application executable is expected to be byte-identical to this running
             // installer.
             AddFile(record, AppExe, installerHash);
-            AddFile(record, Uninstaller, "adb2f9a25e6fdc9257349e0b9764299999c5e65496548e9d4623ff5fcaf0df11");
-            AddFile(record, Path.Combine(Engine.AppDir, "product.zip"), "e648f2b8faee3166be00a19f389fd393baa5f1944f915297c9b4ffce0d4ca9a5");
+            AddFile(record, Uninstaller, "94851ad12dab5288bfcb90d42c7693bdecab28acb00d96ea3d90f7dfc1d9acad");
+            AddFile(record, Path.Combine(Engine.AppDir, "product.zip"), "e8d5a590f5e4b82da83aa842c5155ddf9018e07335958c42ca43fe8f6e36bf86");
 
             foreach (var entry in oldProduct)
             {
@@ -349,7 +349,7 @@ namespace CalraDex
 
             Engine.PlainPath(root);
 
-            string prefix = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            string prefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // Executable, uninstaller and active directory must all lie under the validated root
             // before anything is written.
             foreach (string path in new[] { record.Executable, record.Uninstaller, record.ActiveDirectory })
@@ -407,7 +407,7 @@ namespace CalraDex
 
             string path = Path.GetFullPath(record.Executable);
 
-            if (!path.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 throw new Exception("应用入口超出安装目录。");
             }

@@ -197,6 +197,7 @@ namespace CalraDex {
                 // Full success needs both a wanted deploy and one that actually finished.
                 bool desktopReady = deployWanted && workbenchReady;
                 Title("恭喜您！Galsalia 已安装。", desktopReady ? "技能与完整工作区已准备好。" : (deployWanted ? "应用已安装，工作台部署还需完成。请查看安装提示。" : "桌面入口已准备好，可进入应用继续部署。"));
+                if (desktopReady) SummaryPath("客户资料在", state.Workspace, 180);
                 SummaryPath("程序安装在", Engine.AppDir, 243); Link("打开程序位置", 38, 312, new Action(() => Engine.Open(Engine.AppDir)));
                 if (notes.Count > 0) Link("查看安装提示（" + notes.Count + "）", 230, 312, new Action(() => MessageBox.Show(this, string.Join("\n\n", notes), "Galsalia 安装提示")));
                 TextAt("以后从桌面或开始菜单进入；安装包无需保留。", 38, 351, 684, 26, 9f, Brand.Muted);

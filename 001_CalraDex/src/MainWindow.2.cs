@@ -250,7 +250,7 @@ namespace CalraDex {
     private void Side(bool wizard, int step = 0) {
       while (sideMenu.Controls.Count > 0) sideMenu.Controls[0].Dispose();
       AddNavigation("我的工作台" + (pendingDecisionCount > 0 ? " · " + pendingDecisionCount : ""), "home", () => Home(), true);
-      AddNavigation(updateReady ? "产品中心 · 新" : "产品中心", "products", () => ProductCenter(), false);
+      AddNavigation(updateReady || productUpdatesAvailable ? "产品中心 · 新" : "产品中心", "products", () => ProductCenter(), false);
     }
 
     private void AddNavigation(string title, string key, Action action, bool workspace) {
@@ -262,7 +262,7 @@ namespace CalraDex {
       sideMenu.Controls.Add(button);
     }
 
-    private void Page(string kicker, string title, string description, bool wizard = false, int step = 0) {
+    private void Page(string kicker, string title, string description = "", bool wizard = false, int step = 0) {
       updatesPage = false;
       accountPage = false;
       productPage = false;

@@ -199,10 +199,10 @@ namespace CalraDex {
     }
     internal sealed class DesktopSession { public string token; public long expiresAt; public DesktopUser user; }
     internal sealed class DesktopUser {
-        public string id; public string username; public string displayName; public string email; public string role; public string avatarUrl; public string cover; public string profileUrl;
+        public string id; public string username; public string displayName; public string email; public string role; public string avatarUrl; public string cover; public string profileUrl; public string maskedEmail; public long registeredAt;
     }
     internal sealed class DesktopProfile { public DesktopUser user; public string session; public long expiresAt; }
-    internal sealed class DesktopLink { public string id; public string secret; public string verificationUrl; public string confirmationCode; }
+    internal sealed class DesktopLink { public string id; public string secret; public string verificationUrl; public string confirmationCode; public string userCode; public string requestId; public string pollingSecret; public int expiresIn; }
     internal sealed class DesktopGrant { public string status; public string message; public string session; public string token; public long expiresAt; }
     internal sealed class DesktopNativeChallenge { public string status; public string message; public string companyName; public string challenge; public int retryAfter; }
     internal sealed class DesktopBrowserTicket { public string status; public string url; public long expiresAt; }
@@ -220,7 +220,7 @@ namespace CalraDex {
         public static T Request<T>(string route, object body, string token) {
             // A null body selects GET; any object, even an empty one, is sent as a JSON POST.
             var bytes = body == null ? null : Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(body));
-            var req = (HttpWebRequest)WebRequest.Create("https://portal.example" + route); req.Method = body == null ? "GET" : "POST"; req.Accept = "application/json"; req.Timeout = req.ReadWriteTimeout = 15000;
+            var req = (HttpWebRequest)WebRequest.Create(VendorService.Url + route); req.Method = body == null ? "GET" : "POST"; req.Accept = "application/json"; req.Timeout = req.ReadWriteTimeout = 15000;
             if (token != null) req.Headers["X-Galsalia-Session"] = token;
             if (bytes != null) { req.ContentType = "application/json;charset=utf-8"; using (var s = req.GetRequestStream()) s.Write(bytes, 0, bytes.Length); }
             HttpWebResponse resp = null;

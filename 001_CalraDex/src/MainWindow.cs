@@ -54,7 +54,7 @@ namespace CalraDex {
                         if (response.enabled && !string.IsNullOrEmpty(response.verificationUri)) { Open(response.verificationUri); footerHint.Text = "已打开官网个人空间。"; }
                         else { footerHint.Text = "Web 会话入口暂未启用，可使用网页登录。"; Open("https://portal.example/account/profile?lang=zh"); }
                     } catch (Exception ex) {
-                        if (!IsDisposed) DesktopAccount();
+                        if (!IsDisposed) DesktopAccountPage();
                         footerHint.Text = ex.Message;
                     }
                 }, "退出账号", async delegate {
@@ -255,8 +255,8 @@ namespace CalraDex {
             rotation.Interval = 6500; rotation.Tick += delegate { cultureIndex = (cultureIndex + 1) % culture.Count; cultureLabel.Text = culture[cultureIndex]; if (showcase != null && !showcase.IsDisposed) showcase.SetSlide(showcase.Slide + 1); };
             // Rotation stays on unless the system query succeeds and reports 0. It auto-runs only
             // in installer mode.
-            int animation; bool rotatable = !SystemParametersInfo(0x1042, 0, out animation, 0) || animation != 0; rotation.Enabled = rotatable && !appMode; if (rotationToggle != null) rotationToggle.Text = rotatable ? "暂停轮播" : "继续轮播";
-            if (appMode) { Home(); Shown += async delegate { await RestoreDesktopAccount(); CheckProductUpdate(false); }; } else Welcome();
+            int animation; bool rotatable = !SystemParametersInfo(0x1042, 0, out animation, 0) || animation != 0; rotation.Enabled = rotatable && !appMode; if (rotationToggle != null) rotationToggle.Text = rotation.Enabled ? "暂停轮播" : "继续轮播";
+            if (appMode) { Home(); Shown += MainWindow_Shown; } else Welcome();
         }
 
         private void Showcase() {

@@ -61,10 +61,10 @@ internal sealed partial class MainWindow : Form {
     LocalState state;
     string workspace;
     bool busy;
-    readonly Timer rotation;
-    readonly Timer reportingTimer;
+    readonly Timer rotation = new Timer();
+    readonly Timer reportingTimer = new Timer();
     FeatureShowcase showcase;
-    List<string> culture;
+    List<string> culture = new List<string>();
     int cultureIndex;
     NotifyIcon installNotice;
     Timer noticeTimer;
@@ -82,7 +82,7 @@ internal sealed partial class MainWindow : Form {
     string desktopSection = "assistant";
     bool fittingDesktop;
     readonly CancellationTokenSource updateCancellation = new CancellationTokenSource();
-    readonly Timer updateTimer;
+    readonly Timer updateTimer = new Timer();
     NotifyIcon trayIcon;
     ContextMenuStrip trayMenu;
     ToolStripMenuItem trayUpdate;
@@ -101,7 +101,7 @@ internal sealed partial class MainWindow : Form {
     string workspaceRoot;
     WorkspaceSnapshot workspaceSnapshot;
     WorkspaceMonitor workspaceMonitor;
-    readonly Timer workspaceTimer;
+    readonly Timer workspaceTimer = new Timer();
     readonly List<WorkspaceChange> workspaceChanges = new List<WorkspaceChange>();
     List<WorkspaceReminder> workspaceReminders = new List<WorkspaceReminder>();
     Label workspaceSummary;

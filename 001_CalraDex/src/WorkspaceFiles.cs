@@ -64,7 +64,7 @@ namespace CalraDex
             var full=Path.GetFullPath(Path.Combine(root,relative));
             // The trailing separator stops a sibling like "C:\WorkX" from passing as inside
             // "C:\Work".
-            if(!full.StartsWith(Path.GetFullPath(root).TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase))throw new Exception("文件位置不在当前工作区。");
+            if(!full.StartsWith(Path.GetFullPath(root).TrimEnd('\\')+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new Exception("文件位置不在当前工作区。");
             Engine.PlainPath(full);
             return full;
         }
@@ -136,7 +136,7 @@ namespace CalraDex
                 var customers=CustomerInbox.Customers(root).OrderByDescending(c=>c.Relative.Length).ToArray();
                 foreach(var file in result.Files)
                 {
-                    var owner=customers.FirstOrDefault(c=>file.Relative.StartsWith(c.Relative+"\\",StringComparison.OrdinalIgnoreCase));
+                    var owner=customers.FirstOrDefault(c=>file.Relative.StartsWith(c.Relative+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase));
                     if(owner!=null)file.Customer=owner.Name;
                 }
             }catch{ result.Skipped++; }
@@ -228,7 +228,7 @@ namespace CalraDex
             try{
                 // Events for paths outside the root are dropped; Root itself marks a watcher
                 // overflow.
-                if(!path.StartsWith(Root+"\\",StringComparison.OrdinalIgnoreCase)&&path!=Root)return;
+                if(!path.StartsWith(Root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)&&path!=Root)return;
                 lock(gate)
                 {
                     LastEvent=DateTime.Now;Dirty=true;

@@ -16,6 +16,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Galsalia.Tests")]
 namespace CalraDex {
   static partial class UninstallProgram {
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
@@ -38,7 +39,7 @@ namespace CalraDex {
           try {
             // An ArgumentException means the process has already exited, so there is nothing to
             // wait for. A live process gets 15 seconds before the uninstall stops.
-            using (var process = Process.GetProcessById(waitPid)) if (!process.WaitForExit(15000)) throw new Exception("请先退出 Galsalia 后重试。");
+            using (var process = Process.GetProcessById(waitPid)) if (!Exited(process, 15000)) throw new Exception("请先退出 Galsalia 后重试。");
           } catch (ArgumentException) { }
         }
         using (var mutex = new Mutex(false, @"Local\CalraDex-0"))
@@ -97,9 +98,9 @@ namespace CalraDex {
       Plain(InstallationPaths.RecordFile); var record = Json.Deserialize<InstallationRecord>(File.ReadAllText(InstallationPaths.RecordFile, Utf8));
       if (record == null || record.Owner != "Galsalia") throw new Exception("安装记录无法核对。请先用新版安装包修复安装，再卸载。");
       InstallationPaths.ValidateRoot(record.AppRoot); Plain(record.AppRoot);
-      // The trailing backslash makes the prefix checks exact. For example, a root of C:\A must not
+      // The trailing separator makes the prefix checks exact. For example, a root of C:\A must not
       // match C:\AB\x.
-      var appRoot = Path.GetFullPath(record.AppRoot).TrimEnd('\\') + "\\";
+      var appRoot = Path.GetFullPath(record.AppRoot).TrimEnd('\\') + Path.DirectorySeparatorChar;
       foreach (var path in new[] { record.Executable, record.Uninstaller }) {
         // 记录路径必须位于登记根目录内，防止手工改写后删除任意文件。
         if (string.IsNullOrWhiteSpace(path) || !Path.GetFullPath(path).StartsWith(appRoot, StringComparison.OrdinalIgnoreCase)) throw new Exception("程序位置超出登记目录，已停止卸载。"); Plain(path);
@@ -121,7 +122,7 @@ namespace CalraDex {
       // The handoff file is deleted before any cleanup, so each nonce can start at most one
       // worker.
       File.Delete(handoffPath);
-      try { using (var parent = Process.GetProcessById(handoff.ParentPid)) if (!parent.WaitForExit(15000)) throw new Exception("卸载程序仍在退出，请稍后重试。"); }
+      try { using (var parent = Process.GetProcessById(handoff.ParentPid)) if (!Exited(parent, 15000)) throw new Exception("卸载程序仍在退出，请稍后重试。"); }
       catch (ArgumentException) { }
       using (var mutex = new Mutex(false, @"Local\CalraDex-0"))
       {
@@ -146,9 +147,9 @@ namespace CalraDex {
         finally { if (acquired) mutex.ReleaseMutex(); }
       }
     }
-    static List<string> Remove(InstallationRecord record) {
+    internal static List<string> Remove(InstallationRecord record) {
       Plain(record.AppRoot);
-      var appRoot = Path.GetFullPath(record.AppRoot).TrimEnd('\\') + "\\";
+      var appRoot = Path.GetFullPath(record.AppRoot).TrimEnd('\\') + Path.DirectorySeparatorChar;
       var kept = new List<string>();
       var folders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
       var retiredInstallations = record.PreviousRoots ?? new List<RetiredInstallation>();
@@ -243,8 +244,9 @@ namespace CalraDex {
       }
       // 仅当清单中的文件夹已经为空时删除，保留客户产生的文件或未知内容。
       foreach (var folder in folders.OrderByDescending(x => x.Length)) { Plain(folder); if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder, false); }
-      var startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Galsalia"); Plain(startMenu);
-      if (Directory.Exists(startMenu) && !Directory.EnumerateFileSystemEntries(startMenu).Any()) Directory.Delete(startMenu, false);
+      // Without a Start menu folder (Mono has none) there is no Galsalia group to prune.
+      var startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Galsalia"); if (Path.IsPathRooted(startMenu)) { Plain(startMenu);
+      if (Directory.Exists(startMenu) && !Directory.EnumerateFileSystemEntries(startMenu).Any()) Directory.Delete(startMenu, false); }
       var lastPath = Path.Combine(InstallationPaths.DataRoot, "last-uninstall.json"); Plain(lastPath);
       // The summary records the kept paths and any assistant message. The flags are written as
       // true whenever this point is reached.
@@ -278,6 +280,11 @@ namespace CalraDex {
     /// The result is lowercase hex without separators, the form compared against record and receipt
     /// values.
     /// </summary>
+    /// <summary>
+    /// Polls rather than calling WaitForExit(ms), which under Mono answers false at once for a
+    /// process this one did not start.
+    /// </summary>
+    static bool Exited(Process process, int milliseconds) { for (var clock = Stopwatch.StartNew(); !process.HasExited; Thread.Sleep(100)) if (clock.ElapsedMilliseconds > milliseconds) return false; return true; }
     static string Hash(string path) { using (var sha = SHA256.Create()) using (var stream = File.OpenRead(path)) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }
     sealed class Handoff { public string Hash; public int ParentPid; public long Expires; }
     sealed class ConfirmWindow : Form {

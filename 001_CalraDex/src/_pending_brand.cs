@@ -1,1 +1,0 @@
-namespace CalraDex { class BrandButton : System.Windows.Forms.Button { } } // placeholder: delete when the real class is written

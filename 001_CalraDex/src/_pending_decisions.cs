@@ -1,1 +1,0 @@
-namespace CalraDex { class DecisionRow { } } // placeholder: delete when the real class is written

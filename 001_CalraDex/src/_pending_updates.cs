@@ -1,1 +1,0 @@
-namespace CalraDex { class AppRelease { } } // placeholder: delete when the real class is written
