@@ -263,9 +263,9 @@ namespace CalraDex {
         private void ValidateChoices() {
             root = InstallationPaths.ValidateRoot(root);
             Engine.PlainPath(root); Engine.PlainPath(workspace);
-            // The trailing backslash makes the prefix test whole-folder only: C:\App does not
+            // The trailing separator makes the prefix test whole-folder only: C:\App does not
             // match C:\AppData, but does match C:\App\data.
-            string owned = Path.GetFullPath(root).TrimEnd('\\') + "\\", owner = Path.GetFullPath(workspace).TrimEnd('\\') + "\\";
+            string owned = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, owner = Path.GetFullPath(workspace).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // Either path containing the other is refused, so the workspace can never lie inside
             // the program folder, or the reverse, where uninstall or update could touch it.
             if (owned.StartsWith(owner, StringComparison.OrdinalIgnoreCase) || owner.StartsWith(owned, StringComparison.OrdinalIgnoreCase)) throw new Exception("客户资料请选择程序安装目录之外的位置。");

@@ -30,6 +30,9 @@ namespace CalraDex {
       // The flag lets ReportingSettings add its card only once per page build, even when called
       // again.
       ReportingSettingsPending = true;
+      // The app runs from the root its installation record names (a per-user install is not under
+      // Program Files), so the location, the uninstaller and the shortcuts below are taken from there.
+      InstallationRecord installed = WindowsIntegration.ReadRecord(); if (installed != null) Engine.SelectProgramRoot(installed.AppRoot);
       Page("APPLICATION", "应用设置。", "应用已保存在电脑中，可独立于下载的安装包运行。");
       Card("Galsalia · V0.1.0-preview.32", Engine.AppDir);
       content.Controls.Add(ButtonOf("应用版本与更新", delegate { Updates(); }));
@@ -154,8 +157,8 @@ namespace CalraDex {
       desktopHeader = new Panel { Dock = DockStyle.Top, Width = ClientSize.Width, Height = U(96), BackColor = Brand.Canvas };
       desktopLogo = new PictureBox { Image = Brand.LoadLogo(), SizeMode = PictureBoxSizeMode.Zoom, Location = new Point(U(28), U(23)), Size = new Size(U(42), U(42)) };
       // The logo image is loaded fresh for each header, so it is released together with the
-      // PictureBox.
-      desktopLogo.Disposed += delegate { desktopLogo.Image.Dispose(); };
+      // PictureBox. It is held here because Mono clears PictureBox.Image before Disposed runs.
+      Image logoImage = desktopLogo.Image; desktopLogo.Disposed += delegate { logoImage.Dispose(); };
       desktopBrand = new Label { Text = "Galsalia", Location = new Point(U(83), U(17)), Size = new Size(U(260), U(38)), Font = DesktopFont(19F, true), TextAlign = ContentAlignment.MiddleLeft, ForeColor = Brand.Ink };
       desktopTagline = new Label { Text = "示例品牌 · PRACTICAL AI", Location = new Point(U(84), U(55)), Size = new Size(U(270), U(22)), Font = DesktopFont(8F), ForeColor = Brand.Muted };
       // Right-anchored 184 px from the right edge so the button follows the window when it is
@@ -229,7 +232,7 @@ namespace CalraDex {
       footerHint.SetBounds(left, U(18), Math.Max(0, primary.Left - left - U(20)), U(46));
     }
 
-    private void Actions(string text, EventHandler action, string previous, EventHandler prior, string hint = "", bool licence = false) {
+    private void Actions(string text, EventHandler action, string previous = "", EventHandler prior = null, string hint = "", bool licence = false) {
       // The previous handlers are detached first; otherwise each page change would stack another
       // click action onto the shared footer buttons.
       if (primaryAction != null) primary.Click -= primaryAction;

@@ -36,6 +36,7 @@ namespace CalraDex
             updateTimer.Start();
             await RestoreDesktopAccount();
             if (ApplicationUpdates.AutomaticDownloads) await CheckUpdates(false);
+            await TryAutomaticSkillUpdate();
             await CheckOnlineProducts();
         }
 

@@ -69,12 +69,5 @@ namespace CalraDex {
         private Task TryAutomaticSkillUpdate() { return ProductStartupAsync(); }
 
         private Task CheckOnlineProducts() { return RefreshProductUpdateIndicator(); }
-
-        /// <summary>A manual check opens the product center and refreshes it; at start the skill update and the online check run in turn.</summary>
-        private async void CheckProductUpdate(bool manual) {
-            if (manual) { ProductCenterOnOpenAsync(); return; }
-            await TryAutomaticSkillUpdate();
-            await CheckOnlineProducts();
-        }
     }
 }

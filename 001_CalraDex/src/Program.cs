@@ -181,9 +181,10 @@ internal sealed partial class MainWindow : Form {
         // local-only link ignores that flag and guards its click instead.
         save.Enabled = !string.IsNullOrWhiteSpace(input.Text) && !assistantPreparing;
         buttons.Controls.Add(save, 1, 0);
+        // Mono draws a middle-aligned link outside the label, where it can be neither seen nor clicked.
         LinkLabel local = new LinkLabel {
             Text = "仅保存到本机", Dock = DockStyle.Fill, Font = DesktopFont(8), LinkColor = Brand.Teal,
-            TextAlign = ContentAlignment.MiddleLeft, Enabled = !string.IsNullOrWhiteSpace(input.Text)
+            TextAlign = Type.GetType("Mono.Runtime") == null ? ContentAlignment.MiddleLeft : ContentAlignment.TopLeft, Enabled = !string.IsNullOrWhiteSpace(input.Text)
         };
         local.LinkClicked += delegate { if (!assistantPreparing) { SaveCustomerInput(input); } };
         buttons.Controls.Add(local, 0, 0);

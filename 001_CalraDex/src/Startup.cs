@@ -29,6 +29,9 @@ namespace CalraDex {
                         if (!int.TryParse(args[2], out waitPid)) throw new Exception("启动参数不正确。");
                         try { using (var process = Process.GetProcessById(waitPid)) process.WaitForExit(15000); } catch (ArgumentException) { }
                     } else if (args.Length != 1) throw new Exception("启动参数不正确。");
+                    // The app works in the root its installation record names (a per-user install is not under Program Files), so
+                    // a skill installed or repaired from the product center checks and uses the installed program files there.
+                    InstallationRecord installed = WindowsIntegration.ReadRecord(); if (installed != null) Engine.SelectProgramRoot(installed.AppRoot);
                     Hold(() => Application.Run(new MainWindow(true)));
                     return;
                 }

@@ -277,14 +277,14 @@ namespace CalraDex {
     /// </summary>
     static void Plain(string path) { var current = Path.GetFullPath(path); if (!Path.IsPathRooted(path) || current.StartsWith(@"\\")) throw new Exception("仅支持普通本机目录。"); while (!string.IsNullOrEmpty(current)) { if ((File.Exists(current) || Directory.Exists(current)) && (File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) throw new Exception("发现链接路径，已保留原文件并停止卸载。"); current = Path.GetDirectoryName(current); } }
     /// <summary>
-    /// The result is lowercase hex without separators, the form compared against record and receipt
-    /// values.
-    /// </summary>
-    /// <summary>
     /// Polls rather than calling WaitForExit(ms), which under Mono answers false at once for a
     /// process this one did not start.
     /// </summary>
     static bool Exited(Process process, int milliseconds) { for (var clock = Stopwatch.StartNew(); !process.HasExited; Thread.Sleep(100)) if (clock.ElapsedMilliseconds > milliseconds) return false; return true; }
+    /// <summary>
+    /// The result is lowercase hex without separators, the form compared against record and receipt
+    /// values.
+    /// </summary>
     static string Hash(string path) { using (var sha = SHA256.Create()) using (var stream = File.OpenRead(path)) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }
     sealed class Handoff { public string Hash; public int ParentPid; public long Expires; }
     sealed class ConfirmWindow : Form {

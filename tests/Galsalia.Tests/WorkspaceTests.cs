@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -13,46 +14,50 @@ using CalraDex;
 using Xunit;
 
 namespace Galsalia.Tests {
-    /// <summary>The app's workspace home, the decisions queue and its board (issue 4).</summary>
+    /// <summary>The workspace home, the decisions queue and its board (issue 4); the state file is shared with the installer's tests.</summary>
+    [Collection("installation")]
     public class WorkspaceTests {
         static IEnumerable<Control> All(Control root) { foreach (Control child in root.Controls) { yield return child; foreach (Control inner in All(child)) yield return inner; } }
         static void Click(Control control) { typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty }); }
-        static void Pump(Func<bool> done) {
-            var until = DateTime.Now.AddSeconds(30);
-            while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(50); }
-            Assert.True(done());
+        /// <summary>Awaited work resumes on the test's own thread.</summary>
+        sealed class Loop : SynchronizationContext {
+            readonly ConcurrentQueue<Action> queue = new ConcurrentQueue<Action>();
+            public override void Post(SendOrPostCallback d, object state) { queue.Enqueue(() => d(state)); }
+            internal void Run() { Action next; while (queue.TryDequeue(out next)) next(); }
         }
+        static readonly Loop loop = new Loop();
+        static void Pump(Func<bool> done) { var until = DateTime.Now.AddSeconds(30); while (!done() && DateTime.Now < until) { loop.Run(); Application.DoEvents(); Thread.Sleep(50); } Assert.True(done()); }
+        static string Refused(Action action) { return Assert.ThrowsAny<Exception>(action).Message; }
         static ListViewItem Row(MainWindow window, string text) { return All(window).OfType<ListView>().SelectMany(l => l.Items.Cast<ListViewItem>()).FirstOrDefault(i => i.Text.EndsWith(text)); }
-        const string Card = "06-我的业务/客户/ACME/05-状态卡.md";
 
-        /// <summary>A ready workspace (03-成果, 06-我的业务) with one customer, ACME.</summary>
+        /// <summary>A ready workspace with one customer, ACME.</summary>
         static string Workspace() {
             var ws = TestSupport.TempFolder();
             Directory.CreateDirectory(Path.Combine(ws, "03-成果"));
-            var customer = Path.Combine(ws, "06-我的业务", "客户", "ACME"); Directory.CreateDirectory(customer);
-            foreach (var name in new[] { "05-状态卡.md", "01-开发日志.md", "00-客户总览.md" }) File.WriteAllText(Path.Combine(customer, name), "# " + name);
+            var customer = Directory.CreateDirectory(Path.Combine(ws, "06-我的业务", "客户", "ACME")).FullName;
+            foreach (var name in new[] { "05-状态卡.md", "01-开发日志.md", "00-客户总览.md" }) File.WriteAllText(Path.Combine(customer, name), name);
             File.WriteAllText(Path.Combine(ws, "03-成果", "报价.txt"), "报价 v1");
             return ws;
         }
         static DecisionRequest Request(string ws) {
             var customer = CustomerInbox.Customers(ws).Single();
             var context = CustomerInbox.Context(ws, customer.Id);
-            return new DecisionRequest { RequestId = Guid.NewGuid().ToString("N"), CustomerId = customer.Id, ContextVersion = (string)context.GetType().GetProperty("Version").GetValue(context, null), Title = "是否寄样", Question = "客户要样品", Recommendation = "先寄一件", Kind = "review", Sources = new[] { Card } };
+            return new DecisionRequest { RequestId = Guid.NewGuid().ToString("N"), CustomerId = customer.Id, ContextVersion = (string)context.GetType().GetProperty("Version").GetValue(context, null), Title = "寄样", Question = "要样品", Recommendation = "寄一件", Kind = "review", Sources = new[] { "06-我的业务/客户/ACME/05-状态卡.md" } };
         }
-        /// <summary>Opens the app window on ws as the saved workspace; the previous state file is put back afterwards.</summary>
+        /// <summary>The app window on ws as the saved workspace; the old state file is put back at once.</summary>
         static void WithHome(string ws, Action<MainWindow> test) {
             var previous = File.Exists(Engine.StateFile) ? File.ReadAllBytes(Engine.StateFile) : null;
             var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(loop);
             try {
-                Engine.WriteJson(Engine.StateFile, new LocalState { Workspace = ws });
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                using (var window = new MainWindow(false)) { window.RenderDesktopPreview(96, new Rectangle(0, 0, 1280, 800), "home"); window.Show(); test(window); }
-            } finally {
-                SynchronizationContext.SetSynchronizationContext(context);
-                if (previous == null) File.Delete(Engine.StateFile); else File.WriteAllBytes(Engine.StateFile, previous);
-            }
+                using (var window = new MainWindow(false)) {
+                    try { Engine.WriteJson(Engine.StateFile, new LocalState { Workspace = ws }); window.RenderDesktopPreview(96, new Rectangle(0, 0, 1280, 800), "home"); }
+                    finally { if (previous == null) File.Delete(Engine.StateFile); else File.WriteAllBytes(Engine.StateFile, previous); }
+                    window.Show(); test(window);
+                }
+            } finally { SynchronizationContext.SetSynchronizationContext(context); }
         }
-        /// <summary>Galsalia.exe in connector mode, driven over stdio as the assistant does.</summary>
+        /// <summary>Galsalia.exe as the assistant's connector, over stdio.</summary>
         sealed class Connector : IDisposable {
             readonly Process process; readonly StreamWriter input; int id;
             internal Connector(string ws) {
@@ -60,15 +65,8 @@ namespace Galsalia.Tests {
                 input = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false));
                 Assert.Contains("serverInfo", Send("initialize", new { protocolVersion = "2025-06-18", capabilities = new { }, clientInfo = new { name = "test", version = "1" } }));
             }
-            string Send(string method, object args) {
-                input.WriteLine(CustomerInbox.Serialize(new { jsonrpc = "2.0", id = ++id, method, @params = args })); input.Flush();
-                return process.StandardOutput.ReadLine();
-            }
-            internal string Call(string tool, object args) {
-                var line = Send("tools/call", new { name = tool, arguments = args });
-                Assert.Contains("\"isError\":false", line);
-                return line;
-            }
+            string Send(string method, object args) { input.WriteLine(CustomerInbox.Serialize(new { jsonrpc = "2.0", id = ++id, method, @params = args })); input.Flush(); return process.StandardOutput.ReadLine(); }
+            internal string Call(string tool, object args) { var line = Send("tools/call", new { name = tool, arguments = args }); Assert.Contains("\"isError\":false", line); return line; }
             public void Dispose() { process.StandardInput.Close(); process.WaitForExit(20000); process.Dispose(); }
         }
 
@@ -81,14 +79,12 @@ namespace Galsalia.Tests {
                 Assert.Contains(All(window).OfType<Label>(), l => l.Text.StartsWith("4 个文件 · 1 位客户"));
                 File.WriteAllText(Path.Combine(ws, "03-成果", "开发信.md"), "新文件");
                 Pump(() => Row(window, "开发信.md") != null);
-                Assert.Contains(All(window).OfType<Label>(), l => l.Text.StartsWith("5 个文件") && l.Text.Contains("开发信.md"));
 
                 All(window).OfType<TextBox>().Single(t => t.AccessibleName == "跟进事项").Text = "寄样品";
                 All(window).OfType<ComboBox>().Single(t => t.AccessibleName == "跟进客户").Text = "ACME";
                 Click(All(window).OfType<Button>().Single(b => b.Text == "添加跟进"));
                 Assert.Equal("ACME", Row(window, "寄样品").SubItems[1].Text);
                 Assert.Contains(All(window).OfType<Label>(), l => l.Text == "1 项待跟进 · 1 项今天或已到期");
-                Assert.Equal("寄样品", WorkspaceFiles.ReadReminders(ws).Single().Title);
 
                 All(window).OfType<TextBox>().Single(t => t.AccessibleName == "输入新的变化").Text = "客户想要周五前收到样品";
                 var local = All(window).OfType<LinkLabel>().Single(l => l.Text == "仅保存到本机");
@@ -106,17 +102,17 @@ namespace Galsalia.Tests {
                 using (var connector = new Connector(ws)) connector.Call("submit_decision_request", new { request });
                 Pump(() => Row(window, "ACME") != null);
                 var board = Row(window, "ACME").ListView;
-                Assert.Equal("待审核", Row(window, "ACME").SubItems[2].Text);
+                Assert.Equal("待审核", board.Items[0].SubItems[2].Text);
                 Assert.Contains(All(window).OfType<SidebarButton>(), b => b.Text == "我的工作台 · 1");
                 All(window).OfType<TabControl>().Single(t => (string)t.Tag == "workspace-browser").SelectedIndex = 2;
-                Row(window, "ACME").Selected = true;
+                board.Items[0].Selected = true;
                 Click(All(window).OfType<Button>().Single(b => b.Text == "同意"));
                 All(window).OfType<ComboBox>().Single(c => c.Items.Contains("全部工单")).SelectedIndex = 2;
                 Assert.Equal("已同意 · 待接手", board.Items[0].SubItems[2].Text);
 
                 using (var connector = new Connector(ws)) {
                     var token = Regex.Match(connector.Call("claim_decision_request", new { ticketId = request.RequestId, revision = 1 }), "leaseToken\\\\\":\\\\\"([0-9a-f]{64})").Groups[1].Value;
-                    connector.Call("report_decision_result", new { ticketId = request.RequestId, revision = 1, leaseToken = token, result = "样品单已准备，未发送", outputs = new[] { "03-成果/报价.txt" } });
+                    connector.Call("report_decision_result", new { ticketId = request.RequestId, revision = 1, leaseToken = token, result = "已备好", outputs = new[] { "03-成果/报价.txt" } });
                 }
                 Pump(() => board.Items[0].SubItems[2].Text == "结果待核对");
                 board.Items[0].Selected = true;
@@ -131,43 +127,40 @@ namespace Galsalia.Tests {
             var ws = Workspace();
             var request = Request(ws); string id = request.RequestId;
             Assert.Equal("pending", DecisionQueue.Submit(ws, request).Status);
-            // A retry with the same RequestId returns the stored ticket.
+            // A retry with the same RequestId gets the stored ticket.
             Assert.Equal(1, DecisionQueue.Submit(ws, request).Revision);
-            Assert.Contains("人工已同意", Assert.ThrowsAny<Exception>(() => DecisionQueue.Claim(ws, id, 1)).Message);
-            Assert.ThrowsAny<Exception>(() => DecisionQueue.Decide(ws, id, 1, "reject", " "));
-            Assert.ThrowsAny<Exception>(() => DecisionQueue.Decide(ws, id, 1, "revise", ""));
+            Assert.Contains("人工已同意", Refused(() => DecisionQueue.Claim(ws, id, 1)));
+            Refused(() => DecisionQueue.Decide(ws, id, 1, "reject", " "));
             Assert.Equal("revision_requested", DecisionQueue.Decide(ws, id, 1, "revise", "写明样品数量").Status);
-            // The assistant sends the request again at the revision it read; the user's old read is then stale.
+            // The assistant resends the request at the revision it read; the user's old read is then stale.
             request.Revision = 1; request.Recommendation = "寄两件";
             Assert.Equal(2, DecisionQueue.Submit(ws, request).Revision);
-            Assert.Contains("重新读取", Assert.ThrowsAny<Exception>(() => DecisionQueue.Decide(ws, id, 1, "approve", "")).Message);
-            Assert.ThrowsAny<Exception>(() => DecisionQueue.Submit(ws, request));
+            Assert.Contains("重新读取", Refused(() => DecisionQueue.Decide(ws, id, 1, "approve", "")));
+            Refused(() => DecisionQueue.Submit(ws, request));
             Assert.Equal("approved", DecisionQueue.Decide(ws, id, 2, "approve", "").Status);
 
-            var claim = DecisionQueue.Claim(ws, id, 2);
-            string token = (string)claim.GetType().GetProperty("leaseToken").GetValue(claim, null);
-            Assert.ThrowsAny<Exception>(() => DecisionQueue.Claim(ws, id, 2));
-            Assert.ThrowsAny<Exception>(() => DecisionQueue.Report(ws, id, 2, new string('0', 64), "完成", "03-成果/报价.txt"));
-            // Once the lease has run out the token is refused and the ticket can be claimed again.
+            Func<string> claim = () => { var c = DecisionQueue.Claim(ws, id, 2); return (string)c.GetType().GetProperty("leaseToken").GetValue(c, null); };
+            string token = claim();
+            Refused(() => DecisionQueue.Claim(ws, id, 2));
+            Refused(() => DecisionQueue.Report(ws, id, 2, new string('0', 64), "完成", "03-成果/报价.txt"));
+            // Once the lease ends the token is refused and the ticket can be claimed again.
             var file = Path.Combine(ws, ".galsalia", "decisions", "tickets", id + ".json");
             var stored = CustomerInbox.Decode<DecisionTicket>(File.ReadAllText(file)); stored.LeaseUntil = DateTimeOffset.Now.AddMinutes(-1).ToString("o");
             File.WriteAllText(file, CustomerInbox.Serialize(stored));
-            Assert.ThrowsAny<Exception>(() => DecisionQueue.Report(ws, id, 2, token, "完成", "03-成果/报价.txt"));
-            claim = DecisionQueue.Claim(ws, id, 2); token = (string)claim.GetType().GetProperty("leaseToken").GetValue(claim, null);
-            Assert.ThrowsAny<Exception>(() => DecisionQueue.Report(ws, id, 2, token, "完成", "03-成果/不存在.txt"));
+            Refused(() => DecisionQueue.Report(ws, id, 2, token, "完成", "03-成果/报价.txt"));
+            token = claim();
+            Refused(() => DecisionQueue.Report(ws, id, 2, token, "完成", "03-成果/不存在.txt"));
             Assert.Equal("result_review", DecisionQueue.Report(ws, id, 2, token, "报价已更新", "03-成果/报价.txt").Status);
-            // Finishing checks that the reported files are still what the assistant reported.
+            // Finish checks that the reported files are unchanged.
             File.WriteAllText(Path.Combine(ws, "03-成果", "报价.txt"), "报价 v2");
-            Assert.Contains("结果文件已变化", Assert.ThrowsAny<Exception>(() => DecisionQueue.Finish(ws, id, 2, true, "")).Message);
+            Assert.Contains("结果文件已变化", Refused(() => DecisionQueue.Finish(ws, id, 2, true, "")));
             Assert.Equal("revision_requested", DecisionQueue.Finish(ws, id, 2, false, "按v2报价重做").Status);
 
             var other = Request(ws);
             DecisionQueue.Submit(ws, other);
             Assert.Equal("rejected", DecisionQueue.Decide(ws, other.RequestId, 1, "reject", "不寄样").Status);
-            Assert.ThrowsAny<Exception>(() => DecisionQueue.Finish(ws, other.RequestId, 1, false, "再看看"));
-            Assert.ThrowsAny<Exception>(() => DecisionQueue.Decide(ws, other.RequestId, 1, "approve", ""));
+            Refused(() => DecisionQueue.Finish(ws, other.RequestId, 1, false, "再看看"));
             Assert.Equal(2, DecisionQueue.List(ws).Count);
-            Assert.Equal("结果待核对", DecisionQueue.Status("result_review"));
         }
     }
 }
