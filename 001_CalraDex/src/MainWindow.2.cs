@@ -30,9 +30,6 @@ namespace CalraDex {
       // The flag lets ReportingSettings add its card only once per page build, even when called
       // again.
       ReportingSettingsPending = true;
-      // The app runs from the root its installation record names (a per-user install is not under
-      // Program Files), so the location, the uninstaller and the shortcuts below are taken from there.
-      InstallationRecord installed = WindowsIntegration.ReadRecord(); if (installed != null) Engine.SelectProgramRoot(installed.AppRoot);
       Page("APPLICATION", "应用设置。", "应用已保存在电脑中，可独立于下载的安装包运行。");
       Card("Galsalia · V0.1.0-preview.32", Engine.AppDir);
       content.Controls.Add(ButtonOf("应用版本与更新", delegate { Updates(); }));
@@ -45,6 +42,7 @@ namespace CalraDex {
           MessageBox.Show(this, skipped.Count == 0 ? "桌面与开始菜单入口已恢复。" : string.Join("\r\n", skipped), "Galsalia");
         } catch (Exception ex) { MessageBox.Show(this, ex.Message, "Galsalia"); }
       }));
+      actions.Controls.Add(ButtonOf("支持与反馈", delegate { Help(); }));
       content.Controls.Add(actions);
       Card("卸载与资料保留", "在 Windows 系统设置的“已安装的应用”中搜索 Galsalia，即可卸载。卸载时保留客户工作区、助手技能和历史备份。");
       Actions("系统应用列表", delegate { Open("ms-settings:appsfeatures"); }, "退出并卸载", delegate {

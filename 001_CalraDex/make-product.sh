@@ -1,0 +1,43 @@
+#!/bin/bash
+# Rebuilds Galsalia's embedded product:
+#  1. 001_CalraDex/resources/product.zip from 001_CalraDex/product, deterministically (sorted entries,
+#     stored, fixed 1980-01-01 timestamps, fixed attributes): the same tree gives the same bytes;
+#  2. 001_CalraDex/resources/product-hashes.json: SHA-256 of every file, keyed by its path relative
+#     to the product root with this machine's Path.DirectorySeparatorChar ('/' under Mono on Linux;
+#     a Windows build would key with '\');
+#  3. builds Uninstall.exe from 002_CalraDex in a scratch copy (Deterministic + PathMap: the same
+#     sources give the same bytes in any folder) with the configuration Galsalia.exe will embed;
+#  4. rewrites the fixed SHA-256 literals of product.zip and Uninstall.exe in Engine.2.cs,
+#     Installer.cs and ProgramFilesDeployment.cs.
+# Rerun it whenever 001_CalraDex/product or anything in 002_CalraDex changes.
+# usage: 001_CalraDex/make-product.sh [REPO]   (env: PRODUCT_SRC, CONFIGURATION=Debug)
+set -euo pipefail
+REPO=$(cd "${1:-$(dirname "$0")/..}" && pwd); SRC=${PRODUCT_SRC:-$REPO/001_CalraDex/product}; CONFIGURATION=${CONFIGURATION:-Debug}
+RES="$REPO/001_CalraDex/resources"; CODE="$REPO/001_CalraDex/src"
+python3 - "$SRC" "$RES" <<'EOF'
+import sys, os, zipfile, hashlib, json
+src, out = sys.argv[1], sys.argv[2]
+files = sorted(os.path.relpath(os.path.join(d, f), src).replace(os.sep, '/') for d, _, fs in os.walk(src) for f in fs)
+hashes = {}
+with zipfile.ZipFile(os.path.join(out, 'product.zip'), 'w', zipfile.ZIP_STORED) as z:
+    for rel in files:
+        data = open(os.path.join(src, rel), 'rb').read()
+        info = zipfile.ZipInfo(rel, (1980, 1, 1, 0, 0, 0)); info.create_system = 0; info.external_attr = 0
+        z.writestr(info, data)
+        hashes[rel] = hashlib.sha256(data).hexdigest()
+with open(os.path.join(out, 'product-hashes.json'), 'w', encoding='utf-8', newline='\n') as f:
+    json.dump(hashes, f, ensure_ascii=False, indent=1, sort_keys=True); f.write('\n')
+EOF
+ZIP_SHA=$(sha256sum "$RES/product.zip" | cut -d' ' -f1)
+SCRATCH=$(mktemp -d /tmp/make-product.XXXXXX); trap 'rm -rf "$SCRATCH"' EXIT
+rsync -a --exclude bin --exclude obj "$REPO/002_CalraDex/" "$SCRATCH/002_CalraDex/"
+(cd "$SCRATCH/002_CalraDex" && dotnet build -c "$CONFIGURATION" -nologo -v q >/dev/null)
+UNINSTALL_SHA=$(sha256sum "$SCRATCH/002_CalraDex/bin/$CONFIGURATION/net48/Uninstall.exe" | cut -d' ' -f1)
+# The current literals, read where Register records the two files.
+OLD_UNINSTALL=$(grep -oP 'AddFile\(record, Uninstaller, "\K[0-9a-f]{64}' "$CODE/Installer.cs")
+OLD_ZIP=$(grep -oP 'Engine\.AppDir, "product\.zip"\), "\K[0-9a-f]{64}' "$CODE/Installer.cs")
+for f in Engine.2.cs Installer.cs ProgramFilesDeployment.cs; do
+  sed -i "s/$OLD_UNINSTALL/$UNINSTALL_SHA/g; s/$OLD_ZIP/$ZIP_SHA/g" "$CODE/$f"
+done
+echo "product.zip   $ZIP_SHA (was $OLD_ZIP)"
+echo "Uninstall.exe $UNINSTALL_SHA (was $OLD_UNINSTALL)"
