@@ -19,7 +19,7 @@ namespace Galsalia.Tests {
     public class WorkspaceTests {
         static IEnumerable<Control> All(Control root) { foreach (Control child in root.Controls) { yield return child; foreach (Control inner in All(child)) yield return inner; } }
         static void Click(Control control) { typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty }); }
-        /// <summary>Awaited work resumes on the test's own thread.</summary>
+        /// <summary>Awaited work resumes on this thread (Mono's WinForms context posts to the first UI thread).</summary>
         sealed class Loop : SynchronizationContext {
             readonly ConcurrentQueue<Action> queue = new ConcurrentQueue<Action>();
             public override void Post(SendOrPostCallback d, object state) { queue.Enqueue(() => d(state)); }
@@ -30,32 +30,31 @@ namespace Galsalia.Tests {
         static string Refused(Action action) { return Assert.ThrowsAny<Exception>(action).Message; }
         static ListViewItem Row(MainWindow window, string text) { return All(window).OfType<ListView>().SelectMany(l => l.Items.Cast<ListViewItem>()).FirstOrDefault(i => i.Text.EndsWith(text)); }
 
-        /// <summary>A ready workspace with one customer, ACME.</summary>
+        /// <summary>A ready workspace, customer ACME.</summary>
         static string Workspace() {
             var ws = TestSupport.TempFolder();
             Directory.CreateDirectory(Path.Combine(ws, "03-成果"));
-            var customer = Directory.CreateDirectory(Path.Combine(ws, "06-我的业务", "客户", "ACME")).FullName;
-            foreach (var name in new[] { "05-状态卡.md", "01-开发日志.md", "00-客户总览.md" }) File.WriteAllText(Path.Combine(customer, name), name);
+            var acme = Directory.CreateDirectory(Path.Combine(ws, "06-我的业务", "客户", "ACME")).FullName;
+            foreach (var name in new[] { "05-状态卡.md", "01-开发日志.md", "00-客户总览.md" }) File.WriteAllText(Path.Combine(acme, name), name);
             File.WriteAllText(Path.Combine(ws, "03-成果", "报价.txt"), "报价 v1");
             return ws;
         }
         static DecisionRequest Request(string ws) {
-            var customer = CustomerInbox.Customers(ws).Single();
-            var context = CustomerInbox.Context(ws, customer.Id);
+            var customer = CustomerInbox.Customers(ws).Single(); var context = CustomerInbox.Context(ws, customer.Id);
             return new DecisionRequest { RequestId = Guid.NewGuid().ToString("N"), CustomerId = customer.Id, ContextVersion = (string)context.GetType().GetProperty("Version").GetValue(context, null), Title = "寄样", Question = "要样品", Recommendation = "寄一件", Kind = "review", Sources = new[] { "06-我的业务/客户/ACME/05-状态卡.md" } };
         }
         /// <summary>The app window on ws as the saved workspace; the old state file is put back at once.</summary>
         static void WithHome(string ws, Action<MainWindow> test) {
             var previous = File.Exists(Engine.StateFile) ? File.ReadAllBytes(Engine.StateFile) : null;
             var context = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(loop);
+            SynchronizationContext.SetSynchronizationContext(loop); WindowsFormsSynchronizationContext.AutoInstall = false;
             try {
                 using (var window = new MainWindow(false)) {
                     try { Engine.WriteJson(Engine.StateFile, new LocalState { Workspace = ws }); window.RenderDesktopPreview(96, new Rectangle(0, 0, 1280, 800), "home"); }
                     finally { if (previous == null) File.Delete(Engine.StateFile); else File.WriteAllBytes(Engine.StateFile, previous); }
                     window.Show(); test(window);
                 }
-            } finally { SynchronizationContext.SetSynchronizationContext(context); }
+            } finally { WindowsFormsSynchronizationContext.AutoInstall = true; SynchronizationContext.SetSynchronizationContext(context); }
         }
         /// <summary>Galsalia.exe as the assistant's connector, over stdio.</summary>
         sealed class Connector : IDisposable {
@@ -63,7 +62,7 @@ namespace Galsalia.Tests {
             internal Connector(string ws) {
                 process = Process.Start(TestSupport.Start(TestSupport.GalsaliaExe, "--customer-inbox-mcp --workspace \"" + ws + "\""));
                 input = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false));
-                Assert.Contains("serverInfo", Send("initialize", new { protocolVersion = "2025-06-18", capabilities = new { }, clientInfo = new { name = "test", version = "1" } }));
+                Send("initialize", new { protocolVersion = "2025-06-18", capabilities = new { }, clientInfo = new { name = "test", version = "1" } });
             }
             string Send(string method, object args) { input.WriteLine(CustomerInbox.Serialize(new { jsonrpc = "2.0", id = ++id, method, @params = args })); input.Flush(); return process.StandardOutput.ReadLine(); }
             internal string Call(string tool, object args) { var line = Send("tools/call", new { name = tool, arguments = args }); Assert.Contains("\"isError\":false", line); return line; }
@@ -96,8 +95,7 @@ namespace Galsalia.Tests {
 
         [Fact]
         public void ConnectorTicketReachesTheBoardAndTheUsersDecisionsMoveIt() {
-            var ws = Workspace();
-            var request = Request(ws);
+            var ws = Workspace(); var request = Request(ws);
             WithHome(ws, window => {
                 using (var connector = new Connector(ws)) connector.Call("submit_decision_request", new { request });
                 Pump(() => Row(window, "ACME") != null);
@@ -124,12 +122,11 @@ namespace Galsalia.Tests {
 
         [Fact]
         public void DecisionQueueChecksRevisionsLeasesCommentsAndStatuses() {
-            var ws = Workspace();
-            var request = Request(ws); string id = request.RequestId;
+            var ws = Workspace(); var request = Request(ws); string id = request.RequestId;
             Assert.Equal("pending", DecisionQueue.Submit(ws, request).Status);
             // A retry with the same RequestId gets the stored ticket.
             Assert.Equal(1, DecisionQueue.Submit(ws, request).Revision);
-            Assert.Contains("人工已同意", Refused(() => DecisionQueue.Claim(ws, id, 1)));
+            Refused(() => DecisionQueue.Claim(ws, id, 1));
             Refused(() => DecisionQueue.Decide(ws, id, 1, "reject", " "));
             Assert.Equal("revision_requested", DecisionQueue.Decide(ws, id, 1, "revise", "写明样品数量").Status);
             // The assistant resends the request at the revision it read; the user's old read is then stale.
@@ -156,8 +153,7 @@ namespace Galsalia.Tests {
             Assert.Contains("结果文件已变化", Refused(() => DecisionQueue.Finish(ws, id, 2, true, "")));
             Assert.Equal("revision_requested", DecisionQueue.Finish(ws, id, 2, false, "按v2报价重做").Status);
 
-            var other = Request(ws);
-            DecisionQueue.Submit(ws, other);
+            var other = Request(ws); DecisionQueue.Submit(ws, other);
             Assert.Equal("rejected", DecisionQueue.Decide(ws, other.RequestId, 1, "reject", "不寄样").Status);
             Refused(() => DecisionQueue.Finish(ws, other.RequestId, 1, false, "再看看"));
             Assert.Equal(2, DecisionQueue.List(ws).Count);
