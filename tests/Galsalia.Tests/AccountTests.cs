@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using CalraDex;
@@ -18,16 +16,12 @@ namespace Galsalia.Tests {
         internal readonly string Data = TestSupport.TempFolder(), Url;
         Process process;
         public AccountStandIn() {
-            var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-            Url = "http://127.0.0.1:" + port;
+            Url = TestSupport.FreeUrl();
             typeof(VendorService).GetField("Url", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Url);
             typeof(DesktopAccount).GetField("AccountDirectory", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, TestSupport.TempFolder());
             Start();
         }
-        internal void Start() {
-            process = Process.Start(TestSupport.Start(TestSupport.ServicesExe, "--url " + Url + "/ --data \"" + Data + "\""));
-            Assert.StartsWith("services stand-in listening", process.StandardOutput.ReadLine());
-        }
+        internal void Start() { process = TestSupport.StartServices(Url, Data); }
         internal void Stop() { process.Kill(); process.WaitForExit(); }
         /// <summary>The last code the stand-in issued for the address (it writes them to account-codes.txt).</summary>
         internal string CodeFor(string address) { return File.ReadAllLines(Path.Combine(Data, "account-codes.txt")).Last(l => l.StartsWith(address + " ")).Split(' ')[1]; }

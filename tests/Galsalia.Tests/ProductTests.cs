@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using CalraDex;
 using Xunit;
 
@@ -41,13 +39,12 @@ namespace Galsalia.Tests {
 
         [Fact]
         public void OnlineProductIsPreparedAndAPackageWhoseHashChangedIsRefused() {
-            var data = TestSupport.TempFolder(); int port; var free = new TcpListener(IPAddress.Loopback, 0); free.Start(); port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
-            using (var services = Process.Start(TestSupport.Start(TestSupport.ServicesExe, "--url http://127.0.0.1:" + port + "/ --data \"" + data + "\""))) {
+            var data = TestSupport.TempFolder(); var url = TestSupport.FreeUrl();
+            using (var services = TestSupport.StartServices(url, data)) {
                 try {
-                    Assert.Contains("listening", services.StandardOutput.ReadLine());
                     // The products are read where Galsalia reads them, VendorService.Url, so they run in a domain whose config names the stand-in.
                     var config = Path.Combine(data, "products.config");
-                    File.WriteAllText(config, "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"ServiceUrl\" value=\"http://127.0.0.1:" + port + "\"/></appSettings></configuration>");
+                    File.WriteAllText(config, "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"ServiceUrl\" value=\"" + url + "\"/></appSettings></configuration>");
                     var domain = AppDomain.CreateDomain("products", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
                     try { domain.SetData("data", data); domain.DoCallBack(PrepareInDomain); foreach (var key in new[] { "listed", "prepared", "refused", "bad" }) Assert.Equal("ok", domain.GetData(key)); }
                     finally { AppDomain.Unload(domain); }

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using CalraDex;
 using Xunit;
 
@@ -16,14 +14,13 @@ namespace Galsalia.Tests {
         /// </summary>
         [Fact]
         public void TurningReportingOffIsSavedAndStopsWhatTheServiceReceives() {
-            var data = TestSupport.TempFolder(); var free = new TcpListener(IPAddress.Loopback, 0); free.Start(); int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+            var data = TestSupport.TempFolder(); var url = TestSupport.FreeUrl();
             var settings = new[] { "", ".previous" }.Select(x => Path.Combine(Engine.DataRoot, "operational-reporting.json" + x)).ToArray();
             var saved = settings.Select(x => File.Exists(x) ? File.ReadAllBytes(x) : null).ToArray();
-            using (var services = Process.Start(TestSupport.Start(TestSupport.ServicesExe, "--url http://127.0.0.1:" + port + "/ --data \"" + data + "\""))) {
+            using (var services = TestSupport.StartServices(url, data)) {
                 try {
-                    Assert.Contains("listening", services.StandardOutput.ReadLine());
                     var config = Path.Combine(data, "reporting.config");
-                    File.WriteAllText(config, "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"ServiceUrl\" value=\"http://127.0.0.1:" + port + "\"/></appSettings></configuration>");
+                    File.WriteAllText(config, "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"ServiceUrl\" value=\"" + url + "\"/></appSettings></configuration>");
                     var received = Path.Combine(data, "reporting.jsonl");
                     Func<int> count = () => File.Exists(received) ? File.ReadAllLines(received).Length : 0;
                     foreach (var step in new[] { "on", "off", "restart" }) {

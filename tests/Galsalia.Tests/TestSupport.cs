@@ -19,6 +19,16 @@ namespace Galsalia.Tests {
             return info;
         }
 
+        /// <summary>An address on a free 127.0.0.1 port, without a trailing slash.</summary>
+        internal static string FreeUrl() { var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); free.Start(); var url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)free.LocalEndpoint).Port; free.Stop(); return url; }
+
+        /// <summary>Starts the services stand-in at URL over DATA and waits until it listens.</summary>
+        internal static Process StartServices(string url, string data) {
+            var process = Process.Start(Start(ServicesExe, "--url " + url + "/ --data \"" + data + "\""));
+            if (!(process.StandardOutput.ReadLine() ?? "").StartsWith("services stand-in listening")) throw new InvalidOperationException("the services stand-in did not start");
+            return process;
+        }
+
         internal static string TempFolder() { var path = Path.Combine(Path.GetTempPath(), "galsalia-test-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(path); return path; }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -58,11 +57,9 @@ namespace Galsalia.Tests {
             string desktop = Path.Combine(share, "Galsalia", "Desktop");
             Directory.CreateDirectory(desktop); File.WriteAllText(Path.Combine(desktop, "desktop-installation.json"), Json.Serialize(record));
 
-            var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/"; listener.Stop();
-            Process services = Process.Start(TestSupport.Start(TestSupport.ServicesExe, "--url " + url + " --data \"" + data + "\"")), apply = null;
+            string url = TestSupport.FreeUrl() + "/";
+            Process services = TestSupport.StartServices(url.TrimEnd('/'), data), apply = null;
             try {
-                Assert.Contains("listening", services.StandardOutput.ReadLine());
                 string document;
                 using (var client = new WebClient { Encoding = Encoding.UTF8 }) document = client.DownloadString(url + "api/updates/manifest");
                 AppRelease offered = ApplicationUpdates.VerifyEnvelope(document, ApplicationUpdates.PublicKey, 32, Now);
