@@ -242,8 +242,8 @@ namespace CalraDex {
             if (culture.Count == 0) culture.Add("让 AI 应用走进每个人的真实工作。");
             Compose();
             // During an install, the user's close hides the window instead of ending the process
-            // mid-install. Other close reasons proceed.
-            FormClosing += delegate(object sender, FormClosingEventArgs e) { if (busy && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } };
+            // mid-install. Other close reasons, and the exits that set allowExit, proceed.
+            FormClosing += delegate(object sender, FormClosingEventArgs e) { if (busy && !allowExit && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } };
             FormClosed += delegate { rotation.Dispose(); reportingTimer.Dispose(); if (installNotice != null) installNotice.Dispose(); if (noticeTimer != null) noticeTimer.Dispose(); DisposeUpdates(); };
             // Only in app mode: usage reporting syncs once when the window is shown, then every
             // 120000 ms, which is 2 minutes.
