@@ -3,8 +3,8 @@
 #  1. 001_CalraDex/resources/product.zip from 001_CalraDex/product, deterministically (sorted entries,
 #     stored, fixed 1980-01-01 timestamps, fixed attributes): the same tree gives the same bytes;
 #  2. 001_CalraDex/resources/product-hashes.json: SHA-256 of every file, keyed by its path relative
-#     to the product root with this machine's Path.DirectorySeparatorChar ('/' under Mono on Linux;
-#     a Windows build would key with '\');
+#     to the product root with '\' separators (Engine.ProductHashes turns them into this machine's
+#     Path.DirectorySeparatorChar);
 #  3. builds Uninstall.exe from 002_CalraDex in a scratch copy (Deterministic + PathMap: the same
 #     sources give the same bytes in any folder) with the configuration Galsalia.exe will embed;
 #  4. rewrites the fixed SHA-256 literals of product.zip and Uninstall.exe in Engine.2.cs,
@@ -24,7 +24,7 @@ with zipfile.ZipFile(os.path.join(out, 'product.zip'), 'w', zipfile.ZIP_STORED) 
         data = open(os.path.join(src, rel), 'rb').read()
         info = zipfile.ZipInfo(rel, (1980, 1, 1, 0, 0, 0)); info.create_system = 0; info.external_attr = 0
         z.writestr(info, data)
-        hashes[rel] = hashlib.sha256(data).hexdigest()
+        hashes[rel.replace('/', '\\')] = hashlib.sha256(data).hexdigest()
 with open(os.path.join(out, 'product-hashes.json'), 'w', encoding='utf-8', newline='\n') as f:
     json.dump(hashes, f, ensure_ascii=False, indent=1, sort_keys=True); f.write('\n')
 EOF

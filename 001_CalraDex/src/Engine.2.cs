@@ -156,7 +156,7 @@ namespace CalraDex {
         /// hashes. A missing or extra file makes them unequal.
         /// </summary>
         static bool EqualTrees(Dictionary<string,string> a,Dictionary<string,string> b) { return a!=null&&b!=null&&a.Count==b.Count&&a.All(pair=>b.ContainsKey(pair.Key)&&b[pair.Key]==pair.Value); }
-        static Dictionary<string,string> ProductHashes() { using(var stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("product-hashes.json")){if(stream==null)throw new Exception("安装校验资料缺失。");using(var reader=new StreamReader(stream,Utf8))return Json.Deserialize<Dictionary<string,string>>(reader.ReadToEnd());}}
+        static Dictionary<string,string> ProductHashes() { using(var stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("product-hashes.json")){if(stream==null)throw new Exception("安装校验资料缺失。");using(var reader=new StreamReader(stream,Utf8))return Json.Deserialize<Dictionary<string,string>>(reader.ReadToEnd()).ToDictionary(x=>x.Key.Replace('\\',Path.DirectorySeparatorChar),x=>x.Value);}}
         static SkillReceipt ReadReceipt() { if(!File.Exists(ReceiptFile))return null;PlainPath(ReceiptFile);try{return Json.Deserialize<SkillReceipt>(File.ReadAllText(ReceiptFile,Utf8));}catch(ArgumentException){return null;}catch(InvalidOperationException){return null;} }
         internal static SkillAssessment InspectSkill(Detection detected) {
             if(!detected.CanInstall)throw new Exception(detected.Detail);
@@ -189,7 +189,7 @@ namespace CalraDex {
             if(Directory.Exists(AppDir)){if(!File.Exists(localExe)||HashFile(localExe)!=HashFile(Assembly.GetExecutingAssembly().Location))throw new Exception("同一应用版本的目录已存在且内容不同。已保留原文件，请联系支持。");
             var localProduct=Path.Combine(AppDir,"product.zip");
             if(!File.Exists(localProduct)||HashFile(localProduct)!="e8d5a590f5e4b82da83aa842c5155ddf9018e07335958c42ca43fe8f6e36bf86")throw new Exception("本地安装资料校验不一致。请使用原安装程序修复。");
-            VerifyProduct(Path.Combine(AppDir,"product"));var localUninstaller=Path.Combine(AppDir,"Uninstall.exe");if(!File.Exists(localUninstaller))WindowsIntegration.ExtractUninstaller(AppDir);else if(HashFile(localUninstaller)!="546818cba94489e09ee986b0407750d867676e8e822667aa2801906bb59d0a11")throw new Exception("卸载组件与本版不同，已保留原文件。请联系支持。");return Path.Combine(AppDir,"product");}
+            VerifyProduct(Path.Combine(AppDir,"product"));var localUninstaller=Path.Combine(AppDir,"Uninstall.exe");if(!File.Exists(localUninstaller))WindowsIntegration.ExtractUninstaller(AppDir);else if(HashFile(localUninstaller)!="443ec5686dabc7de7c9f44a1cb46fb8988ee6ebc73d6672168de45650460cdb7")throw new Exception("卸载组件与本版不同，已保留原文件。请联系支持。");return Path.Combine(AppDir,"product");}
             // Everything is built in a uniquely named stage folder. The version folder then
             // appears through a single Directory.Move only after all checks pass.
             progress("正在准备 Galsalia…");Directory.CreateDirectory(ProgramRoot);var stage=Path.Combine(ProgramRoot,".install-"+Guid.NewGuid().ToString("N"));PlainPath(stage);Directory.CreateDirectory(stage);

@@ -217,10 +217,13 @@ namespace CalraDex {
         }
 
         void AddReminder(TextBox title, ComboBox customer, DateTimePicker due) {
-            var items = WorkspaceFiles.ReadReminders(workspaceRoot);
-            items.Add(new WorkspaceReminder { Id = Guid.NewGuid().ToString("N"), Title = title.Text.Trim(), Customer = customer.Text.Trim(), Due = due.Value.ToString("yyyy-MM-dd"), Updated = DateTimeOffset.Now.ToString("o") });
-            WorkspaceFiles.SaveReminders(workspaceRoot, items);
-            title.Clear();
+            // SaveReminders refuses an empty or over-long title with its message.
+            try {
+                var items = WorkspaceFiles.ReadReminders(workspaceRoot);
+                items.Add(new WorkspaceReminder { Id = Guid.NewGuid().ToString("N"), Title = title.Text.Trim(), Customer = customer.Text.Trim(), Due = due.Value.ToString("yyyy-MM-dd"), Updated = DateTimeOffset.Now.ToString("o") });
+                WorkspaceFiles.SaveReminders(workspaceRoot, items);
+                title.Clear();
+            } catch (Exception ex) { MessageBox.Show(this, ex.Message, "Galsalia"); }
             FillWorkspaceReminders();
         }
 

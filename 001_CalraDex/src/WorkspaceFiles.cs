@@ -64,7 +64,7 @@ namespace CalraDex
             var full=Path.GetFullPath(Path.Combine(root,relative));
             // The trailing separator stops a sibling like "C:\WorkX" from passing as inside
             // "C:\Work".
-            if(!full.StartsWith(Path.GetFullPath(root).TrimEnd('\\')+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new Exception("文件位置不在当前工作区。");
+            if(!full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new Exception("文件位置不在当前工作区。");
             Engine.PlainPath(full);
             return full;
         }

@@ -100,7 +100,7 @@ namespace CalraDex {
       InstallationPaths.ValidateRoot(record.AppRoot); Plain(record.AppRoot);
       // The trailing separator makes the prefix checks exact. For example, a root of C:\A must not
       // match C:\AB\x.
-      var appRoot = Path.GetFullPath(record.AppRoot).TrimEnd('\\') + Path.DirectorySeparatorChar;
+      var appRoot = Path.GetFullPath(record.AppRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
       foreach (var path in new[] { record.Executable, record.Uninstaller }) {
         // 记录路径必须位于登记根目录内，防止手工改写后删除任意文件。
         if (string.IsNullOrWhiteSpace(path) || !Path.GetFullPath(path).StartsWith(appRoot, StringComparison.OrdinalIgnoreCase)) throw new Exception("程序位置超出登记目录，已停止卸载。"); Plain(path);
@@ -149,7 +149,7 @@ namespace CalraDex {
     }
     internal static List<string> Remove(InstallationRecord record) {
       Plain(record.AppRoot);
-      var appRoot = Path.GetFullPath(record.AppRoot).TrimEnd('\\') + Path.DirectorySeparatorChar;
+      var appRoot = Path.GetFullPath(record.AppRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
       var kept = new List<string>();
       var folders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
       var retiredInstallations = record.PreviousRoots ?? new List<RetiredInstallation>();

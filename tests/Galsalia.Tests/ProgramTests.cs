@@ -1,23 +1,12 @@
 using System.Diagnostics;
-using System.IO;
-using System.Text;
 using Xunit;
 
 namespace Galsalia.Tests {
     public class ProgramTests {
+        /// <summary>Main hands any start naming the connector to it, which refuses a wrong argument shape
+        /// on stderr with exit code 1 before any window (the working connector: AssistantTests).</summary>
         [Fact]
-        public void ConnectorModeAnswersInitializeAndRefusesAWrongShape() {
-            var workspace = TestSupport.TempFolder();
-            using (var process = Process.Start(TestSupport.Start(TestSupport.GalsaliaExe, "--customer-inbox-mcp --workspace \"" + workspace + "\""))) {
-                var input = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false));
-                input.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"protocolVersion\":\"2024-11-05\",\"capabilities\":{},\"clientInfo\":{\"name\":\"test\",\"version\":\"1\"}}}");
-                input.Flush();
-                var line = process.StandardOutput.ReadLine();
-                Assert.Contains("\"id\":1", line);
-                Assert.Contains("serverInfo", line);
-                process.StandardInput.Close();
-                Assert.True(process.WaitForExit(20000));
-            }
+        public void ConnectorStartWithAWrongShapeExitsOneWithTheMessage() {
             using (var process = Process.Start(TestSupport.Start(TestSupport.GalsaliaExe, "--customer-inbox-mcp"))) {
                 var error = process.StandardError.ReadToEnd();
                 Assert.True(process.WaitForExit(20000));

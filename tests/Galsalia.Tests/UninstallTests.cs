@@ -45,7 +45,8 @@ namespace Galsalia.Tests {
             start.EnvironmentVariables["HOME"] = home; start.EnvironmentVariables["XDG_DATA_HOME"] = share; start.EnvironmentVariables.Remove("WORKBUDDY_USER_DATA_DIR");
             string summary = Path.Combine(desktop, "last-uninstall.json");
             using (var worker = Process.Start(start)) {
-                try { for (int i = 0; i < 300 && !File.Exists(summary); i++) Thread.Sleep(200); Thread.Sleep(500); }
+                // The summary is Remove's last write: the wait ends once it can be read whole.
+                try { for (int i = 0; i < 300; i++) { try { if (Json.DeserializeObject(File.ReadAllText(summary)) != null) break; } catch (IOException) { } catch (ArgumentException) { } Thread.Sleep(200); } }
                 // The progress window waits for its "完成" button; the process is ours.
                 finally { if (!worker.HasExited) worker.Kill(); }
             }
