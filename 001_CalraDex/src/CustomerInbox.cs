@@ -74,7 +74,7 @@ namespace CalraDex {
         /// Content goes to a unique temp file and is flushed to disk, then swapped in by Replace or
         /// Move. Readers see the old file or the new one, never a partial write.
         /// </summary>
-        static void Atomic(string path, object value) {
+        internal static void Atomic(string path, object value) {
             Engine.PlainPath(path);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";

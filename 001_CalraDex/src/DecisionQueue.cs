@@ -34,15 +34,6 @@ namespace CalraDex {
             try { return new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
             catch (IOException) { throw new Exception("工单正在保存，请稍后再试。"); }
         }
-        static void Atomic(string path, object value) {
-            Engine.PlainPath(path);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            byte[] data = CustomerInbox.Utf8.GetBytes(CustomerInbox.Serialize(value));
-            using (FileStream stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { stream.Write(data, 0, data.Length); stream.Flush(true); }
-            try { if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path); }
-            finally { if (File.Exists(temp)) File.Delete(temp); }
-        }
         static DecisionTicket Load(string root, string id) {
             string path = TicketPath(root, id);
             FileInfo info = new FileInfo(path);
@@ -55,7 +46,7 @@ namespace CalraDex {
         static void Save(string root, DecisionTicket ticket, string actor, string action, string comment) {
             ticket.UpdatedAt = Now();
             ticket.History.Add(new DecisionEvent { At = ticket.UpdatedAt, Actor = actor, Action = action, Comment = comment });
-            Atomic(TicketPath(root, ticket.Id), ticket);
+            CustomerInbox.Atomic(TicketPath(root, ticket.Id), ticket);
         }
         static string Text(string value, int limit, bool required) {
             value = (value ?? "").Trim();
