@@ -132,7 +132,7 @@ namespace CalraDex {
                 send.Enabled = !ok;
                 send.Text = ok ? "已发送" : "获取验证码";
                 if (ok) code.Focus(); else MessageBox.Show(this, err, "Galsalia");
-            }); send.Dock = DockStyle.Fill; send.MinimumSize = new Size(0, 0);
+            }); send.Dock = DockStyle.Fill; send.MinimumSize = new Size(0, 0); send.Padding = new Padding(0);
             panel.Controls.Add(send, 1, 1);
             panel.Controls.Add(new Label { Text = "六位邮箱验证码", Dock = DockStyle.Fill, Font = DesktopFont(9.0f), ForeColor = Brand.Muted }, 0, 2);
             panel.SetColumnSpan(panel.GetControlFromPosition(0, 2), 2);

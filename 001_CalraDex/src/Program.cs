@@ -279,7 +279,7 @@ internal sealed partial class MainWindow : Form {
         inboxSummary = new Label { Dock = DockStyle.Fill, Font = DesktopFont(8), ForeColor = Brand.Muted, TextAlign = ContentAlignment.MiddleLeft };
         LinkLabel connection = new LinkLabel {
             Text = "准备助手连接", Dock = DockStyle.Right, Width = U(125), Font = DesktopFont(8),
-            LinkColor = Brand.Teal, TextAlign = ContentAlignment.MiddleRight
+            LinkColor = Brand.Teal, TextAlign = Type.GetType("Mono.Runtime") == null ? ContentAlignment.MiddleRight : ContentAlignment.TopLeft
         };
         inboxConnectionLink = connection;
         connection.LinkClicked += delegate { InboxConnection(); };
