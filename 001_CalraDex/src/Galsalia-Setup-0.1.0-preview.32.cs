@@ -226,11 +226,9 @@ namespace CalraDex
                     catch (Exception error) { status.Text = "连接失败：\r\n" + error.Message; status.ForeColor = Brand.Warm; }
                 }, true);
             var details2 = InboxButton("查看配置与备份", () => {
-                string exe = Assembly.GetExecutingAssembly().Location;
-                // This button enables the registration against the .claude.json file in the
-                // profile, even though its label speaks of viewing.
-                AssistantRegistration.Enable(workspaceRoot, exe, Path.Combine(AssistantRegistration.Profile(), ".claude.json"), Engine.DataRoot);
-                status.Text = "支持目录但未启动：\r\n" + Path.Combine(AssistantRegistration.Profile(), "skills");
+                var receipt = AssistantRegistration.Receipt(Engine.DataRoot);
+                status.Text = "配置：" + (receipt != null ? receipt.ConfigPath : Path.Combine(AssistantRegistration.Profile(), "mcp.json")) +
+                    "\r\n备份：" + (receipt != null ? receipt.Backup : "尚无备份");
             });
             var disconnect = InboxButton("断开连接", () => {
                 string exe = Assembly.GetExecutingAssembly().Location;

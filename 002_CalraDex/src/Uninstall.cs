@@ -96,11 +96,11 @@ namespace CalraDex {
   /// overwriting.
   /// </summary>
   static string Backup(string data,byte[] bytes){var backup=Path.Combine(data,"connection-backups",DateTime.Now.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N"),"mcp.json");Plain(backup);Directory.CreateDirectory(Path.GetDirectoryName(backup));using(var stream=new FileStream(backup,FileMode.CreateNew,FileAccess.Write,FileShare.None)){stream.Write(bytes,0,bytes.Length);stream.Flush(true);}return backup;}
-  internal static AssistantReceipt Prepare(string root,string exe,string profile,string data,string approvedConflictHash,string configPath=null){
+  internal static AssistantReceipt Prepare(string root,string exe,string profile,string data,string approvedConflictHash){
    // A drive root as workspace is refused, and the executable must report the product name
    // "Galsalia".
    Plain(root);Plain(exe);Plain(profile);Plain(data);var driveRoot=Path.GetPathRoot(root).TrimEnd('\\');if(driveRoot.Equals(Path.GetFullPath(root).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase)||!Directory.Exists(root)||!File.Exists(exe)||FileVersionInfo.GetVersionInfo(exe).ProductName!="Galsalia")throw new Exception("请先准备工作区，并从Galsalia应用中连接。");
-   var path=configPath??Path.Combine(profile,"mcp.json");Plain(path);Directory.CreateDirectory(profile);Directory.CreateDirectory(data);
+   var path=Path.Combine(profile,"mcp.json");Plain(path);Directory.CreateDirectory(profile);Directory.CreateDirectory(data);
    var lockPath=Path.Combine(data,"assistant-connection.lock");Plain(lockPath);
    // The lock file is held for the whole update and the config is opened without sharing, so two
    // connects cannot interleave reading and writing mcp.json.
@@ -161,11 +161,6 @@ namespace CalraDex {
    }
    return "";
   }
-  /// <summary>
-  /// Prepare against the config file the caller names instead of the profile's mcp.json, with the
-  /// same backup and record; an entry that points elsewhere is not replaced.
-  /// </summary>
-  internal static AssistantReceipt Enable(string root,string exe,string configPath,string data){Plain(configPath);return Prepare(root,exe,Path.GetDirectoryName(Path.GetFullPath(configPath)),data,"",Path.GetFullPath(configPath));}
   /// <summary>
   /// Disconnect for the current workspace: a record that names another workspace keeps its entry,
   /// and whatever Disconnect keeps is raised as the message to show.

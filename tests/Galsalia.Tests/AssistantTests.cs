@@ -100,10 +100,9 @@ namespace Galsalia.Tests {
             File.WriteAllText(Path.Combine(profile, "mcp.json"), original);
             Assert.Equal("update", AssistantRegistration.Inspect(root, exe, profile, data).State);
 
-            // Neither connect nor Enable overwrites an entry pointing elsewhere without the shown hash.
+            // Connect does not overwrite an entry pointing elsewhere without the shown hash.
             var conflict = Assert.Throws<AssistantConflict>(() => AssistantRegistration.Prepare(root, exe, profile, data, ""));
             Assert.Equal(other, conflict.PreviousWorkspace);
-            Assert.Throws<AssistantConflict>(() => AssistantRegistration.Enable(root, exe, Path.Combine(profile, "mcp.json"), data));
             Assert.Equal(original, Config(profile)); Assert.Equal(0, Backups(data));
 
             var receipt = AssistantRegistration.Prepare(root, exe, profile, data, conflict.Hash);
