@@ -121,6 +121,37 @@ namespace Galsalia.Tests {
         }
 
         [Fact]
+        public void ProposedNoteIsFiledIntoTheCustomerFilesAndUndoKeepsTheUsersOwnLines() {
+            var ws = Workspace(); var customer = CustomerInbox.Customers(ws).Single();
+            var acme = Path.Combine(ws, "06-我的业务", "客户", "ACME"); var state = Path.Combine(acme, "05-状态卡.md");
+            // A saved note and the assistant's proposal for it, over the connector; the app then reads the note back.
+            Func<CustomerNote> proposed = () => {
+                var note = CustomerInbox.Add(ws, "ACME 要周五前收到样品");
+                using (var connector = new Connector(ws)) {
+                    var version = Regex.Match(connector.Call("read_customer_context", new { customerId = customer.Id }), "Version\\\\\":\\\\\"([0-9a-f]{64})").Groups[1].Value;
+                    var filing = new { CustomerId = customer.Id, ContextVersion = version, Project = "", Contact = "", EventDate = "", Summary = "客户要样品", Source = "用户口述", Facts = new[] { "周五前要样品" }, Judgments = new string[0], TeamOpinions = new string[0], OpenQuestions = new string[0], NextAction = "", Owner = "", DueDate = "" };
+                    connector.Call("submit_note_proposal", new { noteId = note.Id, revision = 1, proposal = new { Summary = "样品需求", Events = new[] { filing }, Questions = new string[0] } });
+                }
+                return CustomerInbox.Get(ws, note.Id);
+            };
+            var filed = proposed();
+            Assert.Equal("applied", CustomerInbox.Apply(ws, filed.Id, filed.Proposal.Id).Status);
+            foreach (var name in new[] { "05-状态卡.md", "01-开发日志.md", "00-客户总览.md" })
+                Assert.Matches("^<!-- galsalia-dynamic:" + filed.Id + "[\\s\\S]*客户要样品[\\s\\S]*-->\\n\\n" + Regex.Escape(name) + "$", File.ReadAllText(Path.Combine(acme, name)));
+            File.AppendAllText(state, "\n用户手写一行");
+            Assert.Equal("undone", CustomerInbox.Undo(ws, filed.Id).Status);
+            Assert.Equal("05-状态卡.md\n用户手写一行", File.ReadAllText(state));
+            Assert.Equal("01-开发日志.md", File.ReadAllText(Path.Combine(acme, "01-开发日志.md")));
+
+            // A customer file changed after the proposal was made: the filing is refused and nothing is written.
+            var stale = proposed();
+            File.AppendAllText(state, "\n又一行");
+            Assert.Contains("客户文件已被更新", Refused(() => CustomerInbox.Apply(ws, stale.Id, stale.Proposal.Id)));
+            Assert.Equal("05-状态卡.md\n用户手写一行\n又一行", File.ReadAllText(state));
+            Assert.Equal("proposed", CustomerInbox.Get(ws, stale.Id).Status);
+        }
+
+        [Fact]
         public void DecisionQueueChecksRevisionsLeasesCommentsAndStatuses() {
             var ws = Workspace(); var request = Request(ws); string id = request.RequestId;
             Assert.Equal("pending", DecisionQueue.Submit(ws, request).Status);
