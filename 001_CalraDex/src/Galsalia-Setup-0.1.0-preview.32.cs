@@ -145,8 +145,9 @@ namespace CalraDex
             // no message.
             if (selected == null || selected.Status != "applied") return;
             if (MessageBox.Show(this, "撤销这条动态追加的归档内容和对应待办？\r\n原话与归档记录会保留，其他客户资料和后续追加内容会保留。", "撤销本次归档", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
-            // Undo is not wrapped in a try block, so a failure here propagates out of the handler.
-            CustomerInbox.Undo(workspaceRoot, selected.Id);
+            // A failed undo shows its message; the lists are refreshed either way.
+            try { CustomerInbox.Undo(workspaceRoot, selected.Id); }
+            catch (Exception error) { MessageBox.Show(this, error.Message, "Galsalia"); }
             RefreshCustomerInbox();
             RefreshWorkspaceAsync();
         }

@@ -163,7 +163,7 @@ namespace CalraDex
 
             // The extracted bytes must match the fixed hash. The same hash is expected again when
             // the file is recorded in Register.
-            if (Engine.HashFile(target) != "adc11bac87a46b1606caf54d0d967ae7db8fd28e63996d6b52caece1384c8fb6")
+            if (Engine.HashFile(target) != "537e7c48b764914f9195d07541854c1b9fa5a629a2167c672897704f7aaf00e2")
             {
                 throw new Exception("卸载组件校验未通过。");
             }
@@ -223,7 +223,7 @@ namespace CalraDex
             // The application executable is expected to be byte-identical to this running
             // installer.
             AddFile(record, AppExe, installerHash);
-            AddFile(record, Uninstaller, "adc11bac87a46b1606caf54d0d967ae7db8fd28e63996d6b52caece1384c8fb6");
+            AddFile(record, Uninstaller, "537e7c48b764914f9195d07541854c1b9fa5a629a2167c672897704f7aaf00e2");
             AddFile(record, Path.Combine(Engine.AppDir, "product.zip"), "e8d5a590f5e4b82da83aa842c5155ddf9018e07335958c42ca43fe8f6e36bf86");
 
             foreach (var entry in oldProduct)
@@ -544,6 +544,11 @@ namespace CalraDex
             finally
             {
                 Marshal.FinalReleaseComObject(link);
+                // A failed replace or move leaves the temporary link behind.
+                if (File.Exists(temp))
+                {
+                    File.Delete(temp);
+                }
             }
         }
     }

@@ -44,9 +44,8 @@ namespace CalraDex {
         }
         private async void SignOutDesktopAccount() {
             // Local state is cleared before the server call, so the app shows signed out even when
-            // offline. Clear also sends a logout for the stored token before this line's own
-            // request.
-            var old = desktopSession; DesktopAccount.Clear(); desktopSession = null; desktopAccountOffline = false; UpdateAccountFooter();
+            // offline. Only the local file goes here: this line's own request sends the logout.
+            var old = desktopSession; DesktopApi.ClearSession(); desktopSession = null; desktopAccountOffline = false; UpdateAccountFooter();
             try { await Task.Run(() => DesktopAccount.Request<DesktopGrant>("/api/desktop/logout", new { }, old.token)); }
             catch { MessageBox.Show(this, "本机已退出。联网撤销未完成时，可在官网“我的”中的已连接设备撤销登录。", "Galsalia"); }
         }
@@ -106,9 +105,9 @@ namespace CalraDex {
                         // The new token is confirmed by loading the profile before anything is
                         // saved. A failure here stores nothing.
                         var profile = await Task.Run(() => DesktopAccount.Request<DesktopProfile>("/api/desktop/session", null, grant.token));
-                        if (IsDisposed) return;
+                        if (IsDisposed || modal.DialogResult != DialogResult.None) return;
                         desktopSession = new DesktopSession { token = grant.token, expiresAt = grant.expiresAt, user = profile.user };
-                        DesktopAccount.Save(desktopSession); nativeChallenge = ""; nativeVerifier = ""; desktopAccountOffline = false; UpdateAccountFooter();
+                        DesktopAccount.Save(desktopSession); nativeChallenge = ""; nativeVerifier = ""; desktopAccountOffline = false; UpdateAccountFooter(); modal.DialogResult = DialogResult.OK; modal.Close();
                     } catch (Exception ex) { if (!hint.IsDisposed) hint.Text = ex.Message; }
                     finally { if (!IsDisposed && primary != null && !primary.IsDisposed) primary.Enabled = true; }
                 };
@@ -141,7 +140,7 @@ namespace CalraDex {
                     try {
                         // Only the challenge is sent here. The verifier stays local until polling.
                         link = await Task.Run(() => DesktopAccount.Request<DesktopLink>("/api/desktop/authorize/start", new { challenge = DesktopAccount.Challenge(verifier), appVersion = "0.1.0-preview.32" }, null));
-                        if (IsDisposed) return; open.Enabled = true; copy.Enabled = true;
+                        if (modal.DialogResult != DialogResult.None || IsDisposed || cts.IsCancellationRequested) return; open.Enabled = true; copy.Enabled = true;
                         codeLabel.Text = "确认码：" + link.confirmationCode; status.Text = "同意后将自动打开官网授权页。请核对确认码。";
                         Open(link.verificationUrl);
                         modal.BringToFront();

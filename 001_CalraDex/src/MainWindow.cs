@@ -122,11 +122,15 @@ namespace CalraDex {
                 string normalized, err = null;
                 if (!DesktopApi.EmailLooksValid(email.Text, out normalized)) { MessageBox.Show(this, "请填写有效邮箱地址。", "Galsalia"); return; }
                 nativeSending = true; send.Enabled = false; send.Text = "发送中…";
-                // SendCode writes the challenge, verifier and retry time straight into the fields.
-                // The timer and the verify action read those fields.
-                var ok = await System.Threading.Tasks.Task.Run(() => DesktopApi.SendCode(normalized, out nativeChallenge, out nativeVerifier, out nativeRetryAfter, out err));
+                // SendCode writes the retry time straight into its field. The challenge and verifier
+                // reach the fields only if the email was not edited meanwhile, so the cleared
+                // challenge is not replaced by the old address's. The timer and the verify action
+                // read those fields.
+                string challenge = "", verifier = "";
+                var ok = await System.Threading.Tasks.Task.Run(() => DesktopApi.SendCode(normalized, out challenge, out verifier, out nativeRetryAfter, out err));
                 if (IsDisposed) return;
                 nativeSending = false;
+                if (email.Text.Trim().ToLowerInvariant() == normalized) { nativeChallenge = challenge; nativeVerifier = verifier; }
                 // After a successful send the button stays disabled. The retry timer re-enables it
                 // when nativeRetryAfter passes.
                 send.Enabled = !ok;

@@ -386,7 +386,8 @@ internal sealed partial class MainWindow : Form {
             RefreshDecisions();
         } catch (Exception exception) {
             // The flag is also reset on failure; otherwise every later preview would stay
-            // suppressed.
+            // suppressed. While it is set the list is inside BeginUpdate, which is ended too.
+            if (inboxFilling) { inboxList.EndUpdate(); }
             inboxFilling = false;
             inboxSummary.Text = "动态读取需检查：" + exception.Message;
         }

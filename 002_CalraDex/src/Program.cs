@@ -138,7 +138,7 @@ namespace CalraDex {
             // on the UI thread, so Done and Failed can update the labels.
             window.Shown += async (s, e) => {
               try {
-                var kept = await Task.Run(() => Remove(record)); window.Done(kept);
+                string assistantError = ""; var kept = await Task.Run(() => Remove(record, out assistantError)); window.Done(kept, assistantError);
               } catch (Exception error) { window.Failed(error.Message); }
             };
             Application.Run(window);
@@ -147,7 +147,7 @@ namespace CalraDex {
         finally { if (acquired) mutex.ReleaseMutex(); }
       }
     }
-    internal static List<string> Remove(InstallationRecord record) {
+    internal static List<string> Remove(InstallationRecord record, out string assistantError) {
       Plain(record.AppRoot);
       var appRoot = Path.GetFullPath(record.AppRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
       var kept = new List<string>();
@@ -164,9 +164,9 @@ namespace CalraDex {
         var path = Path.GetFullPath(Path.Combine(record.AppRoot, pair.Key));
         if (!path.StartsWith(appRoot, StringComparison.OrdinalIgnoreCase)) throw new Exception("安装记录超出应用目录，已停止卸载。"); Plain(path);
       }
-      string assistantError = "";
-      try { assistantError = AssistantRegistration.Disconnect(AssistantRegistration.Profile(), InstallationPaths.DataRoot); if (assistantError != "") kept.Add(assistantError); }
-      catch { kept.Add("助手连接暂未清理，请在WorkBuddy中检查Galsalia连接；配置备份和客户资料已保留。"); }
+      assistantError = "";
+      try { assistantError = AssistantRegistration.Disconnect(AssistantRegistration.Profile(), InstallationPaths.DataRoot); }
+      catch { assistantError = "助手连接暂未清理，请在WorkBuddy中检查Galsalia连接；配置备份和客户资料已保留。"; }
       // Each distinct Program Files root gets at most one elevated run. A version is included only
       // if one of its program files still exists, so if none remain, no prompt appears.
       foreach (var root in new[] { record.AppRoot }.Concat(retiredInstallations.Select(item => item.Root)).Where(ProgramFilesAccess.IsRoot).Distinct(StringComparer.OrdinalIgnoreCase)) {
@@ -250,7 +250,7 @@ namespace CalraDex {
       var lastPath = Path.Combine(InstallationPaths.DataRoot, "last-uninstall.json"); Plain(lastPath);
       // The summary records the kept paths and any assistant message. The flags are written as
       // true whenever this point is reached.
-      File.WriteAllText(lastPath, Json.Serialize(new { time = DateTimeOffset.Now.ToString("o"), assistantDisconnected = true, programRemoved = true, assistantPluginRemoved = true, kept = kept }), Utf8);
+      File.WriteAllText(lastPath, Json.Serialize(new { time = DateTimeOffset.Now.ToString("o"), assistantDisconnected = true, programRemoved = true, assistantPluginRemoved = true, kept = kept, assistant = assistantError }), Utf8);
       return kept;
     }
 
@@ -305,7 +305,7 @@ namespace CalraDex {
         title = new Label { Text = "正在卸载…", Font = new Font(Font.FontFamily, 22F, FontStyle.Bold), AutoSize = true, Location = new Point(30, 30) }; body = new Label { Text = "正在移除应用文件，保留你的客户资料。", MaximumSize = new Size(550, 140), AutoSize = true, Location = new Point(33, 100) };
         close = new Button { Text = "完成", Size = new Size(140, 46), Location = new Point(440, 225), Enabled = false, BackColor = Color.FromArgb(20, 122, 109), ForeColor = Color.White, FlatStyle = FlatStyle.Flat }; close.Click += (s, e) => Close(); Controls.Add(title); Controls.Add(body); Controls.Add(close);
       }
-      internal void Done(List<string> kept) { title.Text = "Galsalia 已卸载。"; body.Text = "客户工作区、助手技能及历史备份已保留。" + (kept.Count > 0 ? "\r\n有 " + kept.Count + " 个经过修改的文件已保留在原处。" : ""); close.Enabled = true; AcceptButton = close; }
+      internal void Done(List<string> kept, string assistantError) { title.Text = "Galsalia 已卸载。"; body.Text = "客户工作区、助手技能及历史备份已保留。" + (kept.Count > 0 ? "\r\n有 " + kept.Count + " 个经过修改的文件已保留在原处。" : "") + (assistantError != "" ? "\r\n" + assistantError : ""); close.Enabled = true; AcceptButton = close; }
       internal void Failed(string message) { title.Text = "卸载尚未完成"; body.Text = message; close.Text = "关闭"; close.Enabled = true; AcceptButton = close; }
     }
     [ComImport, Guid("00021401-0000-0000-C000-000000000046")]

@@ -123,7 +123,7 @@ namespace CalraDex
                 string path=Path.Combine(root,expected.Key);if(Same(path,application)||Same(path,installer)||!File.Exists(path))continue;
                 // Only files whose SHA-256 still matches the receipt are deleted. Changed or
                 // locked files are returned as failures instead of stopping the loop.
-                if(Hash(path)==expected.Value){try{File.Delete(path);}catch(IOException){failures.Add(path);}catch(UnauthorizedAccessException){failures.Add(path);}}else failures.Add(path);
+                try{if(Hash(path)==expected.Value)File.Delete(path);else failures.Add(path);}catch(IOException){failures.Add(path);}catch(UnauthorizedAccessException){failures.Add(path);}
             }
             // If the application file is still present, the uninstaller and receipt are kept so
             // the removal can be retried.

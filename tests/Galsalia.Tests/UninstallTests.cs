@@ -68,7 +68,7 @@ namespace Galsalia.Tests {
             foreach (var key in new[] { "../outside.txt", outside }) {
                 var record = new Uninstall::CalraDex.InstallationRecord { AppRoot = root, ActiveDirectory = app, Executable = exe, Uninstaller = Path.Combine(app, "Uninstall.exe") };
                 record.Files[Path.Combine("app-0.1.0-preview.32", "Galsalia.exe")] = Engine.HashFile(exe); record.Files[key] = Engine.HashFile(outside);
-                var error = Assert.Throws<Exception>(() => Uninstall::CalraDex.UninstallProgram.Remove(record));
+                var error = Assert.Throws<Exception>(() => Uninstall::CalraDex.UninstallProgram.Remove(record, out _));
                 Assert.Contains("已停止卸载", error.Message);
                 Assert.True(File.Exists(exe) && File.Exists(outside));
             }
