@@ -1,19 +1,19 @@
 #!/bin/bash
 # Rebuilds Galsalia's embedded product:
-#  1. 001_CalraDex/resources/product.zip from 001_CalraDex/product, deterministically (sorted entries,
+#  1. Galsalia/resources/product.zip from Galsalia/product, deterministically (sorted entries,
 #     stored, fixed 1980-01-01 timestamps, fixed attributes): the same tree gives the same bytes;
-#  2. 001_CalraDex/resources/product-hashes.json: SHA-256 of every file, keyed by its path relative
+#  2. Galsalia/resources/product-hashes.json: SHA-256 of every file, keyed by its path relative
 #     to the product root with '\' separators (Engine.ProductHashes turns them into this machine's
 #     Path.DirectorySeparatorChar);
-#  3. builds Uninstall.exe from 002_CalraDex in a scratch copy (Deterministic + PathMap: the same
+#  3. builds Uninstall.exe from Uninstall/ in a scratch copy (Deterministic + PathMap: the same
 #     sources give the same bytes in any folder) with the configuration Galsalia.exe will embed;
 #  4. rewrites the fixed SHA-256 literals of product.zip and Uninstall.exe in Engine.2.cs,
 #     Installer.cs and ProgramFilesDeployment.cs.
-# Rerun it whenever 001_CalraDex/product or anything in 002_CalraDex changes.
-# usage: 001_CalraDex/make-product.sh [REPO]   (env: PRODUCT_SRC, CONFIGURATION=Debug)
+# Rerun it whenever Galsalia/product or anything in Uninstall/ changes.
+# usage: Galsalia/make-product.sh [REPO]   (env: PRODUCT_SRC, CONFIGURATION=Debug)
 set -euo pipefail
-REPO=$(cd "${1:-$(dirname "$0")/..}" && pwd); SRC=${PRODUCT_SRC:-$REPO/001_CalraDex/product}; CONFIGURATION=${CONFIGURATION:-Debug}
-RES="$REPO/001_CalraDex/resources"; CODE="$REPO/001_CalraDex/src"
+REPO=$(cd "${1:-$(dirname "$0")/..}" && pwd); SRC=${PRODUCT_SRC:-$REPO/Galsalia/product}; CONFIGURATION=${CONFIGURATION:-Debug}
+RES="$REPO/Galsalia/resources"; CODE="$REPO/Galsalia/src"
 python3 - "$SRC" "$RES" <<'EOF'
 import sys, os, zipfile, hashlib, json
 src, out = sys.argv[1], sys.argv[2]
@@ -30,9 +30,9 @@ with open(os.path.join(out, 'product-hashes.json'), 'w', encoding='utf-8', newli
 EOF
 ZIP_SHA=$(sha256sum "$RES/product.zip" | cut -d' ' -f1)
 SCRATCH=$(mktemp -d /tmp/make-product.XXXXXX); trap 'rm -rf "$SCRATCH"' EXIT
-rsync -a --exclude bin --exclude obj "$REPO/002_CalraDex/" "$SCRATCH/002_CalraDex/"
-(cd "$SCRATCH/002_CalraDex" && dotnet build -c "$CONFIGURATION" -nologo -v q >/dev/null)
-UNINSTALL_SHA=$(sha256sum "$SCRATCH/002_CalraDex/bin/$CONFIGURATION/net48/Uninstall.exe" | cut -d' ' -f1)
+rsync -a --exclude bin --exclude obj "$REPO/Uninstall/" "$SCRATCH/Uninstall/"
+(cd "$SCRATCH/Uninstall" && dotnet build -c "$CONFIGURATION" -nologo -v q >/dev/null)
+UNINSTALL_SHA=$(sha256sum "$SCRATCH/Uninstall/bin/$CONFIGURATION/net48/Uninstall.exe" | cut -d' ' -f1)
 # The current literals, read where Register records the two files.
 OLD_UNINSTALL=$(grep -oP 'AddFile\(record, Uninstaller, "\K[0-9a-f]{64}' "$CODE/Installer.cs")
 OLD_ZIP=$(grep -oP 'Engine\.AppDir, "product\.zip"\), "\K[0-9a-f]{64}' "$CODE/Installer.cs")
