@@ -7,8 +7,8 @@
 #     Path.DirectorySeparatorChar);
 #  3. builds Uninstall.exe from Uninstall/ in a scratch copy (Deterministic + PathMap: the same
 #     sources give the same bytes in any folder) with the configuration Galsalia.exe will embed;
-#  4. rewrites the fixed SHA-256 literals of product.zip and Uninstall.exe in Engine.2.cs,
-#     Installer.cs and ProgramFilesDeployment.cs.
+#  4. rewrites the fixed SHA-256 literals of product.zip and Uninstall.exe in Engine.cs,
+#     WindowsIntegration.cs and ProgramFilesDeployment.cs.
 # Rerun it whenever Galsalia/product or anything in Uninstall/ changes.
 # usage: Galsalia/make-product.sh [REPO]   (env: PRODUCT_SRC, CONFIGURATION=Debug)
 set -euo pipefail
@@ -34,9 +34,9 @@ rsync -a --exclude bin --exclude obj "$REPO/Uninstall/" "$SCRATCH/Uninstall/"
 (cd "$SCRATCH/Uninstall" && dotnet build -c "$CONFIGURATION" -nologo -v q >/dev/null)
 UNINSTALL_SHA=$(sha256sum "$SCRATCH/Uninstall/bin/$CONFIGURATION/net48/Uninstall.exe" | cut -d' ' -f1)
 # The current literals, read where Register records the two files.
-OLD_UNINSTALL=$(grep -oP 'AddFile\(record, Uninstaller, "\K[0-9a-f]{64}' "$CODE/Installer.cs")
-OLD_ZIP=$(grep -oP 'Engine\.AppDir, "product\.zip"\), "\K[0-9a-f]{64}' "$CODE/Installer.cs")
-for f in Engine.2.cs Installer.cs ProgramFilesDeployment.cs; do
+OLD_UNINSTALL=$(grep -oP 'AddFile\(record, Uninstaller, "\K[0-9a-f]{64}' "$CODE/WindowsIntegration.cs")
+OLD_ZIP=$(grep -oP 'Engine\.AppDir, "product\.zip"\), "\K[0-9a-f]{64}' "$CODE/WindowsIntegration.cs")
+for f in Engine.cs WindowsIntegration.cs ProgramFilesDeployment.cs; do
   sed -i "s/$OLD_UNINSTALL/$UNINSTALL_SHA/g; s/$OLD_ZIP/$ZIP_SHA/g" "$CODE/$f"
 done
 echo "product.zip   $ZIP_SHA (was $OLD_ZIP)"

@@ -74,7 +74,7 @@ namespace CalraDex {
       if (previous != null) { DestroyIcon(previous.Handle); previous.Dispose(); }
     }
 
-    // Helpers of the sign-in dialogs (MainWindow.3.cs), which place their controls at fixed pixels.
+    // Helpers of the sign-in dialogs (MainWindow.SignIn.cs), which place their controls at fixed pixels.
 
     /// <summary>A dialog button of fixed height; any value for accent (even false) marks the dialog's main action in the accent style.</summary>
     private BrandButton Btn(string text, int x, int y, int width, bool? accent) {

@@ -102,7 +102,7 @@ namespace Galsalia.Tests {
             string Hash(string name) { using (var sha = SHA256.Create()) using (var stream = typeof(Engine).Assembly.GetManifestResourceStream(name)) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }
             var embedded = new[] { Hash("product.zip"), Hash("uninstall.exe") };
             var source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "Galsalia", "src");
-            foreach (var name in new[] { "Engine.2.cs", "Installer.cs", "ProgramFilesDeployment.cs" }) {
+            foreach (var name in new[] { "Engine.cs", "WindowsIntegration.cs", "ProgramFilesDeployment.cs" }) {
                 var lines = File.ReadAllLines(Path.Combine(source, name)).Where(x => !x.Contains("oldRoot")).ToArray();
                 var literals = lines.SelectMany(x => Regex.Matches(x, "\"([0-9a-f]{64})\"").Cast<Match>().Select(m => m.Groups[1].Value)).Distinct().ToArray();
                 Assert.Equal(embedded.OrderBy(x => x), literals.OrderBy(x => x));
