@@ -189,7 +189,7 @@ namespace CalraDex {
             if(Directory.Exists(AppDir)){if(!File.Exists(localExe)||HashFile(localExe)!=HashFile(Assembly.GetExecutingAssembly().Location))throw new Exception("同一应用版本的目录已存在且内容不同。已保留原文件，请联系支持。");
             var localProduct=Path.Combine(AppDir,"product.zip");
             if(!File.Exists(localProduct)||HashFile(localProduct)!="e8d5a590f5e4b82da83aa842c5155ddf9018e07335958c42ca43fe8f6e36bf86")throw new Exception("本地安装资料校验不一致。请使用原安装程序修复。");
-            VerifyProduct(Path.Combine(AppDir,"product"));var localUninstaller=Path.Combine(AppDir,"Uninstall.exe");if(!File.Exists(localUninstaller))WindowsIntegration.ExtractUninstaller(AppDir);else if(HashFile(localUninstaller)!="537e7c48b764914f9195d07541854c1b9fa5a629a2167c672897704f7aaf00e2")throw new Exception("卸载组件与本版不同，已保留原文件。请联系支持。");return Path.Combine(AppDir,"product");}
+            VerifyProduct(Path.Combine(AppDir,"product"));var localUninstaller=Path.Combine(AppDir,"Uninstall.exe");if(!File.Exists(localUninstaller))WindowsIntegration.ExtractUninstaller(AppDir);else if(HashFile(localUninstaller)!="167ad13afe7497293410cce1455f06e5f9aec543141c28b5fe55d506e562384c")throw new Exception("卸载组件与本版不同，已保留原文件。请联系支持。");return Path.Combine(AppDir,"product");}
             // Everything is built in a uniquely named stage folder. The version folder then
             // appears through a single Directory.Move only after all checks pass.
             progress("正在准备 Galsalia…");Directory.CreateDirectory(ProgramRoot);var stage=Path.Combine(ProgramRoot,".install-"+Guid.NewGuid().ToString("N"));PlainPath(stage);Directory.CreateDirectory(stage);

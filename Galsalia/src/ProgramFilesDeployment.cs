@@ -24,7 +24,7 @@ namespace CalraDex {
     Engine.EnsureApplicationFiles(delegate(string x) { });
     // The expected set holds this build's own hash, so a receipt written by one build never
     // satisfies a different build.
-    Dictionary<string, string> p = ExpectedFiles("0.1.0-preview.32", Engine.HashFile(Assembly.GetExecutingAssembly().Location), "537e7c48b764914f9195d07541854c1b9fa5a629a2167c672897704f7aaf00e2", "e8d5a590f5e4b82da83aa842c5155ddf9018e07335958c42ca43fe8f6e36bf86", Engine.ProductFileHashes());
+    Dictionary<string, string> p = ExpectedFiles("0.1.0-preview.32", Engine.HashFile(Assembly.GetExecutingAssembly().Location), "167ad13afe7497293410cce1455f06e5f9aec543141c28b5fe55d506e562384c", "e8d5a590f5e4b82da83aa842c5155ddf9018e07335958c42ca43fe8f6e36bf86", Engine.ProductFileHashes());
     ProgramFilesAccess.SaveReceipt(root, "0.1.0-preview.32", p);
     // Older versions are adopted only after this version's receipt is saved, so a failure while
     // adopting still leaves exit code 11 with that receipt already written.
@@ -49,7 +49,7 @@ namespace CalraDex {
   internal static bool FilesReady() {
    // The receipt must list exactly the expected paths with the same hashes, and every file on disk
    // must hash to them. Any exception counts as not ready.
-   try { var r=ProgramFilesAccess.ReadReceipt(Engine.ProgramRoot,"0.1.0-preview.32"); Dictionary<string,string> p=ExpectedFiles("0.1.0-preview.32",Engine.HashFile(Assembly.GetExecutingAssembly().Location),"537e7c48b764914f9195d07541854c1b9fa5a629a2167c672897704f7aaf00e2","e8d5a590f5e4b82da83aa842c5155ddf9018e07335958c42ca43fe8f6e36bf86",Engine.ProductFileHashes()); if(r.Files.Count!=p.Count)return false; foreach(var item in p){ string expected; if(!r.Files.TryGetValue(item.Key,out expected)||expected!=item.Value)return false; string full=Path.Combine(Engine.ProgramRoot,item.Key); Engine.PlainPath(full); if(!File.Exists(full)||Engine.HashFile(full)!=expected)return false; } return true; } catch { return false; } }
+   try { var r=ProgramFilesAccess.ReadReceipt(Engine.ProgramRoot,"0.1.0-preview.32"); Dictionary<string,string> p=ExpectedFiles("0.1.0-preview.32",Engine.HashFile(Assembly.GetExecutingAssembly().Location),"167ad13afe7497293410cce1455f06e5f9aec543141c28b5fe55d506e562384c","e8d5a590f5e4b82da83aa842c5155ddf9018e07335958c42ca43fe8f6e36bf86",Engine.ProductFileHashes()); if(r.Files.Count!=p.Count)return false; foreach(var item in p){ string expected; if(!r.Files.TryGetValue(item.Key,out expected)||expected!=item.Value)return false; string full=Path.Combine(Engine.ProgramRoot,item.Key); Engine.PlainPath(full); if(!File.Exists(full)||Engine.HashFile(full)!=expected)return false; } return true; } catch { return false; } }
   /// <summary>
   /// The elevated worker's exit code is not read; the second FilesReady check decides, and failure
   /// leaves customer data in place.

@@ -129,7 +129,7 @@ namespace CalraDex
             {
                 using (var hive = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,
                         Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
-                using (var uninstall = hive.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Galsalia"))
+                using (var uninstall = hive.OpenSubKey(InstallationPaths.RegistryPath))
 
                     return uninstall != null &&
                         Convert.ToString(uninstall.GetValue("DisplayName")) == "Galsalia" &&
@@ -163,7 +163,7 @@ namespace CalraDex
 
             // The extracted bytes must match the fixed hash. The same hash is expected again when
             // the file is recorded in Register.
-            if (Engine.HashFile(target) != "537e7c48b764914f9195d07541854c1b9fa5a629a2167c672897704f7aaf00e2")
+            if (Engine.HashFile(target) != "167ad13afe7497293410cce1455f06e5f9aec543141c28b5fe55d506e562384c")
             {
                 throw new Exception("卸载组件校验未通过。");
             }
@@ -223,7 +223,7 @@ namespace CalraDex
             // The application executable is expected to be byte-identical to this running
             // installer.
             AddFile(record, AppExe, installerHash);
-            AddFile(record, Uninstaller, "537e7c48b764914f9195d07541854c1b9fa5a629a2167c672897704f7aaf00e2");
+            AddFile(record, Uninstaller, "167ad13afe7497293410cce1455f06e5f9aec543141c28b5fe55d506e562384c");
             AddFile(record, Path.Combine(Engine.AppDir, "product.zip"), "e8d5a590f5e4b82da83aa842c5155ddf9018e07335958c42ca43fe8f6e36bf86");
 
             foreach (var entry in oldProduct)
@@ -277,7 +277,7 @@ namespace CalraDex
 
             using (var registry = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,
                     Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
-            using (var uninstall = registry.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Galsalia"))
+            using (var uninstall = registry.CreateSubKey(InstallationPaths.RegistryPath))
             {
                 string existingRoot = Convert.ToString(uninstall.GetValue("GalsaliaInstallRoot"));
                 string existingName = Convert.ToString(uninstall.GetValue("DisplayName"));
@@ -374,7 +374,7 @@ namespace CalraDex
 
             using (var registry = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,
                     Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
-            using (var uninstall = registry.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Galsalia"))
+            using (var uninstall = registry.CreateSubKey(InstallationPaths.RegistryPath))
             {
                 string existingRoot = Convert.ToString(uninstall.GetValue("GalsaliaInstallRoot"));
                 // An entry without a stored root is overwritten. One belonging to a different root

@@ -42,7 +42,7 @@ namespace CalraDex {
             using (var process = Process.GetProcessById(waitPid)) if (!Exited(process, 15000)) throw new Exception("请先退出 Galsalia 后重试。");
           } catch (ArgumentException) { }
         }
-        using (var mutex = new Mutex(false, @"Local\CalraDex-0"))
+        using (var mutex = new Mutex(false, InstallationPaths.MutexName))
         {
           var acquired = false;
           try
@@ -124,7 +124,7 @@ namespace CalraDex {
       File.Delete(handoffPath);
       try { using (var parent = Process.GetProcessById(handoff.ParentPid)) if (!Exited(parent, 15000)) throw new Exception("卸载程序仍在退出，请稍后重试。"); }
       catch (ArgumentException) { }
-      using (var mutex = new Mutex(false, @"Local\CalraDex-0"))
+      using (var mutex = new Mutex(false, InstallationPaths.MutexName))
       {
         var acquired = false;
         try
@@ -170,8 +170,8 @@ namespace CalraDex {
       // Each distinct Program Files root gets at most one elevated run. A version is included only
       // if one of its program files still exists, so if none remain, no prompt appears.
       foreach (var root in new[] { record.AppRoot }.Concat(retiredInstallations.Select(item => item.Root)).Where(ProgramFilesAccess.IsRoot).Distinct(StringComparer.OrdinalIgnoreCase)) {
-        var receipts = ProgramFilesAccess.VersionsIn(record, root).Where(item => File.Exists(Path.Combine(root, "app-" + item, "Galsalia.exe")) || File.Exists(Path.Combine(root, "app-" + item, "Uninstall.exe"))).ToArray();
-        if (receipts.Length > 0) { foreach (var version in receipts) ProgramFilesAccess.ReadReceipt(root, version); ProgramFilesAccess.RunElevated(Assembly.GetExecutingAssembly().Location, "--program-files-remove " + ProgramFilesAccess.Kind(root) + " " + string.Join(",", receipts), true); }
+        var versions = ProgramFilesAccess.VersionsIn(record, root).Where(item => File.Exists(Path.Combine(root, "app-" + item, "Galsalia.exe")) || File.Exists(Path.Combine(root, "app-" + item, "Uninstall.exe"))).ToArray();
+        if (versions.Length > 0) { foreach (var version in versions) ProgramFilesAccess.ReadReceipt(root, version); ProgramFilesAccess.RunElevated(Assembly.GetExecutingAssembly().Location, "--program-files-remove " + ProgramFilesAccess.Kind(root) + " " + string.Join(",", versions), true); }
       }
       foreach (var pair in record.Files) {
         // 再次完成路径白名单校验，确保旧安装记录中的相对路径不会指向驱动器或其它应用。
@@ -237,10 +237,10 @@ namespace CalraDex {
       using (var registry = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32)) {
         // 卸载入口只在登记值仍指向同一安装根时删除；安装包重新登记到其它位置时保留新入口。
         var owned = false;
-        using (var key = registry.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Galsalia")) {
+        using (var key = registry.OpenSubKey(InstallationPaths.RegistryPath)) {
           if (key != null) owned = Convert.ToString(key.GetValue("DisplayName")) == "Galsalia" && Same(Convert.ToString(key.GetValue("GalsaliaInstallRoot")), record.AppRoot);
         }
-        if (owned) registry.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Galsalia", false);
+        if (owned) registry.DeleteSubKeyTree(InstallationPaths.RegistryPath, false);
       }
       // 仅当清单中的文件夹已经为空时删除，保留客户产生的文件或未知内容。
       foreach (var folder in folders.OrderByDescending(x => x.Length)) { Plain(folder); if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder, false); }
@@ -269,7 +269,7 @@ namespace CalraDex {
     /// Returns false for empty or blank input instead of throwing, so a missing record field never
     /// counts as a match.
     /// </summary>
-    static bool Same(string a, string b) { if (string.IsNullOrWhiteSpace(a) || string.IsNullOrWhiteSpace(b)) return false; var x = Path.GetFullPath(a).TrimEnd('\\'); return string.Equals(x, Path.GetFullPath(b).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase); }
+    static bool Same(string a, string b) { if (string.IsNullOrWhiteSpace(a) || string.IsNullOrWhiteSpace(b)) return false; return string.Equals(Path.GetFullPath(a).TrimEnd('\\'), Path.GetFullPath(b).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase); }
     /// <summary>
     /// Rejects UNC paths and any existing link or junction anywhere from the path up to its drive
     /// root, so a delete can never be redirected outside the checked folder. Paths that do not

@@ -14,10 +14,10 @@ using System.ComponentModel;
 namespace CalraDex
 {
     internal static class ProgramFilesAccess {
-        private static readonly System.Text.UTF8Encoding Utf8=new System.Text.UTF8Encoding(false);
+        private static readonly UTF8Encoding Utf8=new UTF8Encoding(false);
         private static readonly string[] Writers=new[]{"S-1-5-18","S-1-5-32-544","S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464"};
-        private const System.Security.AccessControl.FileSystemRights GenericWriteOrAll=(System.Security.AccessControl.FileSystemRights)0x50000000;
-        internal static bool Elevated{get{using(var i=System.Security.Principal.WindowsIdentity.GetCurrent())return new System.Security.Principal.WindowsPrincipal(i).IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);}}
+        private const FileSystemRights GenericWriteOrAll=(FileSystemRights)0x50000000;
+        internal static bool Elevated{get{using(var i=WindowsIdentity.GetCurrent())return new WindowsPrincipal(i).IsInRole(WindowsBuiltInRole.Administrator);}}
         internal static string Root(string kind){string p=kind=="native"?Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles):kind=="x86"?Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86):"";if(string.IsNullOrEmpty(p))throw new Exception("程序安装位置不受支持。");return Path.Combine(p,"Galsalia");}
         /// <summary>
         /// Root throws for an unsupported kind. That failure is treated as no match.
@@ -38,12 +38,12 @@ namespace CalraDex
             // the chain could redirect writes or deletes elsewhere.
             for(string probe=Path.GetFullPath(path);!string.IsNullOrEmpty(probe);probe=Path.GetDirectoryName(probe))if((Directory.Exists(probe)||File.Exists(probe))&&(File.GetAttributes(probe)&FileAttributes.ReparsePoint)!=0)throw new Exception("程序位置包含链接，已停止操作。");
         }
-        internal static string Hash(string path){using(var sha=System.Security.Cryptography.SHA256.Create())using(var stream=File.OpenRead(path))return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","").ToLowerInvariant();}
+        internal static string Hash(string path){using(var sha=SHA256.Create())using(var stream=File.OpenRead(path))return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","").ToLowerInvariant();}
         /// <summary>
         /// Trailing backslashes are trimmed and case is ignored, so "C:\A\" and "c:\a" compare
         /// equal.
         /// </summary>
-        internal static bool Same(string a,string b){if(string.IsNullOrEmpty(a)||string.IsNullOrEmpty(b))return false;var x=Path.GetFullPath(a).TrimEnd('\\');var y=Path.GetFullPath(b).TrimEnd('\\');return string.Equals(x,y,StringComparison.OrdinalIgnoreCase);}
+        internal static bool Same(string a,string b){if(string.IsNullOrEmpty(a)||string.IsNullOrEmpty(b))return false;return string.Equals(Path.GetFullPath(a).TrimEnd('\\'),Path.GetFullPath(b).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase);}
         /// <summary>
         /// The owner must be one of Writers. Any Allow rule that grants a write, delete, permission
         /// or ownership right to anyone else fails the check. Rules marked InheritOnly are skipped
@@ -51,14 +51,14 @@ namespace CalraDex
         /// write and generic all bits (0x40000000 | 0x10000000), which the named rights do not
         /// include.
         /// </summary>
-        internal static bool TrustedAcl(System.Security.AccessControl.FileSystemSecurity acl){var owner=(System.Security.Principal.SecurityIdentifier)acl.GetOwner(typeof(System.Security.Principal.SecurityIdentifier));if(!Writers.Contains(owner.Value))return false;foreach(System.Security.AccessControl.FileSystemAccessRule rule in acl.GetAccessRules(true,true,typeof(System.Security.Principal.SecurityIdentifier)))if(rule.AccessControlType==System.Security.AccessControl.AccessControlType.Allow&&(rule.PropagationFlags&System.Security.AccessControl.PropagationFlags.InheritOnly)==0&&(rule.FileSystemRights&(System.Security.AccessControl.FileSystemRights.WriteData|System.Security.AccessControl.FileSystemRights.AppendData|System.Security.AccessControl.FileSystemRights.WriteExtendedAttributes|System.Security.AccessControl.FileSystemRights.DeleteSubdirectoriesAndFiles|System.Security.AccessControl.FileSystemRights.WriteAttributes|System.Security.AccessControl.FileSystemRights.Delete|System.Security.AccessControl.FileSystemRights.ChangePermissions|System.Security.AccessControl.FileSystemRights.TakeOwnership|GenericWriteOrAll))!=0&&!Writers.Contains(((System.Security.Principal.SecurityIdentifier)rule.IdentityReference).Value))return false;return true;}
-        internal static void AssertProtected(string path){Plain(path);bool exists=File.Exists(path)||Directory.Exists(path);if(!exists)throw new Exception("程序安装凭据缺失，请重新安装修复。");System.Security.AccessControl.FileSystemSecurity acl=Directory.Exists(path)?(System.Security.AccessControl.FileSystemSecurity)Directory.GetAccessControl(path):File.GetAccessControl(path);if(!TrustedAcl(acl))throw new Exception("这个程序目录可被普通账户修改。请更换位置或联系支持。");}
+        internal static bool TrustedAcl(FileSystemSecurity acl){var owner=(SecurityIdentifier)acl.GetOwner(typeof(SecurityIdentifier));if(!Writers.Contains(owner.Value))return false;foreach(FileSystemAccessRule rule in acl.GetAccessRules(true,true,typeof(SecurityIdentifier)))if(rule.AccessControlType==AccessControlType.Allow&&(rule.PropagationFlags&PropagationFlags.InheritOnly)==0&&(rule.FileSystemRights&(FileSystemRights.WriteData|FileSystemRights.AppendData|FileSystemRights.WriteExtendedAttributes|FileSystemRights.DeleteSubdirectoriesAndFiles|FileSystemRights.WriteAttributes|FileSystemRights.Delete|FileSystemRights.ChangePermissions|FileSystemRights.TakeOwnership|GenericWriteOrAll))!=0&&!Writers.Contains(((SecurityIdentifier)rule.IdentityReference).Value))return false;return true;}
+        internal static void AssertProtected(string path){Plain(path);if(!File.Exists(path)&&!Directory.Exists(path))throw new Exception("程序安装凭据缺失，请重新安装修复。");FileSystemSecurity acl=Directory.Exists(path)?Directory.GetAccessControl(path):File.GetAccessControl(path);if(!TrustedAcl(acl))throw new Exception("这个程序目录可被普通账户修改。请更换位置或联系支持。");}
         /// <summary>
         /// Protected, non-inherited ACL. System and Administrators get full control, Users get read
         /// and execute, and the rules propagate to children.
         /// </summary>
-        private static System.Security.AccessControl.DirectorySecurity DirectoryAcl(){var acl=new System.Security.AccessControl.DirectorySecurity();acl.SetOwner(new System.Security.Principal.SecurityIdentifier("S-1-5-32-544"));acl.SetAccessRuleProtection(true,false);foreach(string sid in new[]{"S-1-5-18","S-1-5-32-544","S-1-5-32-545"})acl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(sid),sid=="S-1-5-32-545"?System.Security.AccessControl.FileSystemRights.ReadAndExecute:System.Security.AccessControl.FileSystemRights.FullControl,System.Security.AccessControl.InheritanceFlags.ContainerInherit|System.Security.AccessControl.InheritanceFlags.ObjectInherit,System.Security.AccessControl.PropagationFlags.None,System.Security.AccessControl.AccessControlType.Allow));return acl;}
-        private static System.Security.AccessControl.FileSecurity FileAcl(){var acl=new System.Security.AccessControl.FileSecurity();acl.SetOwner(new System.Security.Principal.SecurityIdentifier("S-1-5-32-544"));acl.SetAccessRuleProtection(true,false);foreach(string sid in new[]{"S-1-5-18","S-1-5-32-544","S-1-5-32-545"})acl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(sid),sid=="S-1-5-32-545"?System.Security.AccessControl.FileSystemRights.ReadAndExecute:System.Security.AccessControl.FileSystemRights.FullControl,System.Security.AccessControl.AccessControlType.Allow));return acl;}
+        private static DirectorySecurity DirectoryAcl(){var acl=new DirectorySecurity();acl.SetOwner(new SecurityIdentifier("S-1-5-32-544"));acl.SetAccessRuleProtection(true,false);foreach(string sid in new[]{"S-1-5-18","S-1-5-32-544","S-1-5-32-545"})acl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid),sid=="S-1-5-32-545"?FileSystemRights.ReadAndExecute:FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));return acl;}
+        private static FileSecurity FileAcl(){var acl=new FileSecurity();acl.SetOwner(new SecurityIdentifier("S-1-5-32-544"));acl.SetAccessRuleProtection(true,false);foreach(string sid in new[]{"S-1-5-18","S-1-5-32-544","S-1-5-32-545"})acl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid),sid=="S-1-5-32-545"?FileSystemRights.ReadAndExecute:FileSystemRights.FullControl,AccessControlType.Allow));return acl;}
         /// <summary>
         /// The parent folder must already be protected before the root is created inside it.
         /// </summary>
@@ -83,12 +83,12 @@ namespace CalraDex
         /// The parent, root and receipt are all checked before reading, and the size is capped at 2
         /// MiB before deserializing.
         /// </summary>
-        internal static ProtectedInstallReceipt ReadReceipt(string root,string version){string path=ReceiptPath(root,version);AssertProtected(Path.GetDirectoryName(root));AssertProtected(root);AssertProtected(path);if(new System.IO.FileInfo(path).Length>2097152)throw new Exception("程序安装凭据过大。");ProtectedInstallReceipt receipt=new JavaScriptSerializer().Deserialize<ProtectedInstallReceipt>(File.ReadAllText(path,Utf8));ValidateReceipt(root,version,receipt);return receipt;}
+        internal static ProtectedInstallReceipt ReadReceipt(string root,string version){string path=ReceiptPath(root,version);AssertProtected(Path.GetDirectoryName(root));AssertProtected(root);AssertProtected(path);if(new FileInfo(path).Length>2097152)throw new Exception("程序安装凭据过大。");ProtectedInstallReceipt receipt=new JavaScriptSerializer().Deserialize<ProtectedInstallReceipt>(File.ReadAllText(path,Utf8));ValidateReceipt(root,version,receipt);return receipt;}
         /// <summary>
         /// The receipt is written to a temporary file that is created with the locked ACL and
         /// flushed to disk. It is then swapped in, so readers never see a half-written receipt.
         /// </summary>
-        internal static void SaveReceipt(string root,string version,Dictionary<string,string> files){if(!Elevated)throw new Exception("需要 Windows 管理员授权。");AssertProtected(Path.GetDirectoryName(root));AssertProtected(root);AssertProtected(Path.Combine(root,"app-"+version));var receipt=new ProtectedInstallReceipt{Version=version,Files=files};ValidateReceipt(root,version,receipt);string path=ReceiptPath(root,version);if(File.Exists(path))AssertProtected(path);Plain(path);string temp=Path.Combine(root,".receipt-"+Guid.NewGuid().ToString("N")+".tmp");Plain(temp);byte[] bytes=Utf8.GetBytes(new JavaScriptSerializer().Serialize(receipt));using(System.IO.FileStream stream=new System.IO.FileStream(temp,System.IO.FileMode.CreateNew,System.Security.AccessControl.FileSystemRights.Write,System.IO.FileShare.None,4096,System.IO.FileOptions.None,FileAcl())){stream.Write(bytes,0,bytes.Length);stream.Flush(true);}if(File.Exists(path))File.Replace(temp,path,null);else File.Move(temp,path);AssertProtected(path);}
+        internal static void SaveReceipt(string root,string version,Dictionary<string,string> files){if(!Elevated)throw new Exception("需要 Windows 管理员授权。");AssertProtected(Path.GetDirectoryName(root));AssertProtected(root);AssertProtected(Path.Combine(root,"app-"+version));var receipt=new ProtectedInstallReceipt{Version=version,Files=files};ValidateReceipt(root,version,receipt);string path=ReceiptPath(root,version);if(File.Exists(path))AssertProtected(path);Plain(path);string temp=Path.Combine(root,".receipt-"+Guid.NewGuid().ToString("N")+".tmp");Plain(temp);byte[] bytes=Utf8.GetBytes(new JavaScriptSerializer().Serialize(receipt));using(FileStream stream=new FileStream(temp,FileMode.CreateNew,FileSystemRights.Write,FileShare.None,4096,FileOptions.None,FileAcl())){stream.Write(bytes,0,bytes.Length);stream.Flush(true);}if(File.Exists(path))File.Replace(temp,path,null);else File.Move(temp,path);AssertProtected(path);}
         /// <summary>
         /// Every key's first segment must be a valid "app-" version folder. First throws if root
         /// matches neither the current nor a previous root.
@@ -99,7 +99,7 @@ namespace CalraDex
         /// removed after validation.
         /// </summary>
         internal static string[] ParseVersions(string value){var values=(value??"").Split(',');if(values.Length==0||values.Length>100||values.Any(x=>!ValidVersion(x)))throw new Exception("卸载版本参数无效。");return values.Distinct(StringComparer.Ordinal).ToArray();}
-        internal static System.Diagnostics.ProcessStartInfo ElevationStart(string exe,string arguments){return new System.Diagnostics.ProcessStartInfo(exe,arguments){UseShellExecute=true,Verb="runas",WindowStyle=System.Diagnostics.ProcessWindowStyle.Hidden,WorkingDirectory=Path.GetDirectoryName(exe)};}
+        internal static ProcessStartInfo ElevationStart(string exe,string arguments){return new ProcessStartInfo(exe,arguments){UseShellExecute=true,Verb="runas",WindowStyle=ProcessWindowStyle.Hidden,WorkingDirectory=Path.GetDirectoryName(exe)};}
         /// <summary>
         /// With copy set, the executable is copied to a fresh temp folder and its hash is compared,
         /// so the elevated process runs exactly the bytes that were hashed.
@@ -107,33 +107,33 @@ namespace CalraDex
         internal static void RunElevated(string exe,string arguments,bool copy){Plain(exe);string temporaryDirectory=null;string target=exe;string identity=Hash(exe);try{if(copy){temporaryDirectory=Path.Combine(Path.GetTempPath(),"Galsalia-Admin-"+Guid.NewGuid().ToString("N"));Plain(temporaryDirectory);Directory.CreateDirectory(temporaryDirectory);target=Path.Combine(temporaryDirectory,Path.GetFileName(exe));File.Copy(exe,target,false);if(Hash(target)!=identity)throw new Exception("授权组件校验失败。");}
             // 1223 is the Win32 "operation cancelled" code, raised when the user declines the
             // elevation prompt.
-            try{using(Process process=Process.Start(ElevationStart(target,arguments))){if(process==null)throw new Exception("Windows 未启动安装授权。");process.WaitForExit();if(process.ExitCode!=0)throw new Exception(process.ExitCode==12?"程序目录的保护状态不符合要求，请更换位置或联系支持。":process.ExitCode==13?"程序文件仍被占用或已修改，请退出 Galsalia 后重试。":"程序文件操作未完成，请重试或更换安装位置。客户资料已保留。");}}catch(Win32Exception exception){if(exception.NativeErrorCode==1223)throw new OperationCanceledException("已取消 Windows 授权，可重试或返回更改安装位置。");throw;}}finally{if(temporaryDirectory!=null){try{if(File.Exists(target)&&Hash(target)==identity)File.Delete(target);if(!System.Linq.Enumerable.Any(Directory.EnumerateFileSystemEntries(temporaryDirectory)))Directory.Delete(temporaryDirectory,false);}catch{}}}}
-        internal static List<string> RemoveVersion(string root,string version){if(!Elevated)throw new Exception("需要 Windows 管理员授权。");ProtectedInstallReceipt receipt=ReadReceipt(root,version);return RemoveFiles(root,version,receipt);}
+            try{using(Process process=Process.Start(ElevationStart(target,arguments))){if(process==null)throw new Exception("Windows 未启动安装授权。");process.WaitForExit();if(process.ExitCode!=0)throw new Exception(process.ExitCode==12?"程序目录的保护状态不符合要求，请更换位置或联系支持。":process.ExitCode==13?"程序文件仍被占用或已修改，请退出 Galsalia 后重试。":"程序文件操作未完成，请重试或更换安装位置。客户资料已保留。");}}catch(Win32Exception exception){if(exception.NativeErrorCode==1223)throw new OperationCanceledException("已取消 Windows 授权，可重试或返回更改安装位置。");throw;}}finally{if(temporaryDirectory!=null){try{if(File.Exists(target)&&Hash(target)==identity)File.Delete(target);if(!Directory.EnumerateFileSystemEntries(temporaryDirectory).Any())Directory.Delete(temporaryDirectory,false);}catch{}}}}
+        internal static List<string> RemoveVersion(string root,string version){if(!Elevated)throw new Exception("需要 Windows 管理员授权。");return RemoveFiles(root,version,ReadReceipt(root,version));}
         internal static List<string> RemoveFiles(string root,string version,ProtectedInstallReceipt receipt){
             ValidateFileMap(root,version,receipt);
             var failures=new List<string>();string prefix="app-"+version+"\\";
-            string application=Path.Combine(root,prefix+"Galsalia.exe");string installer=Path.Combine(root,prefix+"Uninstall.exe");
+            string application=Path.Combine(root,prefix+"Galsalia.exe");string uninstaller=Path.Combine(root,prefix+"Uninstall.exe");
             // Both entry executables are checked against the receipt before anything is deleted.
             // If either was altered, the whole removal stops and the uninstaller stays in place.
-            foreach(string name in new[]{prefix+"Galsalia.exe",prefix+"Uninstall.exe"}){string path=Path.Combine(root,name);if(File.Exists(path)&&Hash(path)!=receipt.Files[name])throw new System.IO.IOException("程序文件已修改，已保留卸载入口。");}
+            foreach(string name in new[]{prefix+"Galsalia.exe",prefix+"Uninstall.exe"}){string path=Path.Combine(root,name);if(File.Exists(path)&&Hash(path)!=receipt.Files[name])throw new IOException("程序文件已修改，已保留卸载入口。");}
             // The application goes first. If it is running, the delete fails here, before any
             // other file is touched.
             if(File.Exists(application))File.Delete(application);
             foreach(KeyValuePair<string,string> expected in receipt.Files){
-                string path=Path.Combine(root,expected.Key);if(Same(path,application)||Same(path,installer)||!File.Exists(path))continue;
+                string path=Path.Combine(root,expected.Key);if(Same(path,application)||Same(path,uninstaller)||!File.Exists(path))continue;
                 // Only files whose SHA-256 still matches the receipt are deleted. Changed or
                 // locked files are returned as failures instead of stopping the loop.
                 try{if(Hash(path)==expected.Value)File.Delete(path);else failures.Add(path);}catch(IOException){failures.Add(path);}catch(UnauthorizedAccessException){failures.Add(path);}
             }
             // If the application file is still present, the uninstaller and receipt are kept so
             // the removal can be retried.
-            if(File.Exists(application))throw new System.IO.IOException("程序仍在使用，请退出后重试。");
-            if(File.Exists(installer))File.Delete(installer);
+            if(File.Exists(application))throw new IOException("程序仍在使用，请退出后重试。");
+            if(File.Exists(uninstaller))File.Delete(uninstaller);
             string receiptPath=Path.Combine(root,".galsalia-install-"+version+".json");Plain(receiptPath);if(File.Exists(receiptPath))File.Delete(receiptPath);
             // Directories are visited longest path first, so children are emptied before their
             // parents. Each one then walks upward, removing only empty folders, and never goes
             // above root.
-            var directories=receipt.Files.Keys.Select(x=>Path.GetDirectoryName(Path.Combine(root,x))).Distinct(StringComparer.OrdinalIgnoreCase).OrderByDescending(x=>x.Length);foreach(string directory in directories){string value=directory;while(value!=null&&(Same(value,root)||value.StartsWith(root.TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase))){Plain(value);if(Directory.Exists(value)&&!System.Linq.Enumerable.Any(Directory.EnumerateFileSystemEntries(value)))Directory.Delete(value,false);value=Path.GetDirectoryName(value);}}return failures;
+            var directories=receipt.Files.Keys.Select(x=>Path.GetDirectoryName(Path.Combine(root,x))).Distinct(StringComparer.OrdinalIgnoreCase).OrderByDescending(x=>x.Length);foreach(string directory in directories){string value=directory;while(value!=null&&(Same(value,root)||value.StartsWith(root.TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase))){Plain(value);if(Directory.Exists(value)&&!Directory.EnumerateFileSystemEntries(value).Any())Directory.Delete(value,false);value=Path.GetDirectoryName(value);}}return failures;
         }
     }
     internal static class RuntimeSupport {

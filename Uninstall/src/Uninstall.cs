@@ -24,7 +24,7 @@ namespace CalraDex {
  /// Carries the existing connection's hash and workspace so the caller can show what it would
  /// replace.
  /// </summary>
- internal sealed class AssistantConflict : Exception { internal readonly string Hash; internal readonly string PreviousWorkspace; internal AssistantConflict(string hash,string root):base("已有连接指向另一位置，请核对后再更新。"){Hash=hash;PreviousWorkspace=root;} }
+ internal sealed class AssistantConflict : Exception { internal readonly string Hash; internal readonly string PreviousWorkspace; internal AssistantConflict(string hash,string previousWorkspace):base("已有连接指向另一位置，请核对后再更新。"){Hash=hash;PreviousWorkspace=previousWorkspace;} }
  internal static class AssistantRegistration {
   internal const string Key="galsalia-customer-inbox";
   static JavaScriptSerializer Json(){return new JavaScriptSerializer{MaxJsonLength=4*1024*1024,RecursionLimit=64};}
@@ -90,7 +90,7 @@ namespace CalraDex {
     if(result.Receipt!=null&&result.Receipt.State=="ready"&&Same(result.Receipt.ConfigPath,result.ConfigPath)&&(result.Receipt.EntryHash==result.ConflictHash||Bound(existing,result.Receipt))&&Same(result.Receipt.Workspace,root)&&Same(result.Receipt.Executable,exe)){result.State="ready";result.Message="配置已准备，等待助手响应";}else{result.State="update";result.Message="需要准备或更新连接";}
    }catch(Exception ex){result.State="error";result.Message=ex.Message;}return result;
   }
-  static bool Same(string a,string b){if(String.IsNullOrEmpty(a)||String.IsNullOrEmpty(b))return false;var x=Path.GetFullPath(a).TrimEnd('\\');return String.Equals(x,Path.GetFullPath(b).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase);}
+  static bool Same(string a,string b){if(String.IsNullOrEmpty(a)||String.IsNullOrEmpty(b))return false;return String.Equals(Path.GetFullPath(a).TrimEnd('\\'),Path.GetFullPath(b).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase);}
   /// <summary>
   /// The timestamp plus a GUID gives each backup its own folder, and CreateNew fails instead of
   /// overwriting.
