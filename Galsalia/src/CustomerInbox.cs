@@ -127,7 +127,7 @@ namespace CalraDex {
         }
         internal static CustomerNote Add(string root, string text) {
             root = Root(root);
-            using (FileStream transaction = Lock(root)) {
+            using (Lock(root)) {
                 CustomerNote note = new CustomerNote { Id = Guid.NewGuid().ToString("N"), Text = Text(text, 12000, true), CreatedAt = Now() };
                 Save(root, note);
                 return note;
@@ -148,7 +148,7 @@ namespace CalraDex {
         }
         internal static void RecoverPending(string root) { using (Lock(root)) Recover(root); }
         internal static CustomerNote Reject(string root, string id, string proposalId, string reason) {
-            using (FileStream transaction = Lock(root)) {
+            using (Lock(root)) {
                 CustomerNote note = Load(root, id);
                 // The proposal id must match, so a rejection aimed at an older proposal cannot hit
                 // a newer one.
@@ -160,7 +160,7 @@ namespace CalraDex {
             }
         }
         internal static CustomerNote Clarify(string root, string id, string text) {
-            using (FileStream transaction = Lock(root)) {
+            using (Lock(root)) {
                 Recover(root);
                 CustomerNote note = Load(root, id);
                 // An applied filing must be undone before it is corrected. Clarifying drops the
@@ -281,7 +281,7 @@ namespace CalraDex {
             };
         }
         internal static CustomerNote Propose(string root, string id, int revision, InboxProposal p) {
-            using (FileStream transaction = Lock(root)) {
+            using (Lock(root)) {
                 CustomerNote note = Load(root, id);
                 if (note.Receipt != null && note.Receipt.Status == "needs_recovery") throw new Exception("上一次归档需要检查，请先回到终端恢复记录。");
                 // The revision check rejects proposals built from text that was later clarified.
@@ -315,20 +315,20 @@ namespace CalraDex {
                 return note;
             }
         }
-        static string M(string s) {
+        static string EscapeMarkup(string s) {
             // Escaping the HTML characters stops user text from forming or closing the comment
             // markers that Undo searches for.
             return (s ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
         }
         static string Details(InboxEvent e) {
             StringBuilder b = new StringBuilder();
-            b.AppendLine("**" + M(e.Summary) + "**");
-            b.AppendLine("来源：" + M(e.Source) + "；事件日期：" + (e.EventDate == "" ? "未明确" : e.EventDate));
-            if (e.Project != "") b.AppendLine("项目：" + M(e.Project));
-            if (e.Contact != "") b.AppendLine("联系人：" + M(e.Contact));
-            Action<string, List<string>> section = (title, values) => { if (values.Count > 0) { b.AppendLine("\n" + title + "："); foreach (string x in values) b.AppendLine("- " + M(x).Replace("\n", "\n  ")); } };
+            b.AppendLine("**" + EscapeMarkup(e.Summary) + "**");
+            b.AppendLine("来源：" + EscapeMarkup(e.Source) + "；事件日期：" + (e.EventDate == "" ? "未明确" : e.EventDate));
+            if (e.Project != "") b.AppendLine("项目：" + EscapeMarkup(e.Project));
+            if (e.Contact != "") b.AppendLine("联系人：" + EscapeMarkup(e.Contact));
+            Action<string, List<string>> section = (title, values) => { if (values.Count > 0) { b.AppendLine("\n" + title + "："); foreach (string x in values) b.AppendLine("- " + EscapeMarkup(x).Replace("\n", "\n  ")); } };
             section("事实 / 用户转述", e.Facts); section("个人判断（不等于已证实事实）", e.Judgments); section("团队意见", e.TeamOpinions); section("待核问题", e.OpenQuestions);
-            if (e.NextAction != "") b.AppendLine("\n下一步：" + M(e.NextAction) + "；负责人：" + (e.Owner == "" ? "待确认" : M(e.Owner)) + "；复核日：" + (e.DueDate == "" ? "待确认" : e.DueDate));
+            if (e.NextAction != "") b.AppendLine("\n下一步：" + EscapeMarkup(e.NextAction) + "；负责人：" + (e.Owner == "" ? "待确认" : EscapeMarkup(e.Owner)) + "；复核日：" + (e.DueDate == "" ? "待确认" : e.DueDate));
             b.AppendLine("\n本次补充不自动改变原销售阶段；后续工作请结合原始记录核对。");
             return b.ToString();
         }
@@ -349,10 +349,10 @@ namespace CalraDex {
                 string part = n.Id + "-" + n.Proposal.Id + "-" + (index++);
                 string raw = Folder.Replace('\\', '/') + "/notes/" + n.Id + ".json";
                 string meta = "录入：" + n.CreatedAt + "；动态ID：" + n.Id + "；归档方案：" + n.Proposal.Id;
-                string original = "\n原始输入（用户记录）：\n> " + M(n.Text).Replace("\n", "\n> ") + (n.Clarification == "" ? "" : "\n\n补充说明：\n> " + M(n.Clarification).Replace("\n", "\n> "));
+                string original = "\n原始输入（用户记录）：\n> " + EscapeMarkup(n.Text).Replace("\n", "\n> ") + (n.Clarification == "" ? "" : "\n\n补充说明：\n> " + EscapeMarkup(n.Clarification).Replace("\n", "\n> "));
                 AddBlock(blocks, c.Log, Wrap(part, "## 客户动态 · " + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\n\n" + meta + "\n\n" + Details(e) + original + "\n\n原始条目：`" + raw + "`"));
-                AddBlock(blocks, c.State, Wrap(part, "## 最新动态补充" + (e.Project == "" ? "" : " · " + M(e.Project)) + "\n\n" + meta + "\n\n" + Details(e)));
-                AddBlock(blocks, c.Overview, Wrap(part, "### " + M(c.Name) + (e.Project == "" ? "" : " / " + M(e.Project)) + " · 动态\n\n" + meta + "\n\n" + Details(e) + "\n状态卡：`" + c.State.Replace('\\', '/') + "`"));
+                AddBlock(blocks, c.State, Wrap(part, "## 最新动态补充" + (e.Project == "" ? "" : " · " + EscapeMarkup(e.Project)) + "\n\n" + meta + "\n\n" + Details(e)));
+                AddBlock(blocks, c.Overview, Wrap(part, "### " + EscapeMarkup(c.Name) + (e.Project == "" ? "" : " / " + EscapeMarkup(e.Project)) + " · 动态\n\n" + meta + "\n\n" + Details(e) + "\n状态卡：`" + c.State.Replace('\\', '/') + "`"));
             }
             return blocks;
         }
@@ -364,7 +364,7 @@ namespace CalraDex {
         /// first, so a half-finished earlier write is settled before this one reads any file.
         /// </summary>
         internal static CustomerNote Apply(string root, string id, string proposalId) {
-            using (FileStream transaction = Lock(root)) {
+            using (Lock(root)) {
                 Recover(root);
                 CustomerNote note = Load(root, id);
                 // Repeating the call for a proposal that is already applied returns the stored
@@ -529,39 +529,39 @@ namespace CalraDex {
         /// pattern as Apply.
         /// </summary>
         internal static CustomerNote Undo(string root, string id) {
-            using (FileStream transaction = Lock(root)) {
+            using (Lock(root)) {
                 Recover(root);
                 CustomerNote note = Load(root, id);
                 if (note.Status != "applied" || note.Receipt == null) throw new Exception("当前动态没有可撤销的归档。");
                 var streams = new Dictionary<string, FileStream>();
-                var originals = new Dictionary<string, byte[]>();
+                var reverted = new Dictionary<string, byte[]>();
                 var currents = new Dictionary<string, byte[]>();
                 InboxReceipt undo = null; bool changed = false;
                 try {
                     foreach (InboxWrite w in note.Receipt.Writes) {
-                        FileStream s = new FileStream(PathIn(root, w.Relative), FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
-                        streams[w.Relative] = s;
-                        byte[] cur = new byte[(int)s.Length]; int n = 0, r;
-                        while (n < cur.Length && (r = s.Read(cur, n, cur.Length - n)) > 0) n += r;
-                        currents[w.Relative] = cur;
-                        string text = DecodeDocument(cur);
+                        FileStream stream = new FileStream(PathIn(root, w.Relative), FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+                        streams[w.Relative] = stream;
+                        byte[] data = new byte[(int)stream.Length]; int read, offset = 0;
+                        while (offset < data.Length && (read = stream.Read(data, offset, data.Length - offset)) > 0) offset += read;
+                        currents[w.Relative] = data;
+                        string text = DecodeDocument(data);
                         int idx = text.IndexOf(w.Block, StringComparison.Ordinal);
                         // The block must occur exactly once. If it is missing, or duplicated by a
                         // copy-paste, removing the right text is ambiguous, so the undo is
                         // refused.
                         if (idx < 0 || text.IndexOf(w.Block, idx + w.Block.Length, StringComparison.Ordinal) >= 0)
                             throw new Exception("本次归档内容已被编辑，不能直接撤销。原始记录和备份仍在，请补充一条更正动态。");
-                        originals[w.Relative] = Utf8.GetBytes(text.Remove(idx, w.Block.Length));
+                        reverted[w.Relative] = Utf8.GetBytes(text.Remove(idx, w.Block.Length));
                     }
                     // ParentReceiptId links the undo to the apply receipt. Recover uses this link
                     // to finish a half-completed undo.
                     undo = new InboxReceipt { Id = Guid.NewGuid().ToString("N"), NoteId = note.Id, ProposalId = note.Proposal.Id, ParentReceiptId = note.Receipt.Id, Operation = "undo", At = Now() };
-                    foreach (var p in currents) undo.Writes.Add(new InboxWrite { Relative = p.Key, Before = Convert.ToBase64String(p.Value), BeforeHash = Hash(p.Value), AfterHash = Hash(originals[p.Key]), Existed = true });
+                    foreach (var p in currents) undo.Writes.Add(new InboxWrite { Relative = p.Key, Before = Convert.ToBase64String(p.Value), BeforeHash = Hash(p.Value), AfterHash = Hash(reverted[p.Key]), Existed = true });
                     Atomic(ReceiptPath(root, undo.Id), undo);
                     // From here on files may have changed, so the catch must restore the bytes
                     // read under the lock.
                     changed = true;
-                    foreach (var p in streams) { byte[] next = originals[p.Key]; p.Value.Position = 0; p.Value.Write(next, 0, next.Length); p.Value.SetLength(next.Length); p.Value.Flush(true); }
+                    foreach (var p in streams) { byte[] next = reverted[p.Key]; p.Value.Position = 0; p.Value.Write(next, 0, next.Length); p.Value.SetLength(next.Length); p.Value.Flush(true); }
                     undo.Status = "undone"; Atomic(ReceiptPath(root, undo.Id), undo);
                     note.Receipt.Status = "undone"; Atomic(ReceiptPath(root, note.Receipt.Id), note.Receipt);
                     note.Status = "undone"; note.LastError = ""; Save(root, note);
@@ -594,7 +594,7 @@ namespace CalraDex {
             return result;
         }
         internal static void CompleteAction(string root, string id, bool done) {
-            using (FileStream transaction = Lock(root)) {
+            using (Lock(root)) {
                 string file = Own(root, "completed-actions.json"); var values = File.Exists(file) ? Read<List<string>>(file) : new List<string>();
                 if (done && !values.Contains(id)) values.Add(id); if (!done) values.Remove(id); Atomic(file, values);
             }
@@ -614,7 +614,7 @@ namespace CalraDex {
             if (n.Proposal != null) {
                 b.AppendLine("\n整理结果\n" + n.Proposal.Summary);
                 foreach (string q in n.Proposal.Questions) b.AppendLine("待确认：" + q);
-                // The escaping applied by M is reversed only for on-screen display; the written
+                // The escaping applied by EscapeMarkup is reversed only for on-screen display; the written
                 // files keep the escaped text.
                 foreach (InboxEvent e in n.Proposal.Events) { InboxCustomer c = Customer(root, e.CustomerId); b.AppendLine("\n客户：" + c.Name + "\n" + Details(e).Replace("**", "").Replace("&lt;", "<").Replace("&gt;", ">").Replace("&amp;", "&")); }
             }

@@ -80,7 +80,7 @@ namespace CalraDex
             object textList = new { type = "array", items = new { type = "string" }, maxItems = 12 };
             // Every field is listed as required and additional properties are forbidden. Optional
             // values must therefore be sent as empty strings or empty arrays, not left out.
-            var finding = Schema(new {
+            var eventSchema = Schema(new {
                 CustomerId = Property("find_customers返回的客户ID"),
                 ContextVersion = Property("read_customer_context返回的版本，禁止自行构造"),
                 Project = Property("具体项目；未明确留空"),
@@ -99,7 +99,7 @@ namespace CalraDex
             }, "CustomerId", "ContextVersion", "Summary", "Source", "Facts", "Judgments", "TeamOpinions", "OpenQuestions", "NextAction", "Owner", "DueDate", "Project", "Contact", "EventDate");
             var proposal = Schema(new {
                 Summary = Property("本次整理概述"),
-                Events = new { type = "array", items = finding, maxItems = 10 },
+                Events = new { type = "array", items = eventSchema, maxItems = 10 },
                 Questions = new { type = "array", items = new { type = "string" }, maxItems = 8,
                     description = "仅阻断安全归档的问题：客户/项目归属冲突、重名、意见范围不清。普通业务待核项放事件OpenQuestions；归属清楚时用[]。" }
             }, "Summary", "Events", "Questions");

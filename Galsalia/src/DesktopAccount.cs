@@ -58,13 +58,13 @@ namespace CalraDex {
             // A stored session is accepted only if it holds a 52-character base64url token and has
             // not expired. Any read, decrypt or parse failure yields null, which callers treat as
             // signed out.
-            try { var p = new TranslationProtection(DesktopAccount.SessionPath); p.Load(); var s = new JavaScriptSerializer { MaxJsonLength = 65536 }.Deserialize<DesktopSession>(Encoding.UTF8.GetString(p.CurrentBytesV3())); return s != null && s.token != null && s.token.Length == 52 && Regex.IsMatch(s.token, "^[A-Za-z0-9_-]+$") && s.expiresAt > (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds ? s : null; } catch { return null; }
+            try { var p = new ProtectedSessionFile(DesktopAccount.SessionPath); p.Load(); var s = new JavaScriptSerializer { MaxJsonLength = 65536 }.Deserialize<DesktopSession>(Encoding.UTF8.GetString(p.Bytes())); return s != null && s.token != null && s.token.Length == 52 && Regex.IsMatch(s.token, "^[A-Za-z0-9_-]+$") && s.expiresAt > (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds ? s : null; } catch { return null; }
         }
         public static void Save(DesktopSession s) {
             // Saving a different token first sends a logout for the previous one, so replacing a
             // session does not leave the old one live on the server. Revoke failures are
             // swallowed, so the save still happens.
-            var old = Load(); if (old != null && old.token != s.token) Revoke(old.token); Directory.CreateDirectory(DesktopAccount.AccountDirectory); var p = new TranslationProtection(DesktopAccount.SessionPath); p.ImportCurrentBytesV3(Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(s))); p.Save(DesktopAccount.SessionPath);
+            var old = Load(); if (old != null && old.token != s.token) Revoke(old.token); Directory.CreateDirectory(DesktopAccount.AccountDirectory); var p = new ProtectedSessionFile(DesktopAccount.SessionPath); p.SetBytes(Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(s))); p.Save(DesktopAccount.SessionPath);
         }
         /// <summary>
         /// The stored token is revoked before the file goes. File.Delete does not throw when the

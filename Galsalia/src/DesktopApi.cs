@@ -90,13 +90,13 @@ namespace CalraDex {
     /// The session file, encrypted with the platform's data protection for the current user, so
     /// another account on this machine, or another machine, cannot read it.
     /// </summary>
-    internal sealed class TranslationProtection {
+    internal sealed class ProtectedSessionFile {
         static readonly byte[] Entropy = System.Text.Encoding.UTF8.GetBytes("Galsalia desktop session");
         readonly string path; byte[] current;
-        public TranslationProtection(string path) { this.path = path; }
+        public ProtectedSessionFile(string path) { this.path = path; }
         public void Load() { current = ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, DataProtectionScope.CurrentUser); }
-        public byte[] CurrentBytesV3() { return current; }
-        public void ImportCurrentBytesV3(byte[] bytes) { current = bytes; }
+        public byte[] Bytes() { return current; }
+        public void SetBytes(byte[] bytes) { current = bytes; }
         public void Save(string target) { File.WriteAllBytes(target, ProtectedData.Protect(current, Entropy, DataProtectionScope.CurrentUser)); }
     }
 }

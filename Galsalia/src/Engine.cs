@@ -37,7 +37,7 @@ namespace CalraDex {
         /// that don't exist yet are skipped, so a folder that is still to be created passes.
         /// </summary>
         internal static void PlainPath(string path) { var full=Path.GetFullPath(path); if(full.StartsWith(@"\\",StringComparison.Ordinal)||!Path.IsPathRooted(path))throw new Exception("请选择普通的本机文件夹。"); for(var item=full;!string.IsNullOrEmpty(item);item=Path.GetDirectoryName(item))if((File.Exists(item)||Directory.Exists(item))&&(File.GetAttributes(item)&FileAttributes.ReparsePoint)!=0)throw new Exception("这个位置包含链接目录。请选择普通的本机文件夹。"); }
-        internal static bool SamePath(string a,string b) { var x=Path.GetFullPath(a).TrimEnd('\\');return string.Equals(x,Path.GetFullPath(b).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase); }
+        internal static bool SamePath(string a,string b) { return string.Equals(Path.GetFullPath(a).TrimEnd('\\'),Path.GetFullPath(b).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase); }
         /// <summary>
         /// Writes to a uniquely named temp file first, so a crash never leaves a half-written
         /// target. File.Replace swaps it in and keeps the old content as "&lt;path&gt;.previous".
@@ -74,10 +74,10 @@ namespace CalraDex {
         /// cut right after the last ".exe", which drops arguments and an icon index such as ",0".
         /// It returns "" for an unclosed or empty quote or when there is no ".exe".
         /// </summary>
-        static string IconExe(string value) { value=(value??"").Trim();if(value.StartsWith("\"")){var closing=value.IndexOf('"',1);return closing>1?value.Substring(1,closing-1):"";} var index=value.LastIndexOf(".exe",StringComparison.OrdinalIgnoreCase);return index<0?"":value.Substring(0,index+4).Trim(); }
+        static string ExecutablePath(string value) { value=(value??"").Trim();if(value.StartsWith("\"")){var closing=value.IndexOf('"',1);return closing>1?value.Substring(1,closing-1):"";} var index=value.LastIndexOf(".exe",StringComparison.OrdinalIgnoreCase);return index<0?"":value.Substring(0,index+4).Trim(); }
         internal static Detection Detect() { return DetectCore(null,true,null); }
         internal static Detection Detect(string explicitPath) { return DetectCore(explicitPath,true,null); }
-        internal static Detection DetectCore(string explicitPath,bool inspectProcesses,string profileOverride) {
+        internal static Detection DetectCore(string explicitPath,bool inspectProcesses,string homeOverride) {
             // Candidates are expanded, then deduplicated case-insensitively. The first source to
             // add a path keeps it, so the order of the add calls below sets the lookup priority.
             var result=new Detection();var candidates=new List<string>();var origins=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);Action<string,string> add=(path,source)=>{if(!string.IsNullOrWhiteSpace(path)){path=Environment.ExpandEnvironmentVariables(path);if(!origins.ContainsKey(path)){candidates.Add(path);origins[path]=source;}}};
@@ -90,8 +90,8 @@ namespace CalraDex {
             // Both hives and both registry views are searched, because installs may register under
             // either bitness. Access and I/O errors per key are ignored.
             foreach(var hive in new[]{RegistryHive.CurrentUser,RegistryHive.LocalMachine})foreach(var view in new[]{RegistryView.Registry64,RegistryView.Registry32})
-            {try{using(var root=RegistryKey.OpenBaseKey(hive,view))using(var uninstall=root.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))if(uninstall!=null)foreach(string item in uninstall.GetSubKeyNames())using(var key=uninstall.OpenSubKey(item)){if(key==null||!Regex.IsMatch(Convert.ToString(key.GetValue("DisplayName")),@"\bWorkBuddy\b",RegexOptions.IgnoreCase))continue;var icon=IconExe(Convert.ToString(key.GetValue("DisplayIcon")));if(!string.IsNullOrWhiteSpace(icon))add(icon,"registry");var installLocation=Convert.ToString(key.GetValue("InstallLocation"));if(!string.IsNullOrWhiteSpace(installLocation))add(Path.Combine(installLocation,"WorkBuddy.exe"),"registry");var uninstallString=IconExe(Convert.ToString(key.GetValue("UninstallString")));if(!string.IsNullOrWhiteSpace(uninstallString))add(Path.Combine(Path.GetDirectoryName(uninstallString),"WorkBuddy.exe"),"registry");}}catch(System.Security.SecurityException){}catch(UnauthorizedAccessException){}catch(IOException){}
-            try{using(var root=RegistryKey.OpenBaseKey(hive,view))using(var app=root.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\WorkBuddy.exe"))if(app!=null)add(IconExe(Convert.ToString(app.GetValue(null))),"app-path");}catch{}}
+            {try{using(var root=RegistryKey.OpenBaseKey(hive,view))using(var uninstall=root.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))if(uninstall!=null)foreach(string item in uninstall.GetSubKeyNames())using(var key=uninstall.OpenSubKey(item)){if(key==null||!Regex.IsMatch(Convert.ToString(key.GetValue("DisplayName")),@"\bWorkBuddy\b",RegexOptions.IgnoreCase))continue;var icon=ExecutablePath(Convert.ToString(key.GetValue("DisplayIcon")));if(!string.IsNullOrWhiteSpace(icon))add(icon,"registry");var installLocation=Convert.ToString(key.GetValue("InstallLocation"));if(!string.IsNullOrWhiteSpace(installLocation))add(Path.Combine(installLocation,"WorkBuddy.exe"),"registry");var uninstallString=ExecutablePath(Convert.ToString(key.GetValue("UninstallString")));if(!string.IsNullOrWhiteSpace(uninstallString))add(Path.Combine(Path.GetDirectoryName(uninstallString),"WorkBuddy.exe"),"registry");}}catch(System.Security.SecurityException){}catch(UnauthorizedAccessException){}catch(IOException){}
+            try{using(var root=RegistryKey.OpenBaseKey(hive,view))using(var app=root.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\WorkBuddy.exe"))if(app!=null)add(ExecutablePath(Convert.ToString(app.GetValue(null))),"app-path");}catch{}}
             var local=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             add(Path.Combine(local,"Programs","WorkBuddy","WorkBuddy.exe"),"standard-location");add(Path.Combine(local,"WorkBuddy","WorkBuddy.exe"),"standard-location");add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"WorkBuddy","WorkBuddy.exe"),"standard-location");add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),"WorkBuddy","WorkBuddy.exe"),"standard-location");
             foreach(var directory in new[]{Environment.GetFolderPath(Environment.SpecialFolder.Programs),Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms),Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)}){try{foreach(var shortcut in Directory.GetFiles(directory,"*WorkBuddy*.lnk"))try{add(WindowsIntegration.ReadShortcut(shortcut),"shortcut");}catch{}var folder=Path.Combine(directory,"WorkBuddy");if(Directory.Exists(folder))foreach(var shortcut in Directory.GetFiles(folder,"*.lnk"))try{add(WindowsIntegration.ReadShortcut(shortcut),"shortcut");}catch{}}catch{}}
@@ -101,7 +101,7 @@ namespace CalraDex {
             result.Exe=candidates.FirstOrDefault(path=>{try{return File.Exists(path)&&string.Equals(Path.GetFileName(path),"WorkBuddy.exe",StringComparison.OrdinalIgnoreCase)&&Regex.IsMatch(FileVersionInfo.GetVersionInfo(path).ProductName??"",@"\bWorkBuddy\b",RegexOptions.IgnoreCase);}catch{return false;}})??"";
             if(result.Exe.Length==0){result.Detail=result.IsRunning?"已检测到运行中的 WorkBuddy，程序位置暂未读取。":"尚未定位到 WorkBuddy，可先安装 Galsalia。";return result;}
             result.Source=origins[result.Exe];var version=FileVersionInfo.GetVersionInfo(result.Exe);result.Version=version.ProductVersion??version.FileVersion??"";
-            var home=profileOverride??Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            var home=homeOverride??Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             var userDataDir=Environment.GetEnvironmentVariable("WORKBUDDY_USER_DATA_DIR");
             // A custom user-data directory is accepted only when its last segment is "app". The
             // profile is then its parent folder. Example: D:\wb\app gives D:\wb. Any other name
@@ -164,9 +164,9 @@ namespace CalraDex {
             check.Exists=Directory.Exists(check.Target);if(!check.Exists)return check;
             // The embedded manifest lists the whole product. Only entries under
             // skill\galsalia-trade-workbench\ are kept, re-keyed relative to the skill folder.
-            check.Files=TreeHashes(check.Target);var prefix="skill"+Path.DirectorySeparatorChar+"galsalia-trade-workbench"+Path.DirectorySeparatorChar;var products=ProductHashes().Where(x=>x.Key.StartsWith(prefix,StringComparison.OrdinalIgnoreCase)).ToDictionary(x=>x.Key.Substring(prefix.Length),x=>x.Value,StringComparer.OrdinalIgnoreCase);
-            if(products.Count==0)throw new Exception("技能校验资料缺失。");
-            check.SameContent=EqualTrees(check.Files,products);check.ChangedFiles=products.Count(x=>check.Files.ContainsKey(x.Key)&&check.Files[x.Key]!=x.Value);check.AddedFiles=products.Count(x=>!check.Files.ContainsKey(x.Key));check.ExtraFiles=check.Files.Count(x=>!products.ContainsKey(x.Key));
+            check.Files=TreeHashes(check.Target);var prefix="skill"+Path.DirectorySeparatorChar+"galsalia-trade-workbench"+Path.DirectorySeparatorChar;var expected=ProductHashes().Where(x=>x.Key.StartsWith(prefix,StringComparison.OrdinalIgnoreCase)).ToDictionary(x=>x.Key.Substring(prefix.Length),x=>x.Value,StringComparer.OrdinalIgnoreCase);
+            if(expected.Count==0)throw new Exception("技能校验资料缺失。");
+            check.SameContent=EqualTrees(check.Files,expected);check.ChangedFiles=expected.Count(x=>check.Files.ContainsKey(x.Key)&&check.Files[x.Key]!=x.Value);check.AddedFiles=expected.Count(x=>!check.Files.ContainsKey(x.Key));check.ExtraFiles=check.Files.Count(x=>!expected.ContainsKey(x.Key));
             var path=Path.Combine(check.Target,"SKILL.md");
             // At most 100 lines are read, and reading stops at a line over 4096 characters, so a
             // large file isn't loaded. The version is taken only from a leading front-matter block

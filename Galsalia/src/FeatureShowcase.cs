@@ -46,7 +46,7 @@ using(var path=Brand.Round(new RectangleF(1,1,Width-3,Height-3),mx(12))){
 using(var b=new SolidBrush(Brand.Mint))g.FillPath(b,path);using(var p=new Pen(Brand.Line))g.DrawPath(p,path);
 }
 using(var big=new Font("Microsoft YaHei UI",149.33333f*s,FontStyle.Bold,GraphicsUnit.Pixel))
-using(var b=new SolidBrush(Color.FromArgb(16,20,122,109)))g.DrawString(new[]{"博","纳","图","是"}[Slide],big,b,new PointF(Width-mx(175),-mx(13)));
+using(var b=new SolidBrush(Color.FromArgb(16,Brand.Teal)))g.DrawString(new[]{"博","纳","图","是"}[Slide],big,b,new PointF(Width-mx(175),-mx(13)));
 using(var label=new Font(Font.FontFamily,12f*s,FontStyle.Bold,GraphicsUnit.Pixel))
 TextRenderer.DrawText(g,"免费基础能力  /  "+(Slide+1).ToString("00"),label,new Rectangle(pad,mx(21),w,mx(23)),Brand.Teal,TextFormatFlags.SingleLine);
 using(var title=new Font(Font.FontFamily,22.666666f*s,FontStyle.Bold,GraphicsUnit.Pixel))

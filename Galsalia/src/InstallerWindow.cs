@@ -18,7 +18,7 @@ namespace CalraDex {
         private List<string> quotes = new List<string>();
         private readonly Timer rotation = new Timer();
         private readonly ToolTip tips = new ToolTip();
-        private System.Collections.Generic.List<string> notes = new System.Collections.Generic.List<string>();
+        private List<string> notes = new List<string>();
         private NotifyIcon notice;
         
         internal InstallerWindow() : this(false) {
@@ -164,12 +164,12 @@ namespace CalraDex {
             if (page == 0) { Title("把 AI 用进真实业务。", "让 AI 应用走进每个人的真实工作。"); TextAt("约几分钟完成", 38, 316, 684, 25, 9f, Brand.Muted); next.Text = "下一步  →"; }
             else if (page == 1) {
                 Title("选择位置，准备安装。", state != null && !string.IsNullOrEmpty(state.Workspace) && !Engine.WorkspaceReady(state.Workspace) ? "原资料位置暂不可用。默认新建工作区；找回旧资料可点“更改”。" : "可保留默认位置，也可更改。已有客户资料会继续保留。");
-                TextAt("应用安装位置", 38, 111, 520, 24, 10f, Brand.Ink, true); appBox = PathAt(root, 141, delegate { ChooseRoot(); }); Link("免管理员安装", 582, 112, new Action(UseRecommendedLocation)); rootHint = TextAt("", 38, 171, 684, 16, 8f, Brand.Teal);
+                TextAt("应用安装位置", 38, 111, 520, 24, 10f, Brand.Ink, true); appBox = PathAt(root, 141, delegate { ChooseRoot(); }); Link("免管理员安装", 582, 112, UseRecommendedLocation); rootHint = TextAt("", 38, 171, 684, 16, 8f, Brand.Teal);
                 TextAt("客户资料位置", 38, 188, 684, 24, 10f, Brand.Ink, true); workspaceBox = PathAt(workspace, 218, delegate { ChooseWorkspace(); }); workspaceHint = TextAt("", 38, 251, 684, 18, 8f, Brand.Teal);
                 string status = detected == null ? "正在检查 WorkBuddy…" : (detected.Exe.Length > 0 ? "WorkBuddy " + detected.Version + " · " + (detected.IsRunning ? "正在运行 / 后台" : "已安装") : detected.Detail);
-                TextAt(status, 38, 272, 540, 24, 10f, Brand.Teal, true); Link("重新检测", 633, 274, new Action(() => { detected = Engine.Detect(); deployWanted = detected.CanInstall; ShowPage(1); }));
+                TextAt(status, 38, 272, 540, 24, 10f, Brand.Teal, true); Link("重新检测", 633, 274, () => { detected = Engine.Detect(); deployWanted = detected.CanInstall; ShowPage(1); });
                 if (detected != null) TextAt(detected.CanInstall ? "技能位置已定位，将自动部署。" : "安装 WorkBuddy 后，可从 Galsalia 继续完成工作台部署。", 38, 300, 684, 25, 9f, Brand.Muted);
-                if (detected == null || !detected.CanInstall) Link("定位 WorkBuddy 程序", 38, 343, new Action(ChooseAssistant));
+                if (detected == null || !detected.CanInstall) Link("定位 WorkBuddy 程序", 38, 343, ChooseAssistant);
                 next.Text = "下一步  →";
                 RefreshLocationHints();
             }
@@ -195,11 +195,11 @@ namespace CalraDex {
             }
             else if (page == 4) {
                 // Full success needs both a wanted deploy and one that actually finished.
-                bool desktopReady = deployWanted && workbenchReady;
-                Title("恭喜您！Galsalia 已安装。", desktopReady ? "技能与完整工作区已准备好。" : (deployWanted ? "应用已安装，工作台部署还需完成。请查看安装提示。" : "桌面入口已准备好，可进入应用继续部署。"));
-                if (desktopReady) SummaryPath("客户资料在", state.Workspace, 180);
-                SummaryPath("程序安装在", Engine.AppDir, 243); Link("打开程序位置", 38, 312, new Action(() => Engine.Open(Engine.AppDir)));
-                if (notes.Count > 0) Link("查看安装提示（" + notes.Count + "）", 230, 312, new Action(() => MessageBox.Show(this, string.Join("\n\n", notes), "Galsalia 安装提示")));
+                bool workbenchDeployed = deployWanted && workbenchReady;
+                Title("恭喜您！Galsalia 已安装。", workbenchDeployed ? "技能与完整工作区已准备好。" : (deployWanted ? "应用已安装，工作台部署还需完成。请查看安装提示。" : "桌面入口已准备好，可进入应用继续部署。"));
+                if (workbenchDeployed) SummaryPath("客户资料在", state.Workspace, 180);
+                SummaryPath("程序安装在", Engine.AppDir, 243); Link("打开程序位置", 38, 312, () => Engine.Open(Engine.AppDir));
+                if (notes.Count > 0) Link("查看安装提示（" + notes.Count + "）", 230, 312, () => MessageBox.Show(this, string.Join("\n\n", notes), "Galsalia 安装提示"));
                 TextAt("以后从桌面或开始菜单进入；安装包无需保留。", 38, 351, 684, 26, 9f, Brand.Muted);
                 next.Text = modal ? "完成" : "完成并打开  →";
             }
@@ -209,7 +209,7 @@ namespace CalraDex {
             body.ResumeLayout(true);
         }
         
-        private void SummaryPath(string label, string value, int y) { TextAt(label, 38, y, 684, 22, 9f, Brand.Muted); var labelText = TextAt(value, 38, y + 23, 684, 24, 9f, Brand.Ink, false); labelText.AutoEllipsis = true; tips.SetToolTip(labelText, value); }
+        private void SummaryPath(string label, string value, int y) { TextAt(label, 38, y, 684, 22, 9f, Brand.Muted); var valueLabel = TextAt(value, 38, y + 23, 684, 24, 9f, Brand.Ink, false); valueLabel.AutoEllipsis = true; tips.SetToolTip(valueLabel, value); }
         /// <summary>
         /// Install is allowed only with the agreement ticked and, when shown, the replacement
         /// ticked too.
@@ -265,10 +265,10 @@ namespace CalraDex {
             Engine.PlainPath(root); Engine.PlainPath(workspace);
             // The trailing separator makes the prefix test whole-folder only: C:\App does not
             // match C:\AppData, but does match C:\App\data.
-            string owned = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, owner = Path.GetFullPath(workspace).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string rootPrefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, workspacePrefix = Path.GetFullPath(workspace).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // Either path containing the other is refused, so the workspace can never lie inside
             // the program folder, or the reverse, where uninstall or update could touch it.
-            if (owned.StartsWith(owner, StringComparison.OrdinalIgnoreCase) || owner.StartsWith(owned, StringComparison.OrdinalIgnoreCase)) throw new Exception("客户资料请选择程序安装目录之外的位置。");
+            if (rootPrefix.StartsWith(workspacePrefix, StringComparison.OrdinalIgnoreCase) || workspacePrefix.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase)) throw new Exception("客户资料请选择程序安装目录之外的位置。");
             if (deployWanted && (detected == null || !detected.CanInstall)) throw new Exception(detected == null ? "请先检查 WorkBuddy。" : detected.Detail);
             string rootProblem = InstallationLocation.Check(root, true);
             if (rootProblem.Length > 0) throw new LocationWriteException(true, rootProblem);

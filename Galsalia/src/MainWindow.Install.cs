@@ -54,5 +54,5 @@ namespace CalraDex {
   if (ApplicationUpdates.AutomaticDownloads) { await CheckUpdates(false); }
   await TryAutomaticSkillUpdate();
   await CheckOnlineProducts(); }
- async Task RefreshProductUpdateIndicator(){try{string detail=await Task.Run(()=>OnlineProducts.Refresh(false));productUpdatesAvailable=await Task.Run(()=>OnlineProducts.UpdatesAvailable()>0);if(!IsDisposed)SetUpdateBadge();}catch{}}
+ async Task RefreshProductUpdateIndicator(){try{await Task.Run(()=>OnlineProducts.Refresh(false));productUpdatesAvailable=await Task.Run(()=>OnlineProducts.UpdatesAvailable()>0);if(!IsDisposed)SetUpdateBadge();}catch{}}
 }}

@@ -279,10 +279,10 @@ namespace CalraDex {
       showcase = null;
       // Resets scroll to the top; otherwise a new page would open at the old page's scroll offset.
       content.AutoScrollPosition = Point.Empty;
-      bool compactInbox = kicker == "YOUR WORKSPACE" || kicker == "PRODUCT CENTER" || kicker == "YOUR ACCOUNT";
-      content.Padding = new Padding(U(32), U(compactInbox ? 16 : 28), U(28), U(compactInbox ? 8 : 22));
+      bool compactHeader = kicker == "YOUR WORKSPACE" || kicker == "PRODUCT CENTER" || kicker == "YOUR ACCOUNT";
+      content.Padding = new Padding(U(32), U(compactHeader ? 16 : 28), U(28), U(compactHeader ? 8 : 22));
       Side(wizard, step);
-      if (!compactInbox) content.Controls.Add(LabelOf(kicker, 9, Brand.Teal, true));
+      if (!compactHeader) content.Controls.Add(LabelOf(kicker, 9, Brand.Teal, true));
       content.Controls.Add(LabelOf(title, kicker == "YOUR WORKSPACE" ? 16 : 24, Brand.Ink, true));
       if (!string.IsNullOrEmpty(description)) content.Controls.Add(LabelOf(description, 11, Brand.Muted, false));
       content.ResumeLayout(true);
@@ -313,7 +313,7 @@ namespace CalraDex {
       if (item is TextBox || item is ProgressBar || item is FeatureShowcase) item.Width = width; if (Convert.ToString(item.Tag) == "inbox-toolbar") item.Width = width;
       // The workspace browser takes the height left after all siblings and padding, with a minimum
       // of U(260).
-      if (Convert.ToString(item.Tag) == "workspace-browser") { item.Width = width; Padding contentPadding = content.Padding; int used = contentPadding.Vertical + item.Margin.Vertical; foreach (Control other in content.Controls) if (other != item) used += other.Height + other.Margin.Vertical; item.Height = Math.Max(U(260), content.ClientSize.Height - used); }
+      if (Convert.ToString(item.Tag) == "workspace-browser") { item.Width = width; int used = content.Padding.Vertical + item.Margin.Vertical; foreach (Control other in content.Controls) if (other != item) used += other.Height + other.Margin.Vertical; item.Height = Math.Max(U(260), content.ClientSize.Height - used); }
     }
 
     private void BuildHelpMenu() {
@@ -341,7 +341,7 @@ namespace CalraDex {
 
     private void AboutDesktop() {
       Page("ABOUT GALSALIA", "Galsalia", "把 AI 用进真实业务。");
-      Card("版本信息", "桌面应用 0.1.0-preview.32\r\n外贸标准技能 V0.4.7" + ("0.1.0-preview.32".Contains("preview") ? "\r\n当前为预览测试版。" : ""));
+      Card("版本信息", "桌面应用 0.1.0-preview.32\r\n外贸标准技能 V0.4.7" + (WindowsIntegration.Version.Contains("preview") ? "\r\n当前为预览测试版。" : ""));
       Card("让 AI 应用走进每个人的真实工作。", "示例品牌 · PRACTICAL AI");
       Actions("检查更新  →", delegate { Updates(); CheckUpdatesFromMenu(); }, "访问官网", delegate { Open("https://vendor.example/about?lang=zh"); });
     }

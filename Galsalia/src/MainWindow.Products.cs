@@ -52,7 +52,7 @@ namespace CalraDex {
             } catch (Exception ex) { list.Controls.Add(Card("更多产品暂时无法读取", ex.Message)); }
             Action fitList = delegate { int width = Math.Max(U(260), list.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - U(4)); foreach (Control item in list.Controls) FitContent(item, width); };
             list.Resize += delegate { fitList(); };
-            Actions("检查产品更新", delegate { ProductCenterOnOpenAsync(); }, "返回工作台", delegate { Workspace(); });
+            Actions("检查产品更新", delegate { CheckProductUpdates(); }, "返回工作台", delegate { Workspace(); });
             Fit(); fitList();
         }
 

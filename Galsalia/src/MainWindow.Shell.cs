@@ -80,7 +80,7 @@ namespace CalraDex {
     private BrandButton Btn(string text, int x, int y, int width, bool? accent) {
       return new BrandButton { Text = text, Primary = accent.HasValue, AutoSize = false, MinimumSize = Size.Empty, Padding = Padding.Empty, Bounds = new Rectangle(x, y, width, 34), Font = new Font("Microsoft YaHei UI", 9F, accent.HasValue ? FontStyle.Bold : FontStyle.Regular) };
     }
-    private Label Unified(string text, int x, int y, int width, int height, float points, bool bold = false, Color? color = null) {
+    private Label DialogLabel(string text, int x, int y, int width, int height, float points, bool bold = false, Color? color = null) {
       return new Label { Text = text, Bounds = new Rectangle(x, y, width, height), Font = new Font("Microsoft YaHei UI", points, bold ? FontStyle.Bold : FontStyle.Regular), ForeColor = color ?? Brand.Ink, BackColor = Color.Transparent, AutoEllipsis = true };
     }
     /// <summary>Buttons become plain teal text links; inputs get the white, single-line-bordered field look.</summary>

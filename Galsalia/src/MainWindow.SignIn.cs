@@ -112,7 +112,7 @@ namespace CalraDex {
                     finally { if (!IsDisposed && primary != null && !primary.IsDisposed) primary.Enabled = true; }
                 };
                 var cancel = Btn("取消", 282, 282, 100, null); cancel.Click += (s, e) => { modal.DialogResult = DialogResult.Cancel; modal.Close(); };
-                NoticeSurface(modal, 34, 28); modal.Controls.Add(Unified("验证邮箱", 34, 26, 356, 34, 18, true)); modal.Controls.Add(Unified("继续登录或注册", 34, 62, 356, 20, 11, false, Color.FromArgb(83, 97, 102))); modal.Controls.Add(Unified("邮箱", 34, 116, 356, 16, 10)); Style(email); modal.Controls.Add(email); modal.Controls.Add(Unified("验证码", 34, 176, 356, 16, 10)); Style(code); modal.Controls.Add(code); modal.Controls.Add(send); modal.Controls.Add(accepted); modal.Controls.Add(hint); modal.Controls.Add(primary); modal.Controls.Add(cancel); modal.AcceptButton = primary; modal.CancelButton = cancel;
+                NoticeSurface(modal, 34, 28); modal.Controls.Add(DialogLabel("验证邮箱", 34, 26, 356, 34, 18, true)); modal.Controls.Add(DialogLabel("继续登录或注册", 34, 62, 356, 20, 11, false, Color.FromArgb(83, 97, 102))); modal.Controls.Add(DialogLabel("邮箱", 34, 116, 356, 16, 10)); Style(email); modal.Controls.Add(email); modal.Controls.Add(DialogLabel("验证码", 34, 176, 356, 16, 10)); Style(code); modal.Controls.Add(code); modal.Controls.Add(send); modal.Controls.Add(accepted); modal.Controls.Add(hint); modal.Controls.Add(primary); modal.Controls.Add(cancel); modal.AcceptButton = primary; modal.CancelButton = cancel;
                 modal.Shown += delegate { PositionChrome(modal); modal.Activate(); modal.BringToFront(); }; modal.ShowDialog(this);
             }
         }
@@ -125,12 +125,12 @@ namespace CalraDex {
                 copy.Click += delegate { if (link != null) Clipboard.SetText(link.verificationUrl); };
                 // Stays disabled until link is set, so link is non-null when clicked.
                 open.Click += delegate { Open(link.verificationUrl); };
-                var codeLabel = Unified("确认码：正在生成…", 16, 146, 370, 22, 12, true, Color.FromArgb(0, 86, 151));
+                var codeLabel = DialogLabel("确认码：正在生成…", 16, 146, 370, 22, 12, true, Color.FromArgb(0, 86, 151));
                 var cancel = Btn("取消", 306, 184, 76, null);
                 var cts = new CancellationTokenSource();
                 cancel.Click += delegate { cts.Cancel(); modal.DialogResult = DialogResult.Cancel; modal.Close(); };
-                NoticeSurface(modal, 18, 20); modal.Controls.Add(Unified("登录或注册 Galsalia", 18, 14, 286, 28, 16, true));
-                modal.Controls.Add(Unified("邮箱地址和验证码完全在官网输入", 18, 49, 374, 18, 10, false, Color.FromArgb(83, 97, 102)));
+                NoticeSurface(modal, 18, 20); modal.Controls.Add(DialogLabel("登录或注册 Galsalia", 18, 14, 286, 28, 16, true));
+                modal.Controls.Add(DialogLabel("邮箱地址和验证码完全在官网输入", 18, 49, 374, 18, 10, false, Color.FromArgb(83, 97, 102)));
                 var privacy = Btn("隐私政策", 216, 14, 70, null); Style(privacy); privacy.Click += delegate { Legal("privacy"); }; modal.Controls.Add(privacy); modal.Controls.Add(codeLabel); modal.Controls.Add(status);
                 modal.Controls.Add(open); modal.Controls.Add(copy); modal.Controls.Add(cancel);
                 modal.AcceptButton = open; modal.CancelButton = cancel;

@@ -10,7 +10,7 @@ namespace CalraDex
 {
     internal sealed partial class MainWindow : Form
     {
-        private async void ProductCenterOnOpenAsync()
+        private async void CheckProductUpdates()
         {
             // While an install or other work runs, the page is only redrawn, with no second check.
             if (skillOperation || busy)
@@ -104,8 +104,7 @@ namespace CalraDex
                 };
                 // Assessment is passed only when consent was required, so Install gets null for an
                 // installation with no conflict and no downgrade.
-                var newState=await Task.Run(delegate{return Engine.Install(target,current.Assistant,current.State,current.Assessment.RequiresConsent?current.Assessment:null,report);});
-                state=newState;
+                state=await Task.Run(delegate{return Engine.Install(target,current.Assistant,current.State,current.Assessment.RequiresConsent?current.Assessment:null,report);});
                 productMessage="外贸标准技能 V0.4.7 已部署。可以开始使用。";
             }
             catch(Exception error){
@@ -123,7 +122,7 @@ namespace CalraDex
             }
         }
 
-        private async Task StartupAsync()
+        private async Task StartTaskAsync()
         {
             state=Engine.LoadState();
             if(state==null||!Engine.WorkspaceReady(state.Workspace)){
@@ -152,12 +151,11 @@ namespace CalraDex
         private async void ScanWorkspaceAsync()
         {
             if (workspaceReading || string.IsNullOrEmpty(workspaceRoot)) return;
-            WorkspaceSnapshot current = null;
             workspaceReading = true;
             string selectedRoot = workspaceRoot;
             try
             {
-                current = await Task.Run(delegate { return WorkspaceFiles.Scan(selectedRoot); });
+                var current = await Task.Run(delegate { return WorkspaceFiles.Scan(selectedRoot); });
                 // The result is dropped if the user left the page or picked another root during
                 // the scan, so a stale snapshot never replaces the current one.
                 if (IsDisposed || !workspacePageActive || selectedRoot != workspaceRoot) return;

@@ -56,7 +56,7 @@ namespace CalraDex
                 // public key; the current Unix time in seconds is passed for time checks. A null
                 // result means no newer verified release, which is reported as up to date rather
                 // than as an error.
-                AppRelease release = ApplicationUpdates.VerifyEnvelope(document, ApplicationUpdates.PublicKey, 32, (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds);
+                AppRelease release = ApplicationUpdates.VerifyEnvelope(document, ApplicationUpdates.PublicKey, WindowsIntegration.Sequence, (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds);
                 if (release == null) { updateMessage = "当前已是最新可用版本。"; return; }
                 pendingRelease = release;
                 // Cleared before staging so a restart cannot launch a release whose files are

@@ -48,7 +48,7 @@ namespace CalraDex {
             workspaceTabs.TabPages.Add(board);
             workspaceTabs.TabPages.Add(RemindersTab());
             content.Controls.Add(workspaceTabs);
-            Actions("开始任务  →", async delegate { await StartupAsync(); }, "切换工作区", delegate { SelectWorkspaceAsync(); }, root);
+            Actions("开始任务  →", async delegate { await StartTaskAsync(); }, "切换工作区", delegate { SelectWorkspaceAsync(); }, root);
             workspaceTimer.Tick -= WorkspaceTick; workspaceTimer.Tick += WorkspaceTick;
             workspaceTimer.Interval = 1000; workspaceTimer.Start();
             UpdateWorkspaceSummary();

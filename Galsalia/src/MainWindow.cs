@@ -90,7 +90,6 @@ namespace CalraDex {
             timer.Start();
         }
         private void NativeLoginForm() {
-            int row;
             TableLayoutPanel panel = new TableLayoutPanel {
                 Width = U(650), Height = U(250), ColumnCount = 2, RowCount = 6, BackColor = Color.White, Padding = new Padding(U(20))
             };
@@ -98,7 +97,7 @@ namespace CalraDex {
             panel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, U(150)));
             // Six rows of equal share, about 16.7% each: label, email/send, code label, code,
             // consent, hint.
-            for (row = 0; row < 6; row++) panel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f / 6f));
+            for (int row = 0; row < 6; row++) panel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f / 6f));
             TextBox email = new TextBox { Dock = DockStyle.Fill, Font = DesktopFont(11f), AccessibleName = "登录邮箱" };
             TextBox code = new TextBox { Dock = DockStyle.Fill, MaxLength = 6, Font = DesktopFont(12f), AccessibleName = "邮箱验证码" };
             Label emailLabel = new Label { Text = "邮箱", Dock = DockStyle.Fill, Font = DesktopFont(10f, true) };
@@ -152,8 +151,8 @@ namespace CalraDex {
                 if (nativeSending) return;
                 string normalized = "";
                 if (!DesktopApi.EmailLooksValid(email.Text, out normalized)) { MessageBox.Show(this, "请填写有效邮箱地址。", "Galsalia"); return; }
-                // Verification needs a challenge from a send for the current email. Line 82 clears
-                // it when the email changes.
+                // Verification needs a challenge from a send for the current email. The email's
+                // TextChanged handler clears it when the email changes.
                 if (string.IsNullOrEmpty(nativeChallenge)) { MessageBox.Show(this, "请先获取验证码。", "Galsalia"); return; }
                 if (!accepted.Checked) { MessageBox.Show(this, "请先同意许可与隐私说明。", "Galsalia"); return; }
                 // Everything except digits is removed, so a pasted "123 456" becomes "123456".

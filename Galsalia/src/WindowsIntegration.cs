@@ -13,9 +13,9 @@ namespace CalraDex
     internal static class WindowsIntegration
     {
 
-        private const string Version = "0.1.0-preview.32";
+        internal const string Version = "0.1.0-preview.32";
 
-        private const int Sequence = 32;
+        internal const int Sequence = 32;
 
         [ComImport]
         [Guid("00021401-0000-0000-C000-000000000046")]
@@ -217,7 +217,7 @@ namespace CalraDex
             record.Executable = AppExe;
             record.Uninstaller = Uninstaller;
             record.InstalledAt = DateTimeOffset.Now.ToString("o");
-            var oldProduct = Engine.ProductFileHashes();
+            var productHashes = Engine.ProductFileHashes();
             string installerHash = Engine.HashFile(Assembly.GetExecutingAssembly().Location);
 
             // The application executable is expected to be byte-identical to this running
@@ -226,7 +226,7 @@ namespace CalraDex
             AddFile(record, Uninstaller, "167ad13afe7497293410cce1455f06e5f9aec543141c28b5fe55d506e562384c");
             AddFile(record, Path.Combine(Engine.AppDir, "product.zip"), "e8d5a590f5e4b82da83aa842c5155ddf9018e07335958c42ca43fe8f6e36bf86");
 
-            foreach (var entry in oldProduct)
+            foreach (var entry in productHashes)
             {
                 AddFile(record, Path.Combine(Engine.AppDir, "product", entry.Key), entry.Value);
             }
