@@ -6,7 +6,7 @@ using CalraDex;
 using Xunit;
 
 namespace Galsalia.Tests {
-    /// <summary>Operational reporting (issue 10): the saved setting and what the reporting route receives.</summary>
+    /// <summary>Operational reporting: the saved setting and what the reporting route receives.</summary>
     public class ReportingTests {
         /// <summary>
         /// Reports go to VendorService.Url, so the code runs in domains whose config names the services stand-in;

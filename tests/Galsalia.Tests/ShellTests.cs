@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Galsalia.Tests {
     /// <summary>
-    /// The app window's shell: side menu, account footer, culture line, badges and tray (issue 3). Showing
+    /// The app window's shell: side menu, account footer, culture line, badges and tray. Showing
     /// the window starts its online checks, so they run against the services stand-in.
     /// </summary>
     [Collection("vendor services")]

@@ -9,7 +9,7 @@ using CalraDex;
 using Xunit;
 
 namespace Galsalia.Tests {
-    /// <summary>Uninstall.exe (issue 11): removing a recorded installation and keeping customer data.</summary>
+    /// <summary>Uninstall.exe: removing a recorded installation and keeping customer data.</summary>
     public class UninstallTests {
         static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         static readonly string UninstallExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Uninstall.exe");

@@ -14,7 +14,7 @@ using CalraDex;
 using Xunit;
 
 namespace Galsalia.Tests {
-    /// <summary>The workspace home, the decisions queue and its board (issue 4); the state file is shared with the installer's tests.</summary>
+    /// <summary>The workspace home, the decisions queue and its board; the state file is shared with the installer's tests.</summary>
     [Collection("installation")]
     public class WorkspaceTests {
         static IEnumerable<Control> All(Control root) { foreach (Control child in root.Controls) { yield return child; foreach (Control inner in All(child)) yield return inner; } }
