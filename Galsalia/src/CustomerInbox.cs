@@ -120,7 +120,7 @@ namespace CalraDex {
         /// <summary>
         /// An empty string means "date unknown" and is accepted.
         /// </summary>
-        static void DateValue(string value) {
+        static void CheckDate(string value) {
             DateTime parsed;
             if (value != "" && !DateTime.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out parsed))
                 throw new Exception("日期请用 yyyy-MM-dd；不明确时留空并说明。");
@@ -302,8 +302,8 @@ namespace CalraDex {
                     // receives the same filing twice.
                     if (!seen.Add(e.CustomerId + "/" + e.Project)) throw new Exception("同一客户项目请合并成一项，避免重复归档。");
                     e.Summary = Text(e.Summary, 2000, true); e.Source = Text(e.Source, 400, true);
-                    e.EventDate = Text(e.EventDate, 10, false); DateValue(e.EventDate);
-                    e.DueDate = Text(e.DueDate, 10, false); DateValue(e.DueDate);
+                    e.EventDate = Text(e.EventDate, 10, false); CheckDate(e.EventDate);
+                    e.DueDate = Text(e.DueDate, 10, false); CheckDate(e.DueDate);
                     e.NextAction = Text(e.NextAction, 500, false); e.Owner = Text(e.Owner, 160, false);
                     if (e.DueDate != "" && e.NextAction == "") throw new Exception("有复核日期时需要写明下一步。");
                     e.Facts = Lines(e.Facts); e.Judgments = Lines(e.Judgments); e.TeamOpinions = Lines(e.TeamOpinions); e.OpenQuestions = Lines(e.OpenQuestions);

@@ -61,7 +61,7 @@ namespace CalraDex {
             if (values == null || values.Length > 12) throw new Exception("文件列表格式不完整。");
             return values.Select(x => Text(x, 400, true)).Select(x => { if (!File.Exists(CustomerInbox.PathIn(root, x))) throw new Exception("文件不存在：" + x); return x; }).Distinct().ToArray();
         }
-        static void Current(DecisionTicket ticket, int revision) {
+        static void EnsureCurrent(DecisionTicket ticket, int revision) {
             // Every change names the revision it was read at; a resubmitted request makes older reads stale.
             if (ticket.Revision != revision) throw new Exception("工单已更新，请重新读取后再操作。");
         }
@@ -95,7 +95,7 @@ namespace CalraDex {
                 if (ticket != null && request.Revision == 0) return ticket;
                 if (ticket == null && request.Revision != 0) throw new Exception("找不到要修订的工单，请重新读取。");
                 if (ticket != null) {
-                    Current(ticket, request.Revision);
+                    EnsureCurrent(ticket, request.Revision);
                     if (ticket.Status != "revision_requested" && ticket.Status != "clarify") throw new Exception("工单正在审核或处理中，不能改写。");
                 }
                 InboxCustomer customer = CustomerInbox.Customer(root, request.CustomerId);
@@ -123,7 +123,7 @@ namespace CalraDex {
             root = CustomerInbox.Root(root);
             using (Lock(root)) {
                 DecisionTicket ticket = Load(root, id);
-                Current(ticket, revision);
+                EnsureCurrent(ticket, revision);
                 if (ticket.Status == "processing" && LeaseActive(ticket)) throw new Exception("工单已被接手，处理凭证有效至 " + ticket.LeaseUntil + "。");
                 if (ticket.Status != "approved" && ticket.Status != "processing") throw new Exception("只有人工已同意的工单才能接手。当前状态：" + Status(ticket.Status));
                 string token = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
@@ -138,7 +138,7 @@ namespace CalraDex {
             root = CustomerInbox.Root(root);
             using (Lock(root)) {
                 DecisionTicket ticket = Load(root, id);
-                Current(ticket, revision);
+                EnsureCurrent(ticket, revision);
                 if (ticket.Status != "processing" || !LeaseActive(ticket) || CustomerInbox.Hash(CustomerInbox.Utf8.GetBytes(leaseToken ?? "")) != ticket.LeaseHash)
                     throw new Exception("处理凭证无效或已过期，请重新接手。");
                 ticket.Result = Text(result, 6000, true);
@@ -157,7 +157,7 @@ namespace CalraDex {
             root = CustomerInbox.Root(root);
             using (Lock(root)) {
                 DecisionTicket ticket = Load(root, id);
-                Current(ticket, revision);
+                EnsureCurrent(ticket, revision);
                 if (ticket.Status != "pending") throw new Exception("工单状态已变化，请重新查看。");
                 string status = action == "approve" ? "approved" : action == "reject" ? "rejected" : action == "revise" ? "revision_requested" : null;
                 if (status == null) throw new Exception("不支持的决定。");
@@ -175,7 +175,7 @@ namespace CalraDex {
             root = CustomerInbox.Root(root);
             using (Lock(root)) {
                 DecisionTicket ticket = Load(root, id);
-                Current(ticket, revision);
+                EnsureCurrent(ticket, revision);
                 comment = Text(comment, 3000, !done);
                 if (done) {
                     if (ticket.Status != "result_review") throw new Exception("助手报告结果后才能确认完成。");

@@ -70,7 +70,7 @@ internal sealed partial class MainWindow : Form {
     Timer noticeTimer;
     EventHandler primaryAction, backAction;
     LinkLabel rotationToggle;
-    bool ReportingSettingsPending;
+    bool reportingSettingsPending;
     float desktopDpi = 1;
     float desktopCompact;
     readonly Dictionary<string, Font> desktopFonts = new Dictionary<string, Font>();

@@ -29,7 +29,7 @@ namespace CalraDex {
     private void AppSettings() {
       // The flag lets ReportingSettings add its card only once per page build, even when called
       // again.
-      ReportingSettingsPending = true;
+      reportingSettingsPending = true;
       Page("APPLICATION", "应用设置。", "应用已保存在电脑中，可独立于下载的安装包运行。");
       Card("Galsalia · V0.1.0-preview.32", Engine.AppDir);
       content.Controls.Add(ButtonOf("应用版本与更新", delegate { Updates(); }));
@@ -57,8 +57,8 @@ namespace CalraDex {
     }
 
     private void ReportingSettings() {
-      if (!ReportingSettingsPending) return;
-      ReportingSettingsPending = false;
+      if (!reportingSettingsPending) return;
+      reportingSettingsPending = false;
       FlowLayoutPanel foundation = Card("基础运行统计", "仅回报随机安装标识、应用和助手版本、系统类型及运行时联网状态。从托盘退出后停止；不读取客户文件、邮件、工作区路径或硬件指纹。");
       CheckBox choice = new CheckBox { Text = "允许基础安装与在线统计", Checked = OperationalReporting.Enabled, AutoSize = true, Margin = new Padding(0, U(4), 0, U(12)) };
       // Guards against recursion: reverting the checkbox after a failed save fires CheckedChanged

@@ -45,7 +45,7 @@ namespace CalraDex {
                     FlowLayoutPanel card = Card(item.Name + " · V" + item.Version, (item.Kind == "expert" ? "专家团" : "技能") + " · " + source + "\r\n准备时先校验产品包，再把包、使用手册和部署指令保存到本机，并复制指令，在 WorkBuddy 中粘贴发送即可导入。");
                     FlowLayoutPanel row = Row();
                     row.Controls.Add(ButtonOf("准备安装", delegate { InstallProduct(item); }, true));
-                    row.Controls.Add(ButtonOf("使用手册", delegate { Configure(item); }));
+                    row.Controls.Add(ButtonOf("使用手册", delegate { OpenProductManual(item); }));
                     card.Controls.Add(row);
                     list.Controls.Add(card);
                 }

@@ -90,7 +90,7 @@ namespace CalraDex
             await PrepareEcosystem(item, false);
         }
 
-        private async void Configure(EcosystemProduct item)
+        private async void OpenProductManual(EcosystemProduct item)
         {
             await PrepareEcosystem(item, true);
         }
