@@ -28,7 +28,7 @@ new[]{"档案与往来","日志与状态","下一次接续"}
 readonly string[] names=new[]{"博以广知","纳以融通","图以成事","是以求真"};
 readonly string[] behaviors=new[]{"追问来源，核对条件，保持学习。","先理解使用者，再设计应用。","交出可用成果，把下一步接上。","说明已知与未知，用事实修正。"};
 /// <summary>
-/// Every per-slide array below holds exactly four entries, indexed by Slide; adding a slide means
+/// Every per-slide array above holds exactly four entries, indexed by Slide; adding a slide means
 /// growing all of them and the modulus in SetSlide.
 /// </summary>
 internal FeatureShowcase(){DoubleBuffered=true;BackColor=Brand.Mint;Size=new Size(700,270);AccessibleRole=AccessibleRole.Graphic;SetSlide(0);}
