@@ -20,7 +20,7 @@ namespace CalraDex {
    Uri verify=new Uri(link.verificationUrl);if(verify.Scheme!="https"||verify.Host!="galsalia.ai"||verify.AbsolutePath!="/account"||!System.Text.RegularExpressions.Regex.IsMatch(link.userCode??"","^[A-F0-9]{8}$"))throw new Exception("账号连接地址不正确。");
    Page("CONNECT YOUR ACCOUNT","在官网确认这台电脑。","完成邮箱登录后，核对连接码，再点击“连接这台电脑”。此请求10分钟内有效。",false,0);accountPage=true;
    Card("连接码",link.userCode);Card("正在等待官网确认","请在刚打开的浏览器页面中操作。你可以继续使用终端；不会读取业务资料或助手会话。");
-   Actions("再次打开确认页  →",new EventHandler((_,__)=>Open(link.verificationUrl)),"取消连接",new EventHandler((_,__)=>KeepSignedOut()),"",false);
+   Actions("再次打开确认页  →",(_,__)=>Open(link.verificationUrl),"取消连接",(_,__)=>KeepSignedOut(),"",false);
    // The wait is capped at 600 seconds even if the server grants longer; with a 3-second delay
    // that is at most about 200 status polls.
    Open(link.verificationUrl);DateTime deadline=DateTime.UtcNow.AddSeconds(Math.Min(600,link.expiresIn));
@@ -44,7 +44,7 @@ namespace CalraDex {
    // setup failure is kept as a message so the desktop install still completes.
    await Task.Run(()=>{Action<string>progress=message=>{if(IsHandleCreated)BeginInvoke((Action)(()=>{if(progressLabel!=null&&!progressLabel.IsDisposed)progressLabel.Text=message;}));};warnings=Engine.InstallDesktop(progress);if(product){try{state=Engine.Install(selected,detected,old,approved,progress);}catch(Exception ex){deploymentError=ex.Message;}}});
    busy=false;Complete(product&&deploymentError==null,deploymentError,warnings);NotifyInstalled();}
-  catch(Exception ex){busy=false;Page("INSTALLATION","这一步尚未完成。",ex.Message,true,1);if(WindowsIntegration.Installed())Card("Galsalia 程序已保存",Engine.AppDir+"\r\n可从系统已安装的应用中找到卸载入口。");Actions("返回检查  →",new EventHandler((_,__)=>ShowProductPage()),"关闭",new EventHandler((_,__)=>Close()),"",false);}}
+  catch(Exception ex){busy=false;Page("INSTALLATION","这一步尚未完成。",ex.Message,true,1);if(WindowsIntegration.Installed())Card("Galsalia 程序已保存",Engine.AppDir+"\r\n可从系统已安装的应用中找到卸载入口。");Actions("返回检查  →",(_,__)=>ShowProductPage(),"关闭",(_,__)=>Close(),"",false);}}
  async void CheckApplicationUpdate() { await CheckUpdates(true); }
  /// <summary>
  /// The steps run in sequence: the account is restored first so the later update checks can use it.

@@ -156,7 +156,7 @@ namespace CalraDex
         {
             // Anything other than a healthy, installed, current skill goes straight to
             // installation; only that state runs a fresh check.
-            if (!(!inventory.UpdateAvailable && !inventory.RepairNeeded && inventory.Installed))
+            if (inventory.UpdateAvailable || inventory.RepairNeeded || !inventory.Installed)
             { await InstallStandardSkill(false); return; }
             Button check = (Button)s;
             check.Enabled = false;
